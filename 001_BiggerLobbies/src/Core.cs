@@ -8,6 +8,13 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 
+// MelonLoader registers a mod only through this; ModHandshake tells the two builds apart by name.
+#if IL2CPP
+[assembly: MelonInfo(typeof(BiggerLobbies.Core), "BiggerLobbies", "2.2.0", "Veldenex")]
+#else
+[assembly: MelonInfo(typeof(BiggerLobbies.Core), "BiggerLobbies (Mono)", "2.2.0", "Veldenex")]
+#endif
+
 namespace BiggerLobbies
 {
     /// <summary>

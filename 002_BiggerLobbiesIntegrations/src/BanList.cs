@@ -2,9 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+#if IL2CPP
 using Il2CppSteamworks;
+#else
+using Steamworks;
+// The Mono build reads the Il2Cpp-prefixed names written below as the Mono ones.
+using Il2CppFishNet = FishNet;
+using Il2CppSteamworks = Steamworks;
+using Il2CppSystem = System;
+#endif
 using MelonLoader;
-using BiggerLobbies.UI;
 using BiggerLobbies.Utils;
 using UnityEngine;
 
@@ -304,7 +311,7 @@ namespace BiggerLobbies.Integrations
             KickNotice.Remove(conn,
                 confirmed ? steamId : 0UL,
                 KickNotice.Kind.Ban, left, entry.Reason,
-                after: conn.Authenticated ? 1.5f : 0.5f);
+                delay: conn.Authenticated ? 1.5f : 0.5f);
             return true;
         }
 

@@ -2,15 +2,27 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+#if IL2CPP
 using Il2CppFishNet.Connection;
+#else
+using FishNet.Connection;
+#endif
 using HarmonyLib;
 using MelonLoader;
+#if IL2CPP
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.UI.MainMenu;
 using Il2CppSteamworks;
+#else
+using ScheduleOne.DevUtilities;
+using ScheduleOne.Networking;
+using ScheduleOne.Persistence;
+using ScheduleOne.UI.MainMenu;
+using Steamworks;
+#endif
 using UnityEngine;
 
 namespace BiggerLobbies.Integrations;

@@ -4,8 +4,13 @@ using System.Linq;
 using System.Text;
 using HarmonyLib;
 using MelonLoader;
+#if IL2CPP
 using Il2CppScheduleOne.Networking;
 using Il2CppSteamworks;
+#else
+using ScheduleOne.Networking;
+using Steamworks;
+#endif
 
 using Utils = BiggerLobbies.Utils;
 

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+#if IL2CPP
 using Il2CppFishNet.Connection;
+#else
+using FishNet.Connection;
+#endif
 using MelonLoader;
-using BiggerLobbies.UI;
 using BiggerLobbies.Utils;
 using UnityEngine;
 
@@ -123,7 +126,7 @@ namespace BiggerLobbies.Integrations
             }
             // An unconfirmed login sends 0, so the notice carries no ID.
             KickNotice.Remove(conn, confirmed ? steamId : 0UL, KickNotice.Kind.Whitelist,
-                after: conn.Authenticated ? 1.5f : 0.5f);
+                delay: conn.Authenticated ? 1.5f : 0.5f);
             return true;
         }
         #endregion

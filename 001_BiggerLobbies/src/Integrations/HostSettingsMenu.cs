@@ -1089,10 +1089,10 @@ namespace BiggerLobbies.Integrations
                 Text(ui, whiteMode, "Only listed players", LabelX, 180);
                 // Setting _nextRefresh to zero makes the next Update refresh the lists instead of
                 // waiting out the second.
-                ui.WlOff = Btn(ui, whiteMode, "Off", ControlX, 120, () => { Whitelist.SetEnabled(false, save: true); SetStatus(ui, "Whitelist off"); RefreshStatic(ui); _nextRefresh = 0; });
+                ui.WlOff = Btn(ui, whiteMode, "Off", ControlX, 120, () => { Whitelist.SetEnabled(false, true); SetStatus(ui, "Whitelist off"); RefreshStatic(ui); _nextRefresh = 0; });
                 ui.WlOn = Btn(ui, whiteMode, "On", ControlX + 128, 120, () =>
                 {
-                    Whitelist.SetEnabled(true, save: true);
+                    Whitelist.SetEnabled(true, true);
                     SetStatus(ui, Whitelist.Players.Count == 0
                         ? "Whitelist on. Add players, or nobody else can join"
                         : "Whitelist on. Players not on the list were removed");

@@ -16,7 +16,7 @@ namespace BiggerLobbies.Utils
     internal static class Shim
     {
         /// <summary>Reference-or-null test for a generic T.</summary>
-        public static bool IsNull<T>(T v) => v == null;
+        public static bool IsNull<T>(this T v) => v == null;
 
         /// <summary>Moves src to dest, replacing dest when it already exists.</summary>
         public static void MoveOverwrite(string src, string dest)
@@ -33,8 +33,11 @@ namespace BiggerLobbies.Utils
             }
         }
 
-        /// <summary>Unity lifetime check: true when the object is gone.</summary>
-        public static bool get_WasCollected(UnityEngine.Object o) => o == null;
+        extension(UnityEngine.Object o)
+        {
+            /// <summary>Unity lifetime check: true when the object is gone.</summary>
+            public bool WasCollected => o == null;
+        }
 
         /// <summary>Array factories for typed arrays.</summary>
         public static byte[] Bytes(int n) => new byte[n];

@@ -1,0 +1,44 @@
+// What every test shares: the game boots in a folder of its own through the example's host, and
+// tests run one at a time because the game, Steam and the mod live in static state.
+global using System;
+global using System.IO;
+global using System.Linq;
+global using BiggerLobbies.Example;
+global using BiggerLobbies.Integrations;
+global using UnityEngine;
+global using Xunit;
+#if IL2CPP
+global using Il2CppScheduleOne.DevUtilities;
+global using Il2CppScheduleOne.Networking;
+global using Il2CppScheduleOne.Persistence;
+global using Il2CppSteamworks;
+#else
+global using ScheduleOne.DevUtilities;
+global using ScheduleOne.Networking;
+global using ScheduleOne.Persistence;
+global using Steamworks;
+#endif
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BiggerLobbies.Tests;
+
+/// <summary>Gives each test its own game folder and removes it afterwards.</summary>
+public abstract class HostTest : IDisposable
+{
+    protected readonly string Root = Path.Combine(Path.GetTempPath(), "bl-" + Guid.NewGuid().ToString("N")[..10]);
+
+    protected static bool Logged(string part) => StandIn.Melon.Log.Any(l => l.Contains(part));
+
+    protected static Lobby GameLobby => Singleton<Lobby>.Instance;
+
+    /// <summary>The Steam lobby the game's lobby service is in.</summary>
+    protected static CSteamID LobbyId => HostLobby.Service()._lobbySteamID;
+
+    public virtual void Dispose()
+    {
+        StandIn.Game.Boot(Root);
+        StandIn.Discord.Reset();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
