@@ -1,4 +1,5 @@
 // Every stand-in namespace, imported once for all stand-in files (the IL2CPP build prefixes some).
+// The Native* aliases are the arrays the game and its libraries hold or take: Il2Cpp arrays under IL2CPP.
 global using UnityEngine;
 global using UnityEngine.Events;
 global using UnityEngine.EventSystems;
@@ -10,10 +11,6 @@ global using MelonLoader;
 global using MelonLoader.Utils;
 #if IL2CPP
 global using Il2CppSteamworks;
-#else
-global using Steamworks;
-#endif
-#if IL2CPP
 global using Il2CppFishNet;
 global using Il2CppFishNet.Connection;
 global using Il2CppFishNet.Managing;
@@ -24,35 +21,11 @@ global using Il2CppFishNet.Transporting;
 global using Il2CppFishNet.Transporting.Multipass;
 global using Il2CppFishySteamworks;
 global using Il2CppFishySteamworks.Server;
-#else
-global using FishNet;
-global using FishNet.Connection;
-global using FishNet.Managing;
-global using FishNet.Managing.Client;
-global using FishNet.Managing.Server;
-global using FishNet.Managing.Transporting;
-global using FishNet.Transporting;
-global using FishNet.Transporting.Multipass;
-global using FishySteamworks;
-global using FishySteamworks.Server;
-#endif
-#if IL2CPP
 global using Il2CppTMPro;
-#else
-global using TMPro;
-#endif
-#if IL2CPP
 global using Il2CppScheduleOne.State;
 global using Il2CppScheduleOne.UI;
 global using Il2CppScheduleOne.UI.MainMenu;
 global using Il2CppScheduleOne.UI.Multiplayer;
-#else
-global using ScheduleOne.State;
-global using ScheduleOne.UI;
-global using ScheduleOne.UI.MainMenu;
-global using ScheduleOne.UI.Multiplayer;
-#endif
-#if IL2CPP
 global using Il2CppScheduleOne.AvatarFramework;
 global using Il2CppScheduleOne.DevUtilities;
 global using Il2CppScheduleOne.GameTime;
@@ -65,7 +38,27 @@ global using Il2CppScheduleOne.ObjectScripts;
 global using Il2CppScheduleOne.Persistence;
 global using Il2CppScheduleOne.Platform;
 global using Il2CppScheduleOne.PlayerScripts;
+global using NativeBytes = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>;
+global using NativeUInts = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<uint>;
+global using NativeSteamIds = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Il2CppSteamworks.CSteamID>;
+global using NativeRects = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<UnityEngine.RectTransform>;
 #else
+global using Steamworks;
+global using FishNet;
+global using FishNet.Connection;
+global using FishNet.Managing;
+global using FishNet.Managing.Client;
+global using FishNet.Managing.Server;
+global using FishNet.Managing.Transporting;
+global using FishNet.Transporting;
+global using FishNet.Transporting.Multipass;
+global using FishySteamworks;
+global using FishySteamworks.Server;
+global using TMPro;
+global using ScheduleOne.State;
+global using ScheduleOne.UI;
+global using ScheduleOne.UI.MainMenu;
+global using ScheduleOne.UI.Multiplayer;
 global using ScheduleOne.AvatarFramework;
 global using ScheduleOne.DevUtilities;
 global using ScheduleOne.GameTime;
@@ -78,4 +71,8 @@ global using ScheduleOne.ObjectScripts;
 global using ScheduleOne.Persistence;
 global using ScheduleOne.Platform;
 global using ScheduleOne.PlayerScripts;
+global using NativeBytes = byte[];
+global using NativeUInts = uint[];
+global using NativeSteamIds = Steamworks.CSteamID[];
+global using NativeRects = UnityEngine.RectTransform[];
 #endif

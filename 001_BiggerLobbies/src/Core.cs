@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BiggerLobbies.Integrations;
 using BiggerLobbies.Utils;
+#if IL2CPP
+using Il2CppFishySteamworks;
+#else
 using FishySteamworks;
+#endif
 using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
@@ -28,7 +32,11 @@ namespace BiggerLobbies
         /// <summary>
         /// Whether this copy was built for the IL2CPP game branch.
         /// </summary>
+#if IL2CPP
+        private const bool BuiltForIl2Cpp = true;
+#else
         private const bool BuiltForIl2Cpp = false;
+#endif
 
         /// <summary>
         /// Stays false on the wrong runtime, so every callback below does nothing and no patch is
@@ -44,9 +52,9 @@ namespace BiggerLobbies
         public override void OnInitializeMelon()
         {
             // Refuse to run when the game's runtime is not the one this copy was built for.
-            if (MelonUtils.IsGameIl2Cpp())
+            if (MelonUtils.IsGameIl2Cpp() != BuiltForIl2Cpp)
             {
-                // Inside this branch built always reads Mono and game always reads Il2Cpp.
+                // Inside this branch built and game always name the two different runtimes.
                 string built = BuiltForIl2Cpp ? "Il2Cpp (default)" : "Mono (alternate)";
                 string game = MelonUtils.IsGameIl2Cpp() ? "Il2Cpp (default)" : "Mono (alternate)";
                 MelonLogger.Warning($"This is the {built} build of BiggerLobbies, but the game is the {game} branch. It won't load. Use the other BiggerLobbies DLL.");

@@ -17,7 +17,11 @@ public sealed class ServerManager
     internal ServerManager(NetworkManager manager) { _manager = manager; }
 
     /// <summary>Connected clients by client id, the host's own local client included.</summary>
+#if IL2CPP
+    public Il2CppSystem.Collections.Generic.Dictionary<int, NetworkConnection> Clients { get; } = new Il2CppSystem.Collections.Generic.Dictionary<int, NetworkConnection>();
+#else
     public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
+#endif
 
     public bool Started { get; internal set; }
 

@@ -9,7 +9,11 @@ namespace FishNet.Transporting;
 #endif
 
 /// <summary>A way of moving the network's data; reports remote connections to whoever holds it.</summary>
+#if IL2CPP
+public abstract class Transport : Il2CppSystem.Object
+#else
 public abstract class Transport
+#endif
 {
     /// <summary>Set by the holder (the network manager, or a Multipass for its entries).</summary>
     internal Action<RemoteConnectionStateArgs> RemoteConnectionStateChanged;

@@ -36,7 +36,7 @@ public class Lobby : Singleton<Lobby>
     public int PlayerCount => _lobbyService != null ? _lobbyService.PlayerCount : 0;
 
     /// <summary>The member list the service keeps (empty entries are default ids).</summary>
-    public CSteamID[] Players => _lobbyService?._players ?? new CSteamID[0];
+    public NativeSteamIds Players => _lobbyService?._players ?? new CSteamID[0];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
@@ -111,7 +111,11 @@ public class Lobby : Singleton<Lobby>
 }
 
 /// <summary>The game's Steam lobby: creates, joins and leaves lobbies and keeps the member list from Steam's callbacks.</summary>
+#if IL2CPP
+public class SteamLobbyService : Il2CppSystem.Object
+#else
 public class SteamLobbyService
+#endif
 {
     readonly Lobby _lobby;
     // Kept so the handlers stay registered while the service lives.
@@ -121,7 +125,7 @@ public class SteamLobbyService
     public CSteamID _lobbySteamID;
 
     /// <summary>Members by slot; sized for the game's 4 players by Initialize. Loops go by its Length.</summary>
-    public CSteamID[] _players = new CSteamID[0];
+    public NativeSteamIds _players = new CSteamID[0];
 
     internal SteamLobbyService(Lobby lobby) { _lobby = lobby; }
 

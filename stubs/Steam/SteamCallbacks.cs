@@ -44,7 +44,18 @@ public sealed class Callback<T> : StandIn.Steam.ISink, IDisposable where T : str
 /// <summary>Waits for one asynchronous call and hands its result to a handler once it completes.</summary>
 public sealed class CallResult<T> : StandIn.Steam.IResultSink, IDisposable where T : struct
 {
+#if IL2CPP
+    /// <summary>The handler as interop shows it: a class that an Action converts into.</summary>
+    public sealed class APIDispatchDelegate
+    {
+        readonly Action<T, bool> _action;
+        APIDispatchDelegate(Action<T, bool> action) { _action = action; }
+        public static implicit operator APIDispatchDelegate(Action<T, bool> action) => action == null ? null : new APIDispatchDelegate(action);
+        public void Invoke(T param, bool bIOFailure) => _action(param, bIOFailure);
+    }
+#else
     public delegate void APIDispatchDelegate(T param, bool bIOFailure);
+#endif
 
     APIDispatchDelegate _func;
     SteamAPICall_t _call = SteamAPICall_t.Invalid;

@@ -54,7 +54,12 @@ public static class SteamFriends
         StandIn.Steam.FindUser(steamIDFriend.m_SteamID)?.State ?? EPersonaState.k_EPersonaStateOffline;
 
     /// <summary>True, with the game, while the user plays one; the local user plays this app.</summary>
+#if IL2CPP
+    // The IL2CPP copy of the mod passes the struct by ref.
+    public static bool GetFriendGamePlayed(CSteamID steamIDFriend, ref FriendGameInfo_t pFriendGameInfo)
+#else
     public static bool GetFriendGamePlayed(CSteamID steamIDFriend, out FriendGameInfo_t pFriendGameInfo)
+#endif
     {
         pFriendGameInfo = default;
         var user = StandIn.Steam.FindUser(steamIDFriend.m_SteamID);
@@ -95,11 +100,11 @@ public static class SteamUtils
     }
 
     /// <summary>Copies the image's RGBA bytes (rows top to bottom); false if the buffer is too small.</summary>
-    public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize)
+    public static bool GetImageRGBA(int iImage, NativeBytes pubDest, int nDestBufferSize)
     {
         var image = StandIn.Steam.FindImage(iImage);
         if (image == null || pubDest == null || nDestBufferSize < image.Rgba.Length || pubDest.Length < image.Rgba.Length) return false;
-        Array.Copy(image.Rgba, pubDest, image.Rgba.Length);
+        for (int i = 0; i < image.Rgba.Length; i++) pubDest[i] = image.Rgba[i];
         return true;
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Steamworks.NET's matchmaking API: lobbies kept in memory by StandIn.Steam, answers
 // delivered through SteamAPI.RunCallbacks. Not the real library.
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 #if IL2CPP
@@ -41,16 +42,15 @@ public static class SteamMatchmaking
     /// bytes). Steam echoes it: the local user gets its LobbyChatMsg_t too.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody)
+    public static bool SendLobbyChatMsg(CSteamID steamIDLobby, NativeBytes pvMsgBody, int cubMsgBody)
     {
         if (pvMsgBody == null || cubMsgBody <= 0 || cubMsgBody > pvMsgBody.Length) return false;
-        var body = new byte[cubMsgBody];
-        Array.Copy(pvMsgBody, body, cubMsgBody);
+        var body = pvMsgBody.Take(cubMsgBody).ToArray();
         return StandIn.Steam.PostChat(StandIn.Steam.LocalId, steamIDLobby.m_SteamID, body);
     }
 
     /// <summary>Copies chat entry <paramref name="iChatID"/> into the buffer; returns the number of bytes copied (0 if there is none).</summary>
-    public static int GetLobbyChatEntry(CSteamID steamIDLobby, int iChatID, out CSteamID pSteamIDUser, byte[] pvData, int cubData, out EChatEntryType peChatEntryType)
+    public static int GetLobbyChatEntry(CSteamID steamIDLobby, int iChatID, out CSteamID pSteamIDUser, NativeBytes pvData, int cubData, out EChatEntryType peChatEntryType)
     {
         pSteamIDUser = default;
         peChatEntryType = EChatEntryType.k_EChatEntryTypeInvalid;
@@ -59,7 +59,7 @@ public static class SteamMatchmaking
 
         var (sender, body) = lobby.Chat[iChatID];
         int n = Math.Max(0, Math.Min(body.Length, Math.Min(cubData, pvData.Length)));
-        Array.Copy(body, pvData, n);
+        for (int i = 0; i < n; i++) pvData[i] = body[i];
         pSteamIDUser = new CSteamID(sender);
         peChatEntryType = EChatEntryType.k_EChatEntryTypeChatMsg;
         return n;

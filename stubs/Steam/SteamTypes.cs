@@ -79,13 +79,13 @@ public struct FriendGameInfo_t
 public struct SteamNetConnectionRealTimeStatus_t
 {
     public int m_nPing;
-    public uint[] reserved;
+    public NativeUInts reserved;
 }
 
 /// <summary>Live stats of one lane of a connection (none are filled).</summary>
 public struct SteamNetConnectionRealTimeLaneStatus_t
 {
-    public uint[] reserved;
+    public NativeUInts reserved;
 }
 
 /// <summary>Result codes; k_EResultOK must be 1 (the mod compares a raw int read from memory).</summary>

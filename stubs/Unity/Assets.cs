@@ -30,10 +30,10 @@ public sealed class Texture2D : Texture
     }
 
     /// <summary>Takes raw RGBA32 pixel bytes, rows bottom-up as Unity stores them.</summary>
-    public void LoadRawTextureData(byte[] data)
+    public void LoadRawTextureData(NativeBytes data)
     {
         if (data == null || data.Length < _data.Length) throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
-        Array.Copy(data, _data, _data.Length);
+        for (int i = 0; i < _data.Length; i++) _data[i] = data[i];
     }
 
     /// <summary>A copy of the pixel bytes (what LoadRawTextureData took).</summary>

@@ -8,6 +8,7 @@ namespace UnityEngine;
 /// <summary>Float math helpers.</summary>
 public static class Mathf
 {
+    public const float PI = (float)Math.PI;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);

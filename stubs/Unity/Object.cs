@@ -13,7 +13,11 @@ using System.Runtime.Serialization;
 namespace UnityEngine;
 
 /// <summary>Base of every Unity object: a name, an instance id and a lifetime.</summary>
+#if IL2CPP
+public class Object : Il2CppSystem.Object
+#else
 public class Object
+#endif
 {
     // Every live object by instance id; ids only grow, so iteration is creation order.
     internal static readonly SortedDictionary<int, Object> Live = new SortedDictionary<int, Object>();
@@ -43,6 +47,11 @@ public class Object
     public HideFlags hideFlags { get; set; }
 
     public int GetInstanceID() => _id;
+
+#if IL2CPP
+    /// <summary>Destroyed objects are collected on the native side.</summary>
+    public override bool WasCollected => _destroyed;
+#endif
 
     // Destroyed counts as null, so "obj == null" is true once the object is gone.
     public static bool operator ==(Object x, Object y)

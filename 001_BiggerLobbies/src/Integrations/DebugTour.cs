@@ -4,9 +4,15 @@ using System.IO;
 using BiggerLobbies.Utils;
 using MelonLoader;
 using MelonLoader.Utils;
+#if IL2CPP
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.UI;
+#else
 using ScheduleOne.DevUtilities;
 using ScheduleOne.Persistence;
 using ScheduleOne.UI;
+#endif
 using UnityEngine;
 
 namespace BiggerLobbies.Integrations

@@ -2,9 +2,15 @@ using System;
 using System.Collections.Generic;
 using BiggerLobbies.Utils;
 using MelonLoader;
+#if IL2CPP
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.Persistence;
+#else
 using ScheduleOne.ItemFramework;
 using ScheduleOne.NPCs;
 using ScheduleOne.Persistence;
+#endif
 using UnityEngine;
 
 namespace BiggerLobbies.Integrations

@@ -1,12 +1,24 @@
 using System;
 using BiggerLobbies.Utils;
+#if IL2CPP
+using Il2CppFishNet.Connection;
+using Il2CppFishNet.Transporting;
+using FishNet = Il2CppFishNet;
+#else
 using FishNet.Connection;
 using FishNet.Transporting;
+#endif
 using HarmonyLib;
 using MelonLoader;
+#if IL2CPP
+using Il2CppScheduleOne.Networking;
+using Il2CppScheduleOne.Platform;
+using Il2CppSteamworks;
+#else
 using ScheduleOne.Networking;
 using ScheduleOne.Platform;
 using Steamworks;
+#endif
 
 namespace BiggerLobbies.Integrations
 {

@@ -1,7 +1,11 @@
 using System;
 using BiggerLobbies.Utils;
 using MelonLoader;
+#if IL2CPP
+using Il2CppTMPro;
+#else
 using TMPro;
+#endif
 using UnityEngine;
 using UnityEngine.UI;
 

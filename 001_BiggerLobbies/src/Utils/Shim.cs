@@ -5,7 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+#if IL2CPP
+using Il2CppInterop.Runtime.InteropTypes;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppSteamworks;
+#else
 using Steamworks;
+#endif
 using UnityEngine;
 
 namespace BiggerLobbies.Utils
@@ -33,6 +39,19 @@ namespace BiggerLobbies.Utils
             }
         }
 
+#if IL2CPP
+        /// <summary>Array factories for typed arrays.</summary>
+        public static Il2CppStructArray<byte> Bytes(int n) => new Il2CppStructArray<byte>(n);
+
+        public static Il2CppStructArray<uint> UInts(int n) => new Il2CppStructArray<uint>(n);
+
+        public static Il2CppStructArray<CSteamID> SteamIds(int n) => new Il2CppStructArray<CSteamID>(n);
+
+        public static Il2CppReferenceArray<RectTransform> Rects(int n) => new Il2CppReferenceArray<RectTransform>(n);
+
+        /// <summary>An Il2Cpp cast that yields null on mismatch: a C# cast between interop wrappers fails.</summary>
+        public static T As<T>(this object o) where T : Il2CppObjectBase => (o as Il2CppObjectBase)?.TryCast<T>();
+#else
         extension(UnityEngine.Object o)
         {
             /// <summary>Unity lifetime check: true when the object is gone.</summary>
@@ -52,17 +71,28 @@ namespace BiggerLobbies.Utils
         /// Stands in for an Il2Cpp-style As on Mono: a plain reference cast that yields null on mismatch.
         /// </summary>
         public static T As<T>(this object o) where T : class => o as T;
+#endif
 
         /// <summary>The namespace (empty when none) and name of the object's runtime type.</summary>
         public static (string ns, string Name) TypeOf(object o)
         {
             // o must not be null; GetType on null throws NullReferenceException.
+#if IL2CPP
+            // The wrapper's managed type can be a base class (MonoBehaviour); the Il2Cpp type is the script's own.
+            Il2CppSystem.Type t = ((Il2CppSystem.Object)o).GetIl2CppType();
+#else
             Type t = o.GetType();
+#endif
             return (t.Namespace ?? "", t.Name);
         }
 
         /// <summary>An identity tag for the object, from its identity hash code in hex; "null" for null.</summary>
+#if IL2CPP
+        // Each property read returns a new wrapper, so the native pointer is the stable identity.
+        public static string Id(object o) => o == null ? "null" : ((Il2CppObjectBase)o).Pointer.ToString("X");
+#else
         public static string Id(object o) => o == null ? "null" : RuntimeHelpers.GetHashCode(o).ToString("X");
+#endif
     }
 
     /// <summary>

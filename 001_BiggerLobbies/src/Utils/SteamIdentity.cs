@@ -1,4 +1,14 @@
 using System.Runtime.CompilerServices;
+#if IL2CPP
+using Il2CppFishNet;
+using Il2CppFishNet.Connection;
+using Il2CppFishNet.Managing.Transporting;
+using Il2CppFishNet.Transporting;
+using Il2CppFishNet.Transporting.Multipass;
+using Il2CppFishySteamworks;
+using Il2CppFishySteamworks.Server;
+using FishySteamworks = Il2CppFishySteamworks;
+#else
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing.Transporting;
@@ -6,8 +16,13 @@ using FishNet.Transporting;
 using FishNet.Transporting.Multipass;
 using FishySteamworks;
 using FishySteamworks.Server;
+#endif
 using MelonLoader;
+#if IL2CPP
+using Il2CppSteamworks;
+#else
 using Steamworks;
+#endif
 using UnityEngine;
 
 namespace BiggerLobbies.Utils

@@ -138,10 +138,10 @@ public static class GameUi
     }
 
     // A menu button: click it (Click) and both its EventTrigger and its onClick run the action.
-    static void MenuButton(RectTransform panel, string label, UnityAction action)
+    static void MenuButton(RectTransform panel, string label, System.Action action)
     {
         var button = ButtonNode(label, panel, label, 300f, 38f);
-        button.onClick.AddListener(action);
+        button.onClick.AddListener(() => action());
         var entry = new EventTrigger.Entry { eventID = EventTriggerType.PointerClick };
         entry.callback.AddListener(_ => action());
         button.gameObject.AddComponent<EventTrigger>().triggers.Add(entry);

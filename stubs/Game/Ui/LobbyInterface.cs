@@ -19,10 +19,10 @@ public class LobbyInterface : MonoBehaviour
     public Lobby Lobby;
     public TextMeshProUGUI LobbyTitle;
     public Button InviteButton;
-    public RectTransform[] PlayerSlots;
+    public NativeRects PlayerSlots;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Start()
+    public void Start()
     {
         Lobby = Singleton<Lobby>.Instance;
         if (Lobby != null) Lobby.onLobbyChange += UpdateUI;
