@@ -62,6 +62,15 @@ namespace MelonLoader
             return false;
         }
 
-        internal static void Reset() => _running.Clear();
+        /// <summary>
+        /// Ends every routine as a closing game does: each is disposed, innermost first, so its
+        /// finally blocks run and the next launch finds no half-finished routine's state.
+        /// </summary>
+        internal static void Reset()
+        {
+            foreach (var r in _running)
+                while (r.Stack.Count > 0) (r.Stack.Pop() as System.IDisposable)?.Dispose();
+            _running.Clear();
+        }
     }
 }
