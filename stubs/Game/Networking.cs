@@ -22,9 +22,6 @@ public class Lobby : Singleton<Lobby>
     /// <summary>The Steam lobby service (made in Start).</summary>
     public SteamLobbyService _lobbyService;
 
-    // Invite pressed while not in a lobby: the overlay opens once the new lobby is entered.
-    [NonSerialized] bool _inviteWhenEntered;
-
     /// <summary>Raised whenever the lobby or its members change.</summary>
     public event Action onLobbyChange;
 
@@ -65,17 +62,16 @@ public class Lobby : Singleton<Lobby>
         _lobbyService?.CreateLobby(GameMaxPlayers);
     }
 
-    /// <summary>Opens Steam's invite overlay; outside a lobby it creates one first and opens the overlay once it is entered.</summary>
+    /// <summary>
+    /// Opens Steam's invite overlay while the lobby has room for the game's 4. Outside a lobby it asks
+    /// for one first, so the overlay call that follows has no lobby yet (Steam answers later).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryOpenInviteInterface()
     {
         if (_lobbyService == null) return;
-        if (!IsInLobby)
-        {
-            _inviteWhenEntered = true;
-            CreateLobby();
-            return;
-        }
+        if (!IsInLobby) CreateLobby();
+        else if (PlayerCount >= GameMaxPlayers) return;
         _lobbyService.OpenInviteUI();
     }
 
@@ -93,20 +89,12 @@ public class Lobby : Singleton<Lobby>
 
     public void LeaveLobby()
     {
-        _inviteWhenEntered = false;
         _lobbyService?.LeaveLobby();
     }
 
     internal void Changed()
     {
         onLobbyChange?.Invoke();
-    }
-
-    internal void Entered()
-    {
-        if (!_inviteWhenEntered) return;
-        _inviteWhenEntered = false;
-        if (IsHost) _lobbyService.OpenInviteUI();
     }
 }
 
@@ -215,7 +203,6 @@ public class SteamLobbyService
             }
         }
         _lobby.Changed();
-        _lobby.Entered();
     }
 
     /// <summary>
