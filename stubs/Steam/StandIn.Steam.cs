@@ -76,7 +76,9 @@ public static class Steam
     static readonly Dictionary<int, Image> _images = new Dictionary<int, Image>();
     // Each queued entry completes a call, delivers a callback, or both, in order.
     static readonly List<(Call call, object callback)> _queue = new List<(Call, object)>();
-    static ulong _localId, _nextLobby, _nextCall;
+    static ulong _localId, _nextCall;
+    // Lobby ids never repeat, not even across resets: Steam doesn't reuse them, and a mod may remember one.
+    static ulong _nextLobby = 109775240000000000;
     static int _nextImage;
     static uint _appId, _nextConnection;
 
@@ -107,6 +109,9 @@ public static class Steam
 
     /// <summary>The next CreateLobby's result never reaches CallResult handlers; SteamUtils can still read it.</summary>
     public static bool DropNextCreateCallResult;
+
+    /// <summary>Steam is slow to answer: while true, RunCallbacks delivers nothing and what is queued waits.</summary>
+    public static bool Slow;
 
     /// <summary>The local user's SteamID64; set it before anything else happens.</summary>
     public static ulong LocalId
@@ -147,6 +152,9 @@ public static class Steam
 
     /// <summary>Every lobby the invite overlay was opened for, oldest first.</summary>
     public static IReadOnlyList<ulong> InviteOverlays => InviteOverlayList;
+
+    /// <summary>A lobby's type: who may find and join it.</summary>
+    public static ELobbyType LobbyType(ulong lobby) => (FindLobby(lobby) ?? throw new ArgumentException($"no lobby {lobby}")).Type;
 
     /// <summary>Adds another Steam user, or updates one; a friend shows in the local user's friends list.</summary>
     public static void AddUser(ulong id, string name, bool friend = true,
@@ -268,13 +276,12 @@ public static class Steam
         ResultSinks.Clear();
         InviteOverlayList.Clear();
         CallbackRuns = 0;
-        _nextLobby = 109775240000000000;
         _nextCall = 0;
         _nextImage = 0;
         _nextConnection = 0;
         Running = LoggedOn = Initialized = true;
         AvatarLoadFrames = 3;
-        DropNextCreateCallbacks = DropNextCreateCallResult = false;
+        DropNextCreateCallbacks = DropNextCreateCallResult = Slow = false;
 
         _localId = DefaultLocalId;
         _users[_localId] = new User { Id = _localId, Name = "Host" };
@@ -426,6 +433,7 @@ public static class Steam
     /// </summary>
     internal static void RunCallbacks()
     {
+        if (Slow) return;
         CallbackRuns++;
         foreach (var user in _users.Values)
             if (user.AvatarDue >= 0 && CallbackRuns >= user.AvatarDue) LoadAvatar(user);
