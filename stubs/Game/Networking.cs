@@ -3,6 +3,7 @@
 // Steam login step (FishNetSteamAuthenticator). Not the real game.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using StandIn;
@@ -239,10 +240,12 @@ public class SteamLobbyService
     public void OnLobbyChatMessage(LobbyChatMsg_t result)
     {
         if (!IsInLobby || result.m_ulSteamIDLobby != _lobbySteamID.m_SteamID) return;
-        var buffer = new byte[4096];
+        // Steam fills the buffer it is handed (an Il2Cpp array is a copy of a managed one, so read that).
+        NativeBytes buffer = new byte[4096];
         int n = SteamMatchmaking.GetLobbyChatEntry(_lobbySteamID, (int)result.m_iChatID, out CSteamID sender, buffer, buffer.Length, out _);
-        int end = Array.IndexOf(buffer, (byte)0, 0, Math.Max(0, n));
-        string text = Encoding.UTF8.GetString(buffer, 0, end < 0 ? n : end);
+        var body = buffer.Take(Math.Max(0, n)).ToArray();
+        int end = Array.IndexOf(body, (byte)0);
+        string text = Encoding.UTF8.GetString(body, 0, end < 0 ? body.Length : end);
         ulong owner = SteamMatchmaking.GetLobbyOwner(_lobbySteamID).m_SteamID;
         if (text == "ready" && sender.m_SteamID == owner && owner != SteamUser.GetSteamID().m_SteamID)
             Singleton<LoadManager>.Instance?.JoinAsClient(owner);
