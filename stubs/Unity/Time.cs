@@ -26,11 +26,15 @@ public static class Time
         frameCount++;
     }
 
+    /// <summary>
+    /// A new start of the game in the same process: the clocks move on an hour and never go back,
+    /// because a mod's static state (rate windows, throttles, "at most once" timers) outlives a boot.
+    /// </summary>
     internal static void Reset()
     {
-        _time = _realtime = 0;
+        _time += 3600;
+        _realtime += 3600;
         deltaTime = unscaledDeltaTime = 0f;
-        frameCount = 0;
     }
 }
 
