@@ -153,7 +153,7 @@ namespace BiggerLobbies.Integrations
                     if (conn == null || conn.IsLocalClient)
                         return "Couldn't ban " + r.Name + ": no verified Steam ID";
                     // No ID verified, but the seat can still be removed: a kick is never blocked.
-                    KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick);
+                    KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", 1.5f, true);
                     Utils.Log.Info("Couldn't ban " + r.Name + "; kicked instead");
                     return "Couldn't ban " + r.Name + ": no verified Steam ID. Kicked them instead";
                 }
@@ -161,7 +161,7 @@ namespace BiggerLobbies.Integrations
                 // The row is the host's own connection, so there is nothing to do and no message.
                 if (conn.IsLocalClient) return "";
                 // Tell the peer first, so the kick doesn't read as a crash.
-                KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick);
+                KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", 1.5f, true);
                 Utils.Log.Info("Kicked " + r.Name + (r.SteamId != 0 ? " (" + r.SteamId + ")" : ""));
                 return "Kicked " + r.Name + ". They can rejoin unless you ban them";
             }
@@ -186,7 +186,7 @@ namespace BiggerLobbies.Integrations
                     && (Clients()?.TryGetValue(convicted, out conn) ?? false)
                     && conn != null && !conn.IsLocalClient && conn.IsActive)
                 {
-                    KickNotice.Remove(conn, id, KickNotice.Kind.Ban, length, reason);
+                    KickNotice.Remove(conn, id, KickNotice.Kind.Ban, length, reason, 1.5f, true);
                     Utils.Log.Info("Disconnected connection " + convicted + " (" + id + "): banned");
                 }
             }
@@ -241,7 +241,7 @@ namespace BiggerLobbies.Integrations
                     ulong id = IdOf(conn);
                     if ((id == 0 || id == self) ? false : match(id))
                     {
-                        KickNotice.Remove(conn, id, kind, length, reason);
+                        KickNotice.Remove(conn, id, kind, length, reason, 1.5f, true);
                         Utils.Log.Info("Disconnected " + Friends.NameOf(id) + " (" + id + "): " + why);
                         hit++;
                     }
