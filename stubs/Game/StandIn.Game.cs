@@ -98,6 +98,18 @@ public static class Game
         return player;
     }
 
+    /// <summary>
+    /// A connected player's game sends its Steam login again (its ticket claiming
+    /// <paramref name="claim"/>, their own ID when 0). False if they aren't connected.
+    /// </summary>
+    public static bool Reauthenticate(CSteamID id, ulong claim = 0)
+    {
+        var conn = ConnectionOf(id.m_SteamID);
+        if (conn == null) return false;
+        FishNetSteamAuthenticator.Current.OnSteamAuthBroadcast(conn, SteamSessionAuthTicket.Issue(id.m_SteamID, claim != 0 ? claim : id.m_SteamID));
+        return true;
+    }
+
     /// <summary>The player's game asks the host for its saved data (the server's RequestPlayerData runs).</summary>
     public static void RequestData(Player player) =>
         player.RpcLogic___RequestPlayerData_Server_2166136261(player.PlayerCode, false);
