@@ -35,6 +35,28 @@ public abstract class HostTest : IDisposable
     /// <summary>The Steam lobby the game's lobby service is in.</summary>
     protected static CSteamID LobbyId => HostLobby.Service()._lobbySteamID;
 
+    /// <summary>Preference lines the user wrote before starting the game, e.g. "MaxPlayers = 12".</summary>
+    protected void Prefs(params string[] lines)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
+        File.WriteAllText(PrefsFile, "[BiggerLobbies]\n" + string.Join("\n", lines) + "\n");
+    }
+
+    protected string PrefsFile => Path.Combine(Root, "UserData", "MelonPreferences.cfg");
+
+    /// <summary>Starts the mod and hosts a loaded save; each friend enters the lobby, and the game lets them in.</summary>
+    protected void HostWith(params (ulong id, string name)[] friends)
+    {
+        Host.Start(Root);
+        Host.LoadSave("SaveGame_1", "Test Growers");
+        foreach (var (id, name) in friends)
+        {
+            StandIn.Steam.AddUser(id, name);
+            StandIn.Steam.Enter(id, LobbyId.m_SteamID);
+        }
+        Host.Run(0.5f);
+    }
+
     public virtual void Dispose()
     {
         StandIn.Game.Boot(Root);
