@@ -8,7 +8,7 @@ namespace BiggerLobbies.Tests;
 
 public class AccessTests : HostTest
 {
-    const ulong Ann = 76561198000000021, Ben = 76561198000000022, Cy = 76561198000000023, Kim = 76561198000000024;
+    const ulong Ann = 76561198000000521, Ben = 76561198000000522, Cy = 76561198000000523, Kim = 76561198000000524;
 
     static string[] InGame => Player.PlayerList.Select(p => p.PlayerName).ToArray();
 

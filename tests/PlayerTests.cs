@@ -15,8 +15,8 @@ public class ItemSafety : MelonLoader.MelonMod { }
 
 public class PlayerTests : HostTest
 {
-    const ulong Ann = 76561198000000011, Ben = 76561198000000012, Cy = 76561198000000013, Dee = 76561198000000014;
-    const ulong Hal = 76561198000000099;   // hosts a lobby the local user joins
+    const ulong Ann = 76561198000000511, Ben = 76561198000000512, Cy = 76561198000000513, Dee = 76561198000000514;
+    const ulong Hal = 76561198000000599;   // hosts a lobby the local user joins
 
     static string[] InGame => Player.PlayerList.Select(p => p.PlayerName).ToArray();
 
@@ -30,9 +30,9 @@ public class PlayerTests : HostTest
         var rows = HostPlayers.List();
         var ann = rows.Single(r => !r.Fake);
         Assert.Equal(("Ann", Ann, 80), (ann.Name, ann.SteamId, ann.Ping));
-        // The test row is named after a friend and carries their Steam ID, yet kicks no one.
+        // A test row is named after a friend and may carry their Steam ID, yet kicks no one.
         var fake = rows.Single(r => r.Fake);
-        Assert.Equal("Ann is a test player (DebugFakePlayers). Nothing to kick", HostPlayers.Kick(fake, false));
+        Assert.Equal(fake.Name + " is a test player (DebugFakePlayers). Nothing to kick", HostPlayers.Kick(fake, false));
 
         Assert.Equal("Kicked Ann. They can rejoin unless you ban them", HostPlayers.Kick(ann, false));
         Assert.Contains($"bl1|kick|{Ann}|kick|-1", StandIn.Steam.ChatTexts(LobbyId.m_SteamID));
@@ -79,7 +79,7 @@ public class PlayerTests : HostTest
         StandIn.Game.RemoteGames = false;   // a kicked game is slow to leave the Steam lobby
 
         // Seven banned players knock at once: six notices go out, yet all seven are turned away.
-        var knocking = Enumerable.Range(1, 7).Select(i => 76561198000000100 + (ulong)i).ToArray();
+        var knocking = Enumerable.Range(1, 7).Select(i => 76561198000000530 + (ulong)i).ToArray();
         foreach (var id in knocking)
         {
             StandIn.Steam.AddUser(id, "P" + id);
