@@ -59,6 +59,9 @@ public abstract class HostTest : IDisposable
 
     public virtual void Dispose()
     {
+        // The mod's state is static and outlives a boot: the game runs on long enough for its
+        // waiting coroutines (a late-join re-send, always-host's 10 s wait) to end as they would.
+        Host.Run(11f);
         StandIn.Game.Boot(Root);
         StandIn.Discord.Reset();
         try { Directory.Delete(Root, true); } catch (IOException) { }
