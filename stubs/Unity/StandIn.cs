@@ -79,7 +79,7 @@ public static class Frames
     }
 
     /// <summary>
-    /// World reset: every Unity object is gone (no callbacks), time is zero, no scene is active, keys
+    /// World reset: every Unity object is gone (no callbacks), time runs on, no scene is active, keys
     /// are up, the version and screen size are back to their defaults. Hooks and scene builders stay.
     /// </summary>
     public static void Reset()

@@ -26,11 +26,11 @@ public static class Time
         frameCount++;
     }
 
+    // The clocks and the frame count run on across a reset, as they do in one process: a mod stays
+    // loaded from one boot to the next, and the times its statics hold must not lie ahead.
     internal static void Reset()
     {
-        _time = _realtime = 0;
         deltaTime = unscaledDeltaTime = 0f;
-        frameCount = 0;
     }
 }
 
