@@ -115,8 +115,8 @@ public static class AutoSave
             string hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(all.ToString()))).Replace("-", "");
             if (!force && _lastHash.TryGetValue(code, out string last) && last == hash) return;
             _lastHash[code] = hash;
-            // Folders are named by local time to the second, so ordinal order is creation order. A
-            // second backup within the same second gets "-2", then "-3".
+            // Folders are named by local time to the second, so ordinal order is creation order once
+            // the suffix is padded. A second backup within the same second gets "-2", then "-3".
             string target = Path.Combine(root, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             int n = 2;
             while (Directory.Exists(target)) target = Path.Combine(root, DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + n++);
@@ -127,7 +127,8 @@ public static class AutoSave
                 if (File.Exists(src)) File.Copy(src, Path.Combine(target, f), true);
             }
             var old = Directory.GetDirectories(root);
-            Array.Sort(old, StringComparer.Ordinal);
+            var keys = Array.ConvertAll(old, d => { string s = Path.GetFileName(d); return s.Length > 16 ? s[..16] + s[16..].PadLeft(9, '0') : s; });
+            Array.Sort(keys, old, StringComparer.Ordinal);
             // Keeps only the 10 last by ordinal name. With 12 folders, the first 2 are deleted.
             for (int i = 0; i < old.Length - 10; i++) Directory.Delete(old[i], true);
             // The signature is stored only after the copy succeeded.

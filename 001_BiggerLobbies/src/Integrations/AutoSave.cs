@@ -134,9 +134,10 @@ namespace BiggerLobbies.Integrations
                 foreach (string f in BackupFiles) { string fp = Path.Combine(src, f); if (File.Exists(fp)) File.Copy(fp, Path.Combine(dir, f), true); }
                 // Keep the newest 10. Names sort chronologically; n suffixes break ties deterministically.
                 string[] all = Directory.GetDirectories(backups);
-                // Ordinal order of the timestamp names is oldest first, so with 12 folders the
-                // first 2 are deleted.
-                Array.Sort(all, StringComparer.Ordinal);
+                // With the n suffix padded, ordinal order of the names is oldest first ("-10" after
+                // "-9"), so with 12 folders the first 2 are deleted.
+                string[] keys = Array.ConvertAll(all, d => { string n = Path.GetFileName(d); return n.Length > 16 ? n.Substring(0, 16) + n.Substring(16).PadLeft(9, '0') : n; });
+                Array.Sort(keys, all, StringComparer.Ordinal);
                 for (int i = 0; i < all.Length - 10; i++) Directory.Delete(all[i], true);
                 // Set only after the copy succeeded, so a failed attempt is retried on the next
                 // call.
