@@ -10,9 +10,6 @@ public class DepartedTests : HostTest
 {
     private string Mod(params string[] parts) => Path.Combine(new[] { Root, "UserData", "BiggerLobbies" }.Concat(parts).ToArray());
 
-    private static string PlayerFile(SaveInfo save, ulong id, string file) =>
-        Path.Combine(save.SavePath, "Players", "Player_" + id, file);
-
     // The mod waits ten seconds of the machine's clock after the file was written; here they have passed.
     private static void Settle(string file) => File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(-11));
 

@@ -35,6 +35,10 @@ public abstract class HostTest : IDisposable
     /// <summary>The Steam lobby the game's lobby service is in.</summary>
     protected static CSteamID LobbyId => HostLobby.Service()._lobbySteamID;
 
+    /// <summary>One of a player's files in the save: Players/Player_&lt;id&gt;/<paramref name="file"/>.</summary>
+    protected static string PlayerFile(SaveInfo save, ulong id, string file) =>
+        Path.Combine(save.SavePath, "Players", "Player_" + id, file);
+
     public virtual void Dispose()
     {
         StandIn.Game.Boot(Root);

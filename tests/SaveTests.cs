@@ -16,9 +16,6 @@ public class SaveTests : HostTest
         return StandIn.Game.Join(new CSteamID(id), requestData: loaded);
     }
 
-    private static string PlayerFile(SaveInfo save, ulong id, string file) =>
-        Path.Combine(save.SavePath, "Players", "Player_" + id, file);
-
     [Fact]
     public void WorldAutosave_SavesEveryIntervalAndWhenAPlayerLeaves_NotWhileAsleepOrOff()
     {
