@@ -57,6 +57,10 @@ public abstract class HostTest : IDisposable
         Host.Run(0.5f);
     }
 
+    /// <summary>One of a player's files in the save: Players/Player_&lt;id&gt;/<paramref name="file"/>.</summary>
+    protected static string PlayerFile(SaveInfo save, ulong id, string file) =>
+        Path.Combine(save.SavePath, "Players", "Player_" + id, file);
+
     public virtual void Dispose()
     {
         // The mod's state is static and outlives a boot: the game runs on long enough for its
