@@ -3,6 +3,7 @@
 global using System;
 global using System.IO;
 global using System.Linq;
+global using System.Reflection;
 global using BiggerLobbies.Example;
 global using BiggerLobbies.Integrations;
 global using UnityEngine;
@@ -23,9 +24,40 @@ global using Steamworks;
 
 namespace BiggerLobbies.Tests;
 
-/// <summary>Gives each test its own game folder and removes it afterwards.</summary>
+/// <summary>
+/// Gives each test its own game folder and removes it afterwards. Each test is a launch of its own:
+/// the game closes at its end, and the mod's static fields start as a fresh process has them.
+/// </summary>
 public abstract class HostTest : IDisposable
 {
+    // The mod's static fields as loading the assembly left them: plain fields are set back to these
+    // values, arrays get their elements back, and collections that started empty are emptied.
+    private static readonly (FieldInfo Field, object Value, Array Items, bool Empty)[] Fresh = typeof(Core).Assembly.GetTypes()
+        .Where(t => !t.ContainsGenericParameters)
+        .SelectMany(t =>
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+            return t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+        })
+        .Where(f => !f.IsLiteral)
+        .Select(f => f.GetValue(null) switch
+        {
+            Array a => (f, (object)a, (Array)a.Clone(), false),
+            System.Collections.IEnumerable c and not string => (f, c, (Array)null, !c.GetEnumerator().MoveNext()),
+            var v => (f, v, (Array)null, false)
+        })
+        .ToArray();
+
+    protected HostTest()
+    {
+        foreach (var (field, value, items, empty) in Fresh)
+        {
+            if (!field.IsInitOnly) field.SetValue(null, value);
+            if (items != null) Array.Copy(items, (Array)value, items.Length);
+            if (empty) value.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(value, null);
+        }
+    }
+
     protected readonly string Root = Path.Combine(Path.GetTempPath(), "bl-" + Guid.NewGuid().ToString("N")[..10]);
 
     protected static bool Logged(string part) => StandIn.Melon.Log.Any(l => l.Contains(part));
@@ -37,6 +69,7 @@ public abstract class HostTest : IDisposable
 
     public virtual void Dispose()
     {
+        Host.Quit();
         StandIn.Game.Boot(Root);
         StandIn.Discord.Reset();
         try { Directory.Delete(Root, true); } catch (IOException) { }

@@ -41,7 +41,7 @@ public static class HostSettingsMenu
     private static readonly Color Blocked = new(0.86f, 0.36f, 0.32f, 1f);
     private static readonly Color Danger = new(0.7f, 0.22f, 0.2f, 1f);
     private static MelonPreferences_Entry<string>? _keyEntry;
-    private static Key _key = Key.F6;
+    internal static Key _key = Key.F6;
 
     /// <summary>
     /// One per menu: the main menu and the pause menu each build their own screens. Each holds the
@@ -605,7 +605,7 @@ public static class HostSettingsMenu
     {
         var mp = panel.Find("Settings");
         // Without a Settings button to copy, the screen can still be opened with the host key.
-        if (mp == null) { MelonLogger.Warning("No Settings button to copy; Host settings is only on the F6 key"); return; }
+        if (mp == null) { MelonLogger.Warning("No Settings button to copy; Host settings is only on the " + _key + " key"); return; }
 
         var go = Object.Instantiate(mp.gameObject, panel);
         go.name = "HostSettings";

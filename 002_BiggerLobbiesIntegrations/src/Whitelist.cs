@@ -70,7 +70,7 @@ namespace BiggerLobbies.Integrations
         public static void WarnIfEmpty()
         {
             if (Enabled && _allowed.Count == 0)
-                MelonLogger.Warning("Whitelist is on and empty: nobody else can join until you add players in Host settings (pause menu or F6)");
+                MelonLogger.Warning("Whitelist is on and empty: nobody else can join until you add players in Host settings (pause menu or " + HostSettingsMenu._key + ")");
         }
 
         public static bool Contains(ulong id) => _allowed.Any(e => e.SteamId == id);

@@ -30,7 +30,7 @@ namespace BiggerLobbies.Integrations
     public static class HostSettingsMenu
     {
         private static MelonPreferences_Entry<string> _keyEntry;
-        private static Key _key = Key.F6;
+        internal static Key _key = Key.F6;
 
         /// <summary>One flag per menu (main, pause) while its injection coroutine runs.</summary>
         private static readonly bool[] _injecting = new bool[2];
@@ -408,7 +408,7 @@ namespace BiggerLobbies.Integrations
             var settingsButton = panel.Find("Settings");
             if (settingsButton == null)
             {
-                MelonLogger.Warning("No Settings button to copy; Host settings is only on the F6 key");
+                MelonLogger.Warning("No Settings button to copy; Host settings is only on the " + _key + " key");
                 return;
             }
             var copy = UnityEngine.Object.Instantiate(settingsButton.gameObject, panel);
