@@ -295,10 +295,41 @@ public class HostSettingsTests : HostTest
         Assert.Equal("Alice only just left. Try again in 10 s", Status);
     }
 
-    private void Prefs(string lines)
+    [Fact]
+    public void Showcase_FillsEveryListWithInventedPlayersThatDoNothing()
     {
-        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-        File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), "[BiggerLobbies]\n" + lines + "\n");
+        Prefs("DebugShowcase = true");
+        Host.Start(Root);
+        Assert.True(Logged("DebugShowcase is on"));
+        Host.LoadSave("SaveGame_1", "Test Growers");
+        StandIn.Steam.AddUser(76561198000000002, "Alice");
+        var alice = StandIn.Game.Join(new CSteamID(76561198000000002));
+        Host.Run(1f);
+        StandIn.Keys.Tap(Key.F6);
+        Host.Run(1f);
+
+        // Alice is real, so she isn't among them, and Kick on an invented row reaches nobody.
+        Assert.Equal("In the game  <color=#8C8C8C>8</color>", Heading("In the game"));
+        Assert.DoesNotContain(Shown(Panel), t => Label(t) == "Alice");
+        Assert.Equal("Left the game  <color=#8C8C8C>2</color>", Heading("Left the game"));
+        Assert.Equal("Taken items  <color=#8C8C8C>3</color>", Heading("Taken items"));
+        foreach (var button in new[] { "Kick", "Take items", "Give back" })
+        {
+            Click(Panel, button);
+            Assert.EndsWith(" is a showcase player. Nothing happens", Status);
+        }
+        Host.Run(3f);
+        Assert.True(alice.Connection.IsActive);
+
+        Tab("Access");
+        Assert.Equal("Whitelist  <color=#8C8C8C>5</color>", Heading("Whitelist"));
+        Assert.Equal("Saved crews  <color=#8C8C8C>2</color>", Heading("Saved crews"));
+        Assert.Equal("Banned  <color=#8C8C8C>2</color>", Heading("Banned"));
+        foreach (var button in new[] { "Remove", "Load", "Delete", "Unban" })
+        {
+            Click(Panel, button);
+            Assert.EndsWith(" is a showcase player. Nothing happens", Status);
+        }
     }
 
     private string Cfg => File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"));
@@ -330,6 +361,8 @@ public class HostSettingsTests : HostTest
         StandIn.GameUi.Click(Shown(within).First(t => t.GetComponent<Button>() != null && Label(t.GetChild(0)) == label).gameObject);
         Host.Run(Host.FrameSeconds);
     }
+
+    private static string Heading(string section) => Label(Shown(Panel).First(t => t.name == "Section " + section).Find("Heading"));
 
     private static void Type(Transform row, string text) => row.GetComponentInChildren<TMP_InputField>(true).text = text;
 

@@ -60,6 +60,13 @@ public abstract class HostTest : IDisposable
 
     protected readonly string Root = Path.Combine(Path.GetTempPath(), "bl-" + Guid.NewGuid().ToString("N")[..10]);
 
+    /// <summary>The user's own settings, as the preferences file holds them before the game starts.</summary>
+    protected void Prefs(string lines)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
+        File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), "[BiggerLobbies]\n" + lines + "\n");
+    }
+
     protected static bool Logged(string part) => StandIn.Melon.Log.Any(l => l.Contains(part));
 
     protected static Lobby GameLobby => Singleton<Lobby>.Instance;
