@@ -1,10 +1,14 @@
 #if IL2CPP
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI.MainMenu;
 using Il2CppTMPro;
 #else
 using ScheduleOne.PlayerScripts;
+using ScheduleOne.UI.MainMenu;
 using TMPro;
 #endif
+
+using System.Collections.Generic;
 
 namespace BiggerLobbies.Tests;
 
@@ -40,22 +44,31 @@ public class OnScreenTests : HostTest
         Host.Start(Root);
         Assert.True(Logged("DebugTour is on"));
 
-        Host.Run(30f);
-        Assert.True(Singleton<LoadManager>.Instance.IsGameLoaded);
-        Host.Run(50f);
+        // Each screenshot, with the screens open as it was taken.
         string tour = Path.Combine(Root, "UserData", "BiggerLobbies", "Tour");
-        string[] tabs = { "players", "access", "lobby", "saving", "experimental" };
-        var expected = new[] { "menu-0-main", "game-0-world", "game-0-pause-lobby" }
-            .Concat(tabs.Select((t, i) => $"menu-{i + 1}-{t}")).Concat(tabs.Select((t, i) => $"game-{i + 1}-{t}"));
-        Assert.Equal(expected.OrderBy(n => n), Directory.GetFiles(tour).Select(Path.GetFileNameWithoutExtension).OrderBy(n => n));
+        var shots = new Dictionary<string, string>();
+        for (int frame = 0; frame < 80 * 30; frame++)
+        {
+            Host.Run(Host.FrameSeconds);
+            if (!Directory.Exists(tour)) continue;
+            foreach (var file in Directory.GetFiles(tour).Select(Path.GetFileNameWithoutExtension).Where(f => !shots.ContainsKey(f)))
+                shots[file] = string.Join(", ", UnityEngine.Object.FindObjectsOfType<MenuScreen>(false).Select(m => m.name)
+                    .Concat(UnityEngine.Object.FindObjectsOfType<Transform>(false).Where(t => t.name.StartsWith("Page ")).Select(t => t.name)));
+        }
+        string[] tabs = { "Players", "Access", "Lobby", "Saving", "Experimental" };
+        var expected = new[] { ("menu-0-main", "Home"), ("game-0-world", ""), ("game-0-pause-lobby", "Menu") }
+            .Concat(tabs.Select((t, i) => ($"menu-{i + 1}-{t.ToLowerInvariant()}", "BiggerLobbies Host settings, Page " + t)))
+            .Concat(tabs.Select((t, i) => ($"game-{i + 1}-{t.ToLowerInvariant()}", "BiggerLobbies Host settings, Page " + t)));
+        Assert.Equal(expected.OrderBy(e => e.Item1), shots.Select(s => (s.Key, s.Value)).OrderBy(e => e.Item1));
         // Each is a PNG of the screen's size: 1920 by 1080 in its header.
         byte[] png = File.ReadAllBytes(Path.Combine(tour, "game-1-players.png"));
         Assert.Equal(new byte[] { 0, 0, 7, 128, 0, 0, 4, 56 }, png.Skip(16).Take(8).ToArray());
 
-        // Once per launch: back to the menu and into the game again, nothing more is taken.
+        // Once per launch: back to the menu and into the game again, nothing is taken again.
+        var taken = Directory.GetFiles(tour).Select(File.GetLastWriteTimeUtc).ToArray();
         Singleton<LoadManager>.Instance.ExitToMenu(LoadManager.LastPlayedGame, null, false);
-        Host.Run(40f);
-        Assert.Equal(13, Directory.GetFiles(tour).Length);
+        Host.Run(60f);
+        Assert.Equal(taken, Directory.GetFiles(tour).Select(File.GetLastWriteTimeUtc));
     }
 
     [Fact]

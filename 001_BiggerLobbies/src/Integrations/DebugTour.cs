@@ -142,11 +142,13 @@ namespace BiggerLobbies.Integrations
             }
             yield return Wait(20f);// the world, the lobby and its NPCs settle
             Shot("game-0-world");
+            yield return Wait(0.5f);
             var pm = Singleton<PauseMenu>.Instance;
             // Pause is called only when the game isn't already paused.
             if (pm != null && !pm.IsPaused) pm.Pause();
             yield return Wait(2f);
             Shot("game-0-pause-lobby");
+            yield return Wait(0.5f);
             yield return Tabs(true, "game");
             Log.Info("[tour] done; screenshots are in " + Dir);
         }
