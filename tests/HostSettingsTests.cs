@@ -135,6 +135,9 @@ public class HostSettingsTests : HostTest
                 Assert.Equal($"Discord: {row.ToLowerInvariant()} {state.ToLowerInvariant()}", Status);
                 Assert.Contains($"{key} = {(state == "On" ? "true" : "false")}", Cfg);
             }
+        // The status line says what the last click did, for six seconds.
+        Host.Run(6.5f);
+        Assert.Equal("", Status);
     }
 
     [Fact]
