@@ -3,7 +3,6 @@
 global using System;
 global using System.IO;
 global using System.Linq;
-global using System.Reflection;
 global using BiggerLobbies.Example;
 global using BiggerLobbies.Integrations;
 global using UnityEngine;
@@ -19,6 +18,7 @@ global using ScheduleOne.Networking;
 global using ScheduleOne.Persistence;
 global using Steamworks;
 #endif
+using System.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

@@ -7,7 +7,6 @@ using ScheduleOne.PlayerScripts;
 using ScheduleOne.UI.MainMenu;
 using TMPro;
 #endif
-
 using System.Collections.Generic;
 
 namespace BiggerLobbies.Tests;
