@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -187,63 +188,45 @@ public static class Discord
 
     static void Handshake(Conn c, string json)
     {
-        var hello = IpcJson.Parse(json);
+        var hello = Json.Members(json);
         // Version 1 is the only IPC version; anything else is refused as Discord does, with a Close frame.
-        if (!(IpcJson.Get(hello, "v") is double v) || v != 1 || !(IpcJson.Get(hello, "client_id") is string id) || id.Length == 0)
+        if (Json.Num(Json.Get(hello, "v")) != 1 || string.IsNullOrEmpty(Json.Str(Json.Get(hello, "client_id"))))
         {
-            Send(c, OpClose, IpcJson.Write(new Dictionary<string, object> { ["code"] = 4000, ["message"] = "Invalid version or client id" }));
+            Send(c, OpClose, Obj(("code", "4000"), ("message", Json.Quote("Invalid version or client id"))));
             throw new IOException("bad handshake");
         }
-        var ready = new Dictionary<string, object>
-        {
-            ["cmd"] = "DISPATCH",
-            ["evt"] = "READY",
-            ["nonce"] = null,
-            ["data"] = new Dictionary<string, object>
-            {
-                ["v"] = 1,
-                ["config"] = new Dictionary<string, object>
-                {
-                    ["cdn_host"] = "cdn.discordapp.com",
-                    ["api_endpoint"] = "//discord.com/api",
-                    ["environment"] = "production",
-                },
-                ["user"] = new Dictionary<string, object>
-                {
-                    ["id"] = "100000000000000001",
-                    ["username"] = "standin",
-                    ["discriminator"] = "0",
-                    ["global_name"] = "Stand-in user",
-                    ["avatar"] = null,
-                },
-            },
-        };
-        Send(c, OpFrame, IpcJson.Write(ready));
+        var user = Obj(("id", Json.Quote("100000000000000001")), ("username", Json.Quote("standin")),
+            ("discriminator", Json.Quote("0")), ("global_name", Json.Quote("Stand-in user")), ("avatar", "null"));
+        var config = Obj(("cdn_host", Json.Quote("cdn.discordapp.com")), ("api_endpoint", Json.Quote("//discord.com/api")),
+            ("environment", Json.Quote("production")));
+        Send(c, OpFrame, Obj(("cmd", Json.Quote("DISPATCH")), ("evt", Json.Quote("READY")), ("nonce", "null"),
+            ("data", Obj(("v", "1"), ("config", config), ("user", user)))));
         lock (Gate) { c.Ready = true; Monitor.PulseAll(Gate); }
     }
 
     static void Command(Conn c, string json)
     {
-        var msg = IpcJson.Parse(json);
-        var cmd = IpcJson.Get(msg, "cmd") as string;
+        var msg = Json.Members(json);
+        var cmd = Json.Str(Json.Get(msg, "cmd"));
         // The app matches each answer to its command by the nonce it sent.
-        var nonce = IpcJson.Get(msg, "nonce");
-        var reply = new Dictionary<string, object> { ["cmd"] = cmd, ["nonce"] = nonce, ["evt"] = null };
+        var nonce = Json.Get(msg, "nonce") ?? "null";
+        string evt = "null", data;
         if (!c.Ready)
         {
-            reply["evt"] = "ERROR";
-            reply["data"] = new Dictionary<string, object> { ["code"] = 4006, ["message"] = "Not authenticated: no handshake yet" };
+            evt = Json.Quote("ERROR");
+            data = Obj(("code", "4006"), ("message", Json.Quote("Not authenticated: no handshake yet")));
         }
         else if (cmd == "SET_ACTIVITY")
         {
-            var activity = IpcJson.Get(IpcJson.Get(msg, "args"), "activity") as Dictionary<string, object>;
+            var activity = Json.Get(Json.Members(Json.Get(msg, "args")), "activity");
+            if (activity == "null") activity = null;
             lock (Gate)
             {
                 _received++;
                 foreach (var other in _conns) other.Owns = false;
                 if (activity != null)
                 {
-                    _activity = new DiscordActivity(activity, IpcJson.Write(activity));
+                    _activity = new DiscordActivity(activity);
                     _cleared = false;
                     c.Owns = true;
                 }
@@ -255,16 +238,20 @@ public static class Discord
                 Monitor.PulseAll(Gate);
             }
             // Discord answers with the activity as it will show it.
-            reply["data"] = activity;
+            data = activity ?? "null";
         }
         else
         {
             // Subscriptions, join replies and the rest are not part of this stand-in.
-            reply["evt"] = "ERROR";
-            reply["data"] = new Dictionary<string, object> { ["code"] = 4000, ["message"] = "Unsupported by the stand-in: " + cmd };
+            evt = Json.Quote("ERROR");
+            data = Obj(("code", "4000"), ("message", Json.Quote("Unsupported by the stand-in: " + cmd)));
         }
-        Send(c, OpFrame, IpcJson.Write(reply));
+        Send(c, OpFrame, Obj(("cmd", cmd == null ? "null" : Json.Quote(cmd)), ("nonce", nonce), ("evt", evt), ("data", data)));
     }
+
+    // A JSON object from (name, raw JSON value) pairs.
+    static string Obj(params (string name, string raw)[] members) =>
+        Json.Object(members.Select(m => new KeyValuePair<string, string>(m.name, m.raw)));
 
     static void Send(Conn c, int op, string json)
     {
@@ -309,31 +296,19 @@ public static class Discord
 /// <summary>An activity as the Discord stand-in received it: the fields a profile shows, and the raw JSON.</summary>
 public sealed class DiscordActivity
 {
-    internal DiscordActivity(Dictionary<string, object> a, string json)
+    internal DiscordActivity(string json)
     {
         Json = json;
-        Details = IpcJson.Get(a, "details") as string;
-        State = IpcJson.Get(a, "state") as string;
-        if (IpcJson.Get(IpcJson.Get(a, "party"), "size") is List<object> size && size.Count == 2
-            && size[0] is double now && size[1] is double max)
-        {
-            PartySize = (int)now;
-            PartyMax = (int)max;
-        }
-        if (IpcJson.Get(IpcJson.Get(a, "timestamps"), "start") is double start) StartTimestamp = (long)start;
+        var a = StandIn.Json.Members(json);
+        Details = StandIn.Json.Str(StandIn.Json.Get(a, "details"));
+        State = StandIn.Json.Str(StandIn.Json.Get(a, "state"));
     }
 
     /// <summary>The first line under the game's name, or null.</summary>
     public string Details { get; }
     /// <summary>The second line, or null.</summary>
     public string State { get; }
-    /// <summary>The party's "N" of "N of M", or null without a party size.</summary>
-    public int? PartySize { get; }
-    /// <summary>The party's "M", or null without a party size.</summary>
-    public int? PartyMax { get; }
-    /// <summary>The "elapsed" start time (Unix seconds or milliseconds, as the app sent it), or null.</summary>
-    public long? StartTimestamp { get; }
-    /// <summary>The activity object exactly as sent, re-written compactly.</summary>
+    /// <summary>The activity object exactly as sent.</summary>
     public string Json { get; }
 
     public override string ToString() => Json;

@@ -32,27 +32,7 @@ public abstract class Singleton<T> : MonoBehaviour where T : MonoBehaviour
 }
 
 /// <summary>A singleton that lives on the network (one per game session); same rules as Singleton.</summary>
-public abstract class NetworkSingleton<T> : MonoBehaviour where T : MonoBehaviour
-{
-    static T _instance;
-
-    public static T Instance => _instance == null ? null : _instance;
-
-    public virtual void Awake()
-    {
-        if (_instance != null && !ReferenceEquals(_instance, this))
-        {
-            UnityEngine.Object.Destroy(gameObject);
-            return;
-        }
-        _instance = (T)(object)this;
-    }
-
-    public virtual void OnDestroy()
-    {
-        if (ReferenceEquals(_instance, this)) _instance = null;
-    }
-}
+public abstract class NetworkSingleton<T> : Singleton<T> where T : MonoBehaviour { }
 
 /// <summary>A script on every player whose Instance is the local player's copy.</summary>
 public abstract class PlayerSingleton<T> : MonoBehaviour where T : MonoBehaviour

@@ -50,10 +50,10 @@ public class ItemInstance
     /// <summary>The members written for this item, in the save's order.</summary>
     internal virtual IEnumerable<KeyValuePair<string, string>> Members()
     {
-        yield return Member("DataType", GameJson.Quote(DataType));
+        yield return Member("DataType", Json.Quote(DataType));
         yield return Member("DataVersion", "0");
-        yield return Member("GameVersion", GameJson.Quote(GameVersion));
-        yield return Member("ID", GameJson.Quote(ID));
+        yield return Member("GameVersion", Json.Quote(GameVersion));
+        yield return Member("ID", Json.Quote(ID));
         yield return Member("Quantity", Quantity.ToString(CultureInfo.InvariantCulture));
         foreach (var e in Extra) yield return e;
     }
@@ -62,7 +62,7 @@ public class ItemInstance
 
     /// <summary>The item JSON of an empty slot.</summary>
     internal static string EmptyJson() =>
-        "{\"DataType\":\"ItemData\",\"DataVersion\":0,\"GameVersion\":" + GameJson.Quote(Application.version) + ",\"ID\":\"\",\"Quantity\":0}";
+        "{\"DataType\":\"ItemData\",\"DataVersion\":0,\"GameVersion\":" + Json.Quote(Application.version) + ",\"ID\":\"\",\"Quantity\":0}";
 }
 
 /// <summary>The player's money: one cash item whose balance is the amount.</summary>
@@ -90,7 +90,7 @@ public class CashInstance : ItemInstance
     internal override IEnumerable<KeyValuePair<string, string>> Members()
     {
         foreach (var m in base.Members()) if (m.Key != "CashBalance") yield return m;
-        yield return Member("CashBalance", GameJson.Float(Math.Round(_balance, 2)));
+        yield return Member("CashBalance", Json.Float(Math.Round(_balance, 2)));
     }
 }
 
@@ -104,8 +104,8 @@ public class ItemData
     /// <summary>The item as the save stores it: one line, or indented when <paramref name="prettyPrint"/>.</summary>
     public string GetJson(bool prettyPrint)
     {
-        if (prettyPrint) return GameJson.Object(_item.Members());
-        return "{" + string.Join(",", _item.Members().Select(m => GameJson.Quote(m.Key) + ":" + m.Value)) + "}";
+        if (prettyPrint) return Json.Object(_item.Members());
+        return "{" + string.Join(",", _item.Members().Select(m => Json.Quote(m.Key) + ":" + m.Value)) + "}";
     }
 }
 
@@ -138,18 +138,18 @@ public static class ItemDeserializer
     /// </summary>
     public static ItemInstance LoadItem(string itemString)
     {
-        var members = GameJson.Members(itemString);
+        var members = Json.Members(itemString);
         if (members == null) return null;
-        string type = GameJson.Str(GameJson.Get(members, "DataType")) ?? "ItemData";
-        string id = GameJson.Str(GameJson.Get(members, "ID")) ?? "";
-        string version = GameJson.Str(GameJson.Get(members, "GameVersion")) ?? Application.version;
-        int quantity = (int)(GameJson.Num(GameJson.Get(members, "Quantity")) ?? 1);
+        string type = Json.Str(Json.Get(members, "DataType")) ?? "ItemData";
+        string id = Json.Str(Json.Get(members, "ID")) ?? "";
+        string version = Json.Str(Json.Get(members, "GameVersion")) ?? Application.version;
+        int quantity = (int)(Json.Num(Json.Get(members, "Quantity")) ?? 1);
         var extra = members.Where(m => m.Key != "DataType" && m.Key != "DataVersion" && m.Key != "GameVersion"
             && m.Key != "ID" && m.Key != "Quantity").ToList();
 
         if (type == "CashData")
         {
-            var cash = new CashInstance((float)(GameJson.Num(GameJson.Get(members, "CashBalance")) ?? 0));
+            var cash = new CashInstance((float)(Json.Num(Json.Get(members, "CashBalance")) ?? 0));
             cash.Extra = extra.Where(m => m.Key != "CashBalance").ToList();
             cash.GameVersion = version;
             return cash;

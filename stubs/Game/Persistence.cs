@@ -39,36 +39,36 @@ public class SaveInfo
         {
             string game = Path.Combine(folder, "Game.json"), meta = Path.Combine(folder, "Metadata.json");
             if (!File.Exists(game) || !File.Exists(meta)) return null;
-            var g = GameJson.Members(File.ReadAllText(game));
-            var m = GameJson.Members(File.ReadAllText(meta));
-            return new SaveInfo(Path.GetFullPath(folder), GameJson.Str(GameJson.Get(g, "OrganisationName")) ?? "",
-                Date(GameJson.Get(m, "CreationDate")), Date(GameJson.Get(m, "LastPlayedDate")));
+            var g = Json.Members(File.ReadAllText(game));
+            var m = Json.Members(File.ReadAllText(meta));
+            return new SaveInfo(Path.GetFullPath(folder), Json.Str(Json.Get(g, "OrganisationName")) ?? "",
+                Date(Json.Get(m, "CreationDate")), Date(Json.Get(m, "LastPlayedDate")));
         }
         catch { return null; }
     }
 
     static DateTime Date(string raw) =>
-        DateTime.TryParse(GameJson.Str(raw) ?? "", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : DateTime.MinValue;
+        DateTime.TryParse(Json.Str(raw) ?? "", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : DateTime.MinValue;
 
     /// <summary>Writes Game.json and Metadata.json.</summary>
     internal void Write()
     {
         Directory.CreateDirectory(SavePath);
-        string version = GameJson.Quote(Application.version);
-        File.WriteAllText(Path.Combine(SavePath, "Game.json"), GameJson.Object(new[]
+        string version = Json.Quote(Application.version);
+        File.WriteAllText(Path.Combine(SavePath, "Game.json"), Json.Object(new[]
         {
             ItemInstance.Member("DataType", "\"GameData\""),
             ItemInstance.Member("DataVersion", "0"),
             ItemInstance.Member("GameVersion", version),
-            ItemInstance.Member("OrganisationName", GameJson.Quote(OrganisationName)),
+            ItemInstance.Member("OrganisationName", Json.Quote(OrganisationName)),
         }));
-        File.WriteAllText(Path.Combine(SavePath, "Metadata.json"), GameJson.Object(new[]
+        File.WriteAllText(Path.Combine(SavePath, "Metadata.json"), Json.Object(new[]
         {
             ItemInstance.Member("DataType", "\"MetaData\""),
             ItemInstance.Member("DataVersion", "0"),
             ItemInstance.Member("GameVersion", version),
-            ItemInstance.Member("CreationDate", GameJson.Quote(DateCreated.ToString("o", CultureInfo.InvariantCulture))),
-            ItemInstance.Member("LastPlayedDate", GameJson.Quote(DateLastPlayed.ToString("o", CultureInfo.InvariantCulture))),
+            ItemInstance.Member("CreationDate", Json.Quote(DateCreated.ToString("o", CultureInfo.InvariantCulture))),
+            ItemInstance.Member("LastPlayedDate", Json.Quote(DateLastPlayed.ToString("o", CultureInfo.InvariantCulture))),
         }));
     }
 }
@@ -238,15 +238,15 @@ public class SaveManager : Singleton<SaveManager>
     static void WriteWorld(string folder)
     {
         var pots = UnityEngine.Object.FindObjectsOfType<Pot>(false).Select(p => "{" +
-            "\"Moisture\":" + GameJson.Float(p._currentMoistureAmount) +
+            "\"Moisture\":" + Json.Float(p._currentMoistureAmount) +
             ",\"Planted\":" + (p.Plant != null ? "true" : "false") +
-            ",\"Growth\":" + GameJson.Float(p.Plant != null ? p.Plant.NormalizedGrowthProgress : 0f) + "}");
-        File.WriteAllText(Path.Combine(folder, "Pots.json"), GameJson.Object(new[]
+            ",\"Growth\":" + Json.Float(p.Plant != null ? p.Plant.NormalizedGrowthProgress : 0f) + "}");
+        File.WriteAllText(Path.Combine(folder, "Pots.json"), Json.Object(new[]
         {
             ItemInstance.Member("DataType", "\"PotListData\""),
             ItemInstance.Member("DataVersion", "0"),
-            ItemInstance.Member("GameVersion", GameJson.Quote(Application.version)),
-            ItemInstance.Member("Pots", GameJson.Array(pots)),
+            ItemInstance.Member("GameVersion", Json.Quote(Application.version)),
+            ItemInstance.Member("Pots", Json.Array(pots)),
         }));
     }
 
@@ -255,11 +255,11 @@ public class SaveManager : Singleton<SaveManager>
     {
         string path = Path.Combine(folder, "Pots.json");
         if (!File.Exists(path)) return;
-        foreach (var raw in GameJson.Elements(GameJson.Get(GameJson.Members(File.ReadAllText(path)), "Pots")))
+        foreach (var raw in Json.Elements(Json.Get(Json.Members(File.ReadAllText(path)), "Pots")))
         {
-            var m = GameJson.Members(raw);
-            Pot.Place((float)(GameJson.Num(GameJson.Get(m, "Moisture")) ?? 0),
-                GameJson.Get(m, "Planted") == "true", (float)(GameJson.Num(GameJson.Get(m, "Growth")) ?? 0));
+            var m = Json.Members(raw);
+            Pot.Place((float)(Json.Num(Json.Get(m, "Moisture")) ?? 0),
+                Json.Get(m, "Planted") == "true", (float)(Json.Num(Json.Get(m, "Growth")) ?? 0));
         }
     }
 }

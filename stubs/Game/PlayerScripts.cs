@@ -143,20 +143,20 @@ public class Player : MonoBehaviour
         return Path.Combine(save, "Players", "Player_" + code);
     }
 
-    static string ClothingJson(IEnumerable<string> ids) => GameJson.Object(new[]
+    static string ClothingJson(IEnumerable<string> ids) => Json.Object(new[]
     {
         ItemInstance.Member("DataType", "\"ClothingListData\""),
         ItemInstance.Member("DataVersion", "0"),
-        ItemInstance.Member("GameVersion", GameJson.Quote(Application.version)),
-        ItemInstance.Member("Items", GameJson.Array(ids.Select(id =>
-            GameJson.Quote(ItemCatalogue.Make(id, 1).GetItemData().GetJson(false))))),
+        ItemInstance.Member("GameVersion", Json.Quote(Application.version)),
+        ItemInstance.Member("Items", Json.Array(ids.Select(id =>
+            Json.Quote(ItemCatalogue.Make(id, 1).GetItemData().GetJson(false))))),
     });
 
-    static string DefaultAppearance() => GameJson.Object(new[]
+    static string DefaultAppearance() => Json.Object(new[]
     {
         ItemInstance.Member("DataType", "\"AvatarSettingsData\""),
         ItemInstance.Member("DataVersion", "0"),
-        ItemInstance.Member("GameVersion", GameJson.Quote(Application.version)),
+        ItemInstance.Member("GameVersion", Json.Quote(Application.version)),
         ItemInstance.Member("SkinColor", "\"#C8A07A\""),
         ItemInstance.Member("HairStyle", "\"Short\""),
     });
@@ -240,12 +240,12 @@ public class PlayerInventory : PlayerSingleton<PlayerInventory>
     {
         var items = _slots.Select(s => s.ItemInstance != null ? s.ItemInstance.GetItemData().GetJson(false) : ItemInstance.EmptyJson())
             .Concat(new[] { cashInstance.GetItemData().GetJson(false) });
-        return GameJson.Object(new[]
+        return Json.Object(new[]
         {
             ItemInstance.Member("DataType", "\"InventoryData\""),
             ItemInstance.Member("DataVersion", "0"),
-            ItemInstance.Member("GameVersion", GameJson.Quote(Application.version)),
-            ItemInstance.Member("Items", GameJson.Array(items.Select(GameJson.Quote))),
+            ItemInstance.Member("GameVersion", Json.Quote(Application.version)),
+            ItemInstance.Member("Items", Json.Array(items.Select(Json.Quote))),
         });
     }
 
@@ -254,9 +254,9 @@ public class PlayerInventory : PlayerSingleton<PlayerInventory>
     {
         Clear();
         int slot = 0;
-        foreach (var raw in GameJson.Elements(GameJson.Get(GameJson.Members(json), "Items")))
+        foreach (var raw in Json.Elements(Json.Get(Json.Members(json), "Items")))
         {
-            var item = ItemDeserializer.LoadItem(GameJson.Str(raw));
+            var item = ItemDeserializer.LoadItem(Json.Str(raw));
             if (item is CashInstance cash) { cashInstance.SetBalance(cash.Balance); continue; }
             if (slot < _slots.Count) _slots[slot].ItemInstance = item != null && item.Quantity > 0 ? item : null;
             slot++;

@@ -1,6 +1,6 @@
-// Part of the game stand-in (not a real library): the few lines of JSON reading and writing the game's
-// save files need. Values are kept as their raw JSON text, so an item read from a save and written back
-// carries exactly the fields it had.
+// Part of the stand-ins (not a real library): the few lines of JSON reading and writing the game's
+// save files and the Discord stand-in's messages need. Values are kept as their raw JSON text, so an
+// item read from a save and written back carries exactly the fields it had.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,8 +8,8 @@ using System.Text;
 
 namespace StandIn;
 
-/// <summary>A small JSON reader/writer for the stand-in game's save files.</summary>
-internal static class GameJson
+/// <summary>A small JSON reader/writer for the stand-ins' files and messages.</summary>
+internal static class Json
 {
     /// <summary>The members of a JSON object, in order, each value as raw JSON text; null if the text is not an object.</summary>
     public static List<KeyValuePair<string, string>> Members(string json)
