@@ -1,18 +1,3 @@
-#if IL2CPP
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.MainMenu;
-using Il2CppTMPro;
-#else
-using ScheduleOne.PlayerScripts;
-using ScheduleOne.UI;
-using ScheduleOne.UI.MainMenu;
-using TMPro;
-#endif
-using System.Collections.Generic;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
-
 namespace BiggerLobbies.Tests;
 
 /// <summary>

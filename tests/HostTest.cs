@@ -7,16 +7,33 @@ global using BiggerLobbies.Example;
 global using BiggerLobbies.Integrations;
 global using UnityEngine;
 global using Xunit;
+global using System.Collections.Generic;
+global using UnityEngine.InputSystem;
+global using UnityEngine.UI;
 #if IL2CPP
 global using Il2CppScheduleOne.DevUtilities;
 global using Il2CppScheduleOne.Networking;
 global using Il2CppScheduleOne.Persistence;
 global using Il2CppSteamworks;
+global using Il2CppFishNet.Connection;
+global using Il2CppScheduleOne.ObjectScripts;
+global using Il2CppScheduleOne.PlayerScripts;
+global using Il2CppScheduleOne.UI.MainMenu;
+global using Il2CppScheduleOne.UI.Multiplayer;
+global using Il2CppScheduleOne.UI;
+global using Il2CppTMPro;
 #else
 global using ScheduleOne.DevUtilities;
 global using ScheduleOne.Networking;
 global using ScheduleOne.Persistence;
 global using Steamworks;
+global using FishNet.Connection;
+global using ScheduleOne.ObjectScripts;
+global using ScheduleOne.PlayerScripts;
+global using ScheduleOne.UI.MainMenu;
+global using ScheduleOne.UI.Multiplayer;
+global using ScheduleOne.UI;
+global using TMPro;
 #endif
 using System.Reflection;
 

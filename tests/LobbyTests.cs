@@ -1,17 +1,3 @@
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
-#if IL2CPP
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.Multiplayer;
-using Il2CppTMPro;
-#else
-using ScheduleOne.PlayerScripts;
-using ScheduleOne.UI;
-using ScheduleOne.UI.Multiplayer;
-using TMPro;
-#endif
-
 namespace BiggerLobbies.Tests;
 
 public class LobbyTests : HostTest

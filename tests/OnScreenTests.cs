@@ -1,14 +1,3 @@
-#if IL2CPP
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI.MainMenu;
-using Il2CppTMPro;
-#else
-using ScheduleOne.PlayerScripts;
-using ScheduleOne.UI.MainMenu;
-using TMPro;
-#endif
-using System.Collections.Generic;
-
 namespace BiggerLobbies.Tests;
 
 /// <summary>What the mod puts on screen by itself: the version stamp, the screenshot tour and the dummy crowd.</summary>

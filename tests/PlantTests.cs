@@ -1,11 +1,3 @@
-#if IL2CPP
-using Il2CppFishNet.Connection;
-using Il2CppScheduleOne.ObjectScripts;
-#else
-using FishNet.Connection;
-using ScheduleOne.ObjectScripts;
-#endif
-
 namespace BiggerLobbies.Tests;
 
 public class PlantTests : HostTest

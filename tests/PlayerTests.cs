@@ -1,11 +1,3 @@
-#if IL2CPP
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI.MainMenu;
-#else
-using ScheduleOne.PlayerScripts;
-using ScheduleOne.UI.MainMenu;
-#endif
-
 // The tests' assembly doubles as another mod the user has installed.
 [assembly: MelonLoader.MelonInfo(typeof(BiggerLobbies.Tests.ItemSafety), "ItemSafety", "1.0.0", "Someone")]
 

@@ -1,9 +1,3 @@
-#if IL2CPP
-using Il2CppScheduleOne.PlayerScripts;
-#else
-using ScheduleOne.PlayerScripts;
-#endif
-
 namespace BiggerLobbies.Tests;
 
 public class SaveTests : HostTest
