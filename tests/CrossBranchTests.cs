@@ -1,19 +1,3 @@
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
-#if IL2CPP
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.MainMenu;
-using Il2CppScheduleOne.UI.Multiplayer;
-using Il2CppTMPro;
-#else
-using ScheduleOne.PlayerScripts;
-using ScheduleOne.UI;
-using ScheduleOne.UI.MainMenu;
-using ScheduleOne.UI.Multiplayer;
-using TMPro;
-#endif
-
 namespace BiggerLobbies.Tests;
 
 // Every test turns the extra lobbies on through Host settings, as a user does. The switch also

@@ -79,9 +79,8 @@ public static class Frames
     }
 
     /// <summary>
-    /// World reset: every Unity object is gone (no callbacks), the clocks move on an hour, no scene
-    /// is active, keys are up, the version and screen size are back to their defaults. Hooks and
-    /// scene builders stay.
+    /// World reset: every Unity object is gone (no callbacks), time runs on, no scene is active, keys
+    /// are up, the version and screen size are back to their defaults. Hooks and scene builders stay.
     /// </summary>
     public static void Reset()
     {

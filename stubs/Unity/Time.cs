@@ -26,14 +26,10 @@ public static class Time
         frameCount++;
     }
 
-    /// <summary>
-    /// A new start of the game in the same process: the clocks move on an hour and never go back,
-    /// because a mod's static state (rate windows, throttles, "at most once" timers) outlives a boot.
-    /// </summary>
+    // The clocks and the frame count run on across a reset, as they do in one process: a mod stays
+    // loaded from one boot to the next, and the times its statics hold must not lie ahead.
     internal static void Reset()
     {
-        _time += 3600;
-        _realtime += 3600;
         deltaTime = unscaledDeltaTime = 0f;
     }
 }
