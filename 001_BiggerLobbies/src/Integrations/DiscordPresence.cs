@@ -80,14 +80,6 @@ public static class DiscordPresence
         _showSaveName = cat.CreateEntry("DiscordShowSaveName", false,
             "Discord: save name",
             "Show the loaded save's organisation name. Anyone who can see your Discord profile can read it. Off by default.");
-        // The game calls this once, but a host that starts the mod again in the same process
-        // (the tests do) must not keep the previous run's connection open.
-        if (_client != null) Close();
-        _retryAt = 0f;
-        _nextCheck = 0f;
-        _dirty = false;
-        _inGame = false;
-        _since = DateTime.UtcNow;
     }
 
     /// <summary>Rich presence on or off. Off clears the presence and closes the connection on the next frame.</summary>
