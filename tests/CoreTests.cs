@@ -12,8 +12,7 @@ public class CoreTests : HostTest
     [Fact]
     public void FailingUpdate_IsLoggedOncePer10SecondsAndTheOthersStillRun()
     {
-        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-        File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), "[BiggerLobbies]\nDiagnosticLog = true\n");
+        Prefs("DiagnosticLog = true");
         _harmony.Patch(AccessTools.Method(typeof(AutoSave), nameof(AutoSave.Update)), prefix: new HarmonyMethod(typeof(CoreTests), nameof(Fail)));
         Host.Start(Root);
         Host.Run(12f);

@@ -19,9 +19,6 @@ public class CrossBranchTests : HostTest
         return screen;
     }
 
-    private static Transform Named(Transform root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-
     /// <summary>Clicks a button on the settings row with this label, e.g. "Accept other branches" › "On".</summary>
     private static void Click(Transform screen, string row, string button) => StandIn.GameUi.Click(screen
         .GetComponentsInChildren<Transform>(true)
@@ -119,7 +116,7 @@ public class CrossBranchTests : HostTest
         Click(screen, "Enable large lobbies", "On");
         Named(screen, "Largelobbysize").GetComponentInChildren<Slider>(true).value = 748;
         Host.Run(1.5f);
-        Assert.Contains("CrossBranchLobby = false", File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg")));
+        Assert.Contains("CrossBranchLobby = false", File.ReadAllText(PrefsFile));
         ulong main = LobbyId.m_SteamID;
         ulong[] overflow = StandIn.Steam.Lobbies.Where(l => l != main).OrderBy(l => l).ToArray();
         Assert.Equal(new[] { "0.4.0", "0.4.0" }, overflow.Select(Version));

@@ -320,7 +320,7 @@ public class HostSettingsTests : HostTest
         }
     }
 
-    private string Cfg => File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"));
+    private string Cfg => File.ReadAllText(PrefsFile);
 
     private static Transform Panel => Screen("BiggerLobbies Host settings");
 

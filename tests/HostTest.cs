@@ -93,6 +93,10 @@ public abstract class HostTest : IDisposable
 
     protected string PrefsFile => Path.Combine(Root, "UserData", "MelonPreferences.cfg");
 
+    /// <summary>The first object named <paramref name="name"/> under <paramref name="root"/>, shown or not.</summary>
+    protected static Transform Named(Transform root, string name) =>
+        root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
     /// <summary>Starts the mod and hosts a loaded save; each friend enters the lobby, and the game lets them in.</summary>
     protected void HostWith(params (ulong id, string name)[] friends)
     {

@@ -5,8 +5,7 @@ public class LobbyTests : HostTest
     /// <summary>The user's preference lines are in the file before the game starts.</summary>
     private void StartWith(params string[] prefs)
     {
-        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-        File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), "[BiggerLobbies]\n" + string.Join("\n", prefs) + "\n");
+        Prefs(prefs);
         Host.Start(Root);
     }
 
@@ -36,9 +35,6 @@ public class LobbyTests : HostTest
         StandIn.GameUi.Click(Named(screen, "Tab " + tab).gameObject);
         return screen;
     }
-
-    private static Transform Named(Transform root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
     [Fact]
     public void LobbySize_AtCreation_FollowsMaxPlayers()
@@ -85,7 +81,7 @@ public class LobbyTests : HostTest
         Assert.Equal(9, SteamMatchmaking.GetLobbyMemberLimit(LobbyId));
         Assert.Equal("9", SteamMatchmaking.GetLobbyData(LobbyId, "max_players"));
         Assert.Equal("9", SteamMatchmaking.GetLobbyData(LobbyId, "num_slots"));
-        Assert.Contains("MaxPlayers = 9", File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg")));
+        Assert.Contains("MaxPlayers = 9", File.ReadAllText(PrefsFile));
         StandIn.Steam.AddUser(Friend(9), "Friend 9");
         StandIn.Steam.AddUser(Friend(10), "Friend 10");
         Assert.NotNull(StandIn.Game.Join(new CSteamID(Friend(9))));
@@ -135,7 +131,7 @@ public class LobbyTests : HostTest
 
         StandIn.GameUi.Click(Named(HostSettingsTab("Lobby"), "Button Private").gameObject);
         Assert.Equal(ELobbyType.k_ELobbyTypePrivate, StandIn.Steam.LobbyType(LobbyId.m_SteamID));
-        Assert.Contains("LobbyPrivacy = \"Private\"", File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg")));
+        Assert.Contains("LobbyPrivacy = \"Private\"", File.ReadAllText(PrefsFile));
     }
 
     [Fact]

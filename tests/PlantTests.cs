@@ -5,8 +5,7 @@ public class PlantTests : HostTest
     // The host's game with the user's PlantSyncMinutes, a client in it, and a planted pot the client was sent.
     private (Pot Pot, NetworkConnection Client) Garden(int minutes)
     {
-        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-        File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), $"[BiggerLobbies]\nPlantSyncMinutes = {minutes}\n");
+        Prefs($"PlantSyncMinutes = {minutes}");
         Host.Start(Root);
         Host.LoadSave("Garden", "Org");
         StandIn.Steam.AddUser(76561198000000031, "Flo");

@@ -38,7 +38,7 @@ public class SaveTests : HostTest
         Assert.Equal(3, WorldSaves());
         AutoSave.WorldMinutes = 90;
         Host.Quit();
-        string cfg = File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"));
+        string cfg = File.ReadAllText(PrefsFile);
         Assert.Contains("AutoSaveEnabled = false", cfg);
         Assert.Contains("AutoSaveMinutes = 60", cfg);
     }

@@ -13,7 +13,7 @@ public class StartTests : HostTest
         Assert.Equal(20, SteamMatchmaking.GetLobbyMemberLimit(LobbyId));
 
         Host.Quit();
-        string cfg = File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"));
+        string cfg = File.ReadAllText(PrefsFile);
         Assert.Contains("[BiggerLobbies]", cfg);
         Assert.Contains("MaxPlayers = 20", cfg);
         Assert.Contains("LobbyPrivacy = \"FriendsOnly\"", cfg);
@@ -32,6 +32,6 @@ public class StartTests : HostTest
         GameLobby.CreateLobby();
         Host.Run(0.2f);
         Assert.Equal(4, SteamMatchmaking.GetLobbyMemberLimit(LobbyId));
-        Assert.False(File.Exists(Path.Combine(Root, "UserData", "MelonPreferences.cfg")));
+        Assert.False(File.Exists(PrefsFile));
     }
 }
