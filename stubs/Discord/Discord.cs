@@ -14,7 +14,7 @@ namespace StandIn;
 /// A local Discord client for DiscordRichPresence to talk to. <see cref="Start"/> listens on the
 /// Unix socket <c>&lt;folder&gt;/discord-ipc-0</c> and points <c>XDG_RUNTIME_DIR</c> at the folder,
 /// the first place the library looks. Everything here happens on background threads, at the
-/// library's pace: poll with <see cref="WaitFor"/>.
+/// library's pace: poll <see cref="Activity"/> between frames.
 /// </summary>
 public static class Discord
 {
@@ -31,27 +31,12 @@ public static class Discord
     static string _savedEnv;
     static readonly List<Conn> _conns = new List<Conn>();
     static DiscordActivity _activity;
-    static bool _cleared;
-    static int _received;
-
-    /// <summary>True between Start and Stop.</summary>
-    public static bool IsRunning { get { lock (Gate) return _listener != null; } }
-
-    /// <summary>True while an app that finished the handshake (was sent READY) is still connected.</summary>
-    public static bool IsConnected { get { lock (Gate) return _conns.Exists(c => c.Ready); } }
-
-    /// <summary>The activity shown now, or null when none was set or it was cleared.</summary>
-    public static DiscordActivity Activity { get { lock (Gate) return _activity; } }
 
     /// <summary>
-    /// True when an activity was shown and then taken away: by a SET_ACTIVITY without one, or by
-    /// its app disconnecting (Discord drops a presence with its connection). False again once a
-    /// new activity arrives.
+    /// The activity shown now, or null when none was set or it was taken away: by a SET_ACTIVITY
+    /// without one, or by its app disconnecting (Discord drops a presence with its connection).
     /// </summary>
-    public static bool Cleared { get { lock (Gate) return _cleared; } }
-
-    /// <summary>How many SET_ACTIVITY commands arrived, clears included; shows whether an app resends.</summary>
-    public static int Received { get { lock (Gate) return _received; } }
+    public static DiscordActivity Activity { get { lock (Gate) return _activity; } }
 
     /// <summary>
     /// Starts listening on <c>&lt;folder&gt;/discord-ipc-0</c> (the folder is created) and sets
@@ -103,36 +88,11 @@ public static class Discord
         foreach (var c in conns) Drop(c);
     }
 
-    /// <summary>Stops the server and forgets the activity and counts, for a fresh test.</summary>
+    /// <summary>Stops the server and forgets the activity, for a fresh test.</summary>
     public static void Reset()
     {
         Stop();
-        lock (Gate)
-        {
-            _activity = null;
-            _cleared = false;
-            _received = 0;
-            Monitor.PulseAll(Gate);
-        }
-    }
-
-    /// <summary>
-    /// Waits until <paramref name="condition"/> holds, re-checking whenever this stand-in's state
-    /// changes (and every 50 ms, for conditions on other state). False on timeout.
-    /// </summary>
-    public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        lock (Gate)
-        {
-            while (!condition())
-            {
-                var left = end - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero) return false;
-                Monitor.Wait(Gate, left < TimeSpan.FromMilliseconds(50) ? left : TimeSpan.FromMilliseconds(50));
-            }
-            return true;
-        }
+        lock (Gate) _activity = null;
     }
 
     /// <summary>One connected app.</summary>
@@ -201,7 +161,7 @@ public static class Discord
             ("environment", Json.Quote("production")));
         Send(c, OpFrame, Obj(("cmd", Json.Quote("DISPATCH")), ("evt", Json.Quote("READY")), ("nonce", "null"),
             ("data", Obj(("v", "1"), ("config", config), ("user", user)))));
-        lock (Gate) { c.Ready = true; Monitor.PulseAll(Gate); }
+        lock (Gate) c.Ready = true;
     }
 
     static void Command(Conn c, string json)
@@ -222,20 +182,13 @@ public static class Discord
             if (activity == "null") activity = null;
             lock (Gate)
             {
-                _received++;
                 foreach (var other in _conns) other.Owns = false;
                 if (activity != null)
                 {
                     _activity = new DiscordActivity(activity);
-                    _cleared = false;
                     c.Owns = true;
                 }
-                else
-                {
-                    _cleared |= _activity != null;
-                    _activity = null;
-                }
-                Monitor.PulseAll(Gate);
+                else _activity = null;
             }
             // Discord answers with the activity as it will show it.
             data = activity ?? "null";
@@ -281,12 +234,7 @@ public static class Discord
         lock (Gate)
         {
             if (!_conns.Remove(c)) return;
-            if (c.Owns && _activity != null)
-            {
-                _activity = null;
-                _cleared = true;
-            }
-            Monitor.PulseAll(Gate);
+            if (c.Owns) _activity = null;
         }
         try { c.Socket.Shutdown(SocketShutdown.Both); } catch (Exception) { }
         c.Socket.Close();

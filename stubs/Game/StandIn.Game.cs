@@ -123,15 +123,6 @@ public static class Game
         return true;
     }
 
-    /// <summary>As a client in someone else's game: the host's server drops us; the game goes back to the menu with an error popup.</summary>
-    public static bool DropFromHost()
-    {
-        var load = Singleton<LoadManager>.Instance;
-        if (load == null || !load.IsClient || !load.IsGameLoaded) return false;
-        load.ExitToMenu(null, new MainMenuPopup.Data("Disconnected", "Lost connection to the host.", true), false);
-        return true;
-    }
-
     /// <summary>Places a pot in the loaded world (water 0..1, a plant with growth 0..1 if planted); clients are sent it.</summary>
     public static Pot PlacePot(float moisture = 0.5f, bool planted = true, float growth = 0f)
     {

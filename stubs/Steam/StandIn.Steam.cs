@@ -169,14 +169,6 @@ public static class Steam
         if (!friend) Friends.Remove(id);
     }
 
-    /// <summary>A user's online state and the app they play (0 = none).</summary>
-    public static void SetPresence(ulong id, EPersonaState state, uint gameAppId = 0)
-    {
-        var user = EnsureUser(id);
-        user.State = state;
-        user.GameAppId = gameAppId;
-    }
-
     /// <summary>Loads a user's avatar now, or makes it "not loaded yet" (it then comes only after RequestUserInformation).</summary>
     public static void SetAvatarLoaded(ulong id, bool loaded)
     {
@@ -201,10 +193,6 @@ public static class Steam
         EnsureUser(owner);
         return NewLobby(owner, type, maxMembers).Id;
     }
-
-    /// <summary>The lobby's owner sets a data value (whoever owns it).</summary>
-    public static void SetLobbyData(ulong lobby, string key, string value) =>
-        (FindLobby(lobby) ?? throw new ArgumentException($"no lobby {lobby}")).Data[key] = value ?? "";
 
     /// <summary>
     /// Another user enters a lobby. False if it is full. The local user, if a member, gets

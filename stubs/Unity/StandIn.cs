@@ -134,7 +134,6 @@ public static class Keys
 
     public static void PressMouse() => _queue.Add((Mouse.current.leftButton, true));
     public static void ReleaseMouse() => _queue.Add((Mouse.current.leftButton, false));
-    public static void ClickMouse() { PressMouse(); ReleaseMouse(); }
 
     internal static void ApplyQueued()
     {
