@@ -63,6 +63,12 @@ public class CrossBranchTests : HostTest
         StandIn.Keys.Tap(Key.F6);
         Host.Run(Host.FrameSeconds);
         Assert.Contains("Applies now. Lowest is 4 with 3 in the lobby", Texts(PauseMenu.Instance.Container.Find("BiggerLobbies Host settings")));
+
+        // A friend entering the other-branch lobby of the running game connects by themselves.
+        StandIn.Steam.AddUser(Friend(3), "Default friend 2");
+        StandIn.Steam.Enter(Friend(3), extra);
+        Host.Run(Host.FrameSeconds);
+        Assert.Equal(4, Player.PlayerList.Count);
     }
 
     [Fact]

@@ -209,17 +209,18 @@ public class LobbyTests : HostTest
     {
         StartWith();
         Host.LoadSave("SaveGame_1", "Test Growers");
-        // Up to four the game says "ready" itself: once at the load and once per entry.
+        // Up to four the players' games connect by themselves: "ready" is said only at the load.
         Enter(1, 3);
         Host.Run(2.5f);
-        Assert.Equal(4, ReadyMessages);
+        Assert.Equal(1, ReadyMessages);
         Assert.Equal(4, Player.PlayerList.Count);
 
         Enter(4, 6);
         Host.Run(1.8f);
-        Assert.Equal(4, ReadyMessages);
+        Assert.Equal(1, ReadyMessages);
+        Assert.Equal(4, Player.PlayerList.Count);
         Host.Run(0.4f);
-        Assert.Equal(5, ReadyMessages);
+        Assert.Equal(2, ReadyMessages);
         Assert.Equal(7, Player.PlayerList.Count);
     }
 

@@ -207,8 +207,8 @@ public class SteamLobbyService
     }
 
     /// <summary>
-    /// Someone entered or left the game's lobby: the member list is read again. When someone enters
-    /// the host's running game while there are at most 4 members, the game tells them "ready".
+    /// Someone entered or left the game's lobby: the member list is read again. (A player entering a
+    /// running game's lobby of at most 4 connects by themselves: their own game reads "ready".)
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerEnterOrLeave(LobbyChatUpdate_t result)
@@ -216,10 +216,6 @@ public class SteamLobbyService
         if (!IsInLobby || result.m_ulSteamIDLobby != _lobbySteamID.m_SteamID) return;
         UpdateLobbyMembers();
         _lobby.Changed();
-        bool entered = (result.m_rgfChatMemberStateChange & (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered) != 0;
-        var load = Singleton<LoadManager>.Instance;
-        if (entered && IsHost && load != null && load.IsGameLoaded && PlayerCount <= Lobby.GameMaxPlayers)
-            SendMessage("ready");
     }
 
     /// <summary>A chat line in the game's lobby; a client whose lobby owner says "ready" joins the owner's game.</summary>

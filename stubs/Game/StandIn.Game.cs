@@ -26,8 +26,9 @@ public static class Game
 
     /// <summary>
     /// Other players' games act on their own (default on): a member of the host's lobby connects when
-    /// the host says "ready" there, and a remote player whose connection ends leaves the host's lobbies
-    /// (their game went back to the menu). Off: tests do both by hand (Join, StandIn.Steam.Leave).
+    /// the host says "ready" there, or on entering it while its data says "ready" and it holds at most
+    /// 4; a remote player whose connection ends leaves the host's lobbies (their game went back to the
+    /// menu). Off: tests do both by hand (Join, StandIn.Steam.Leave).
     /// </summary>
     public static bool RemoteGames = true;
 
@@ -54,6 +55,7 @@ public static class Game
 
         Net.ConnectionChanged += ConnectionChanged;
         // Registered after Steam.Reset, which drops every handler.
+        Callback<LobbyChatUpdate_t>.Create(RemoteGamesEnter);
         Callback<LobbyChatMsg_t>.Create(RemoteGamesHearChat);
 
         Scenes.Register("Menu", BuildMenu);
@@ -290,20 +292,35 @@ public static class Game
         }
     }
 
+    // The game's rule: a player entering a running game's lobby of at most 4 whose data says "ready"
+    // connects by themselves; in a larger one their game waits for the host's "ready" chat.
+    static void RemoteGamesEnter(LobbyChatUpdate_t update)
+    {
+        if ((update.m_rgfChatMemberStateChange & (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered) == 0) return;
+        var lobby = HostedLobby(update.m_ulSteamIDLobby);
+        if (lobby != null && lobby.Members.Count <= Lobby.GameMaxPlayers && lobby.Data.TryGetValue("ready", out var ready) && ready == "true")
+            Connect(update.m_ulSteamIDUserChanged);
+    }
+
     // Members of a lobby the host owns connect when the host says "ready" there.
     static void RemoteGamesHearChat(LobbyChatMsg_t msg)
     {
-        if (!RemoteGames || !InstanceFinder.IsServer || msg.m_ulSteamIDUser != Steam.LocalId) return;
-        var lobby = Steam.FindLobby(msg.m_ulSteamIDLobby);
-        if (lobby == null || lobby.Owner != Steam.LocalId || msg.m_iChatID >= lobby.Chat.Count) return;
+        var lobby = msg.m_ulSteamIDUser == Steam.LocalId ? HostedLobby(msg.m_ulSteamIDLobby) : null;
+        if (lobby == null || msg.m_iChatID >= lobby.Chat.Count) return;
         var body = lobby.Chat[(int)msg.m_iChatID].body;
         int end = Array.IndexOf(body, (byte)0);
         if (Encoding.UTF8.GetString(body, 0, end < 0 ? body.Length : end) != "ready") return;
-        foreach (ulong member in lobby.Members.ToArray())
-        {
-            if (member == Steam.LocalId || ConnectionOf(member) != null) continue;
-            try { Join(new CSteamID(member)); }
-            catch (Exception e) { Note($"{member} couldn't join: {e.Message}"); }
-        }
+        foreach (ulong member in lobby.Members.ToArray()) Connect(member);
+    }
+
+    // A lobby the host owns while the host's server runs and remote games act; else null.
+    static Steam.Lobby HostedLobby(ulong id) => RemoteGames && InstanceFinder.IsServer ? Steam.OwnedLobby(id) : null;
+
+    // A member's game connects to the host, unless it is the host's own or already connected.
+    static void Connect(ulong member)
+    {
+        if (member == Steam.LocalId || ConnectionOf(member) != null) return;
+        try { Join(new CSteamID(member)); }
+        catch (Exception e) { Note($"{member} couldn't join: {e.Message}"); }
     }
 }
