@@ -142,5 +142,12 @@ public class PlayerTests : HostTest
 #endif
         Assert.True(SteamUtils.GetImageRGBA(SteamFriends.GetMediumFriendAvatar(new CSteamID(Ben)), rgba, rgba.Length));
         Assert.Equal(rgba.ToArray(), ((Texture2D)img.texture).GetRawTextureData());
+
+        // Re-bound to Dee before his picture is in, then back to Ben: Dee's late picture doesn't paint over Ben's.
+        StandIn.Steam.SetAvatarLoaded(Dee, false);
+        Avatars.Show(img, Dee);
+        Avatars.Show(img, Ben);
+        Host.Run(1f);
+        Assert.Equal(rgba.ToArray(), ((Texture2D)img.texture).GetRawTextureData());
     }
 }

@@ -132,14 +132,14 @@ namespace BiggerLobbies.Integrations
         {
             img.color = new Color(0.25f, 0.25f, 0.25f, 1f); // placeholder until it arrives
             img.texture = null;
+            // Drop any pending request for this image, so a late Steam avatar for the row's old
+            // player can't overwrite what it shows now.
+            _pending.RemoveAll(p => p.img == img);
             // SteamID 0 has no avatar, so the grey placeholder stays.
             if (id == 0) return;
 
             if (Showcase.TryFace(id, out var fake))
             {
-                // Drop any pending request for this image so a late Steam avatar can't overwrite
-                // the showcase face.
-                _pending.RemoveAll(p => p.img == img);
                 ShowSprite(img, fake);
             }
             else
@@ -148,7 +148,6 @@ namespace BiggerLobbies.Integrations
             if (cached != null) Apply(img, cached);
             else
             {
-                _pending.RemoveAll(p => p.img == img); // re-bound rows drop the old request
                 _pending.Add((img, id, 0));
             }
             }

@@ -34,20 +34,19 @@ namespace BiggerLobbies.Integrations
             // avatar while loading.
             img.color = new Color(0.25f, 0.25f, 0.25f, 1f);
             img.texture = null;
+            // Any pending fetch for this image is dropped, so a late result for an earlier ID
+            // can't paint over this one. One pending entry per image at most.
+            _pending.RemoveAll(p => p.img == img);
             if (id == 0) return;
             // A canned showcase face, if installed, is taken first.
             if (Showcase.TryFace(id, out var face))
             {
-                // Any pending fetch for this image is dropped, so a late result for an earlier ID
-                // can't paint over this one.
-                _pending.RemoveAll(p => p.img == img);
                 ShowSprite(img, face);
                 return;
             }
             var tex = Get(id);
-            // One pending entry per image at most. A newer Show replaces the older request.
             if (tex != null) Apply(img, tex);
-            else { _pending.RemoveAll(p => p.img == img); _pending.Add((img, id, 0)); }
+            else _pending.Add((img, id, 0));
         }
 
 
