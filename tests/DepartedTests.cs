@@ -44,6 +44,11 @@ public class DepartedTests : HostTest
         string done = null;
         Assert.Equal("Gus only just left. Try again in 10 s", DepartedPlayers.GiveBack(taken, m => done = m));
         Settle(file);
+        // Their file is held open elsewhere while the give back writes it: the host keeps what it gave.
+        Assert.Equal("Giving back to Gus...", DepartedPlayers.GiveBack(taken, m => done = m));
+        using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None)) Host.Run(1f);
+        Assert.Equal("Give back failed. See the log", done);
+        Assert.Equal((5u, 120f), (mine.GetAmountOfItem("ogkush"), mine.cashInstance.Balance));
         Assert.Equal("Giving back to Gus...", DepartedPlayers.GiveBack(taken, m => done = m));
         Host.Run(1f);
         Assert.Equal("Gave back 5x OG Kush, $120 to Gus", done);

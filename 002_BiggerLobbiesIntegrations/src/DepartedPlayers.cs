@@ -1019,8 +1019,7 @@ public static class DepartedPlayers
         // returns to the host and nothing is written.
         if (IsHere(rec.SteamId) || !File.Exists(file))
         {
-            foreach (var (p, n) in back) Restore(inv, p.Slot, n);
-            if (cash >= 0.01f) inv.cashInstance?.ChangeBalance(cash);
+            PutBack();
             return File.Exists(file)
                 ? name + " rejoined while giving back. Nothing was given back"
                 : name + "'s saved inventory is gone. Nothing was given back";
@@ -1028,7 +1027,9 @@ public static class DepartedPlayers
         if (back.Count == 0 && cash < 0.01f) return "Nothing given back to " + name + ". Your inventory didn't change";
 
         // Read again, since the file may have changed after GiveBack checked it.
-        string text = File.ReadAllText(file);
+        string text;
+        try { text = File.ReadAllText(file); }
+        catch { PutBack(); throw; }
         var literals = ParseItemsArray(text);
         // Walked backwards so RemoveAt doesn't shift entries not yet visited. A slot that is no
         // longer empty returns its stack to the host.
@@ -1078,11 +1079,15 @@ public static class DepartedPlayers
             rec.CashReturned += cash;
             gave.Add($"${cash:N0}");
         }
-        Directory.CreateDirectory(TakenDir);
-        // Order: a copy of the player's file as it was before this give back, then the new file,
-        // then the record with the new Returned counts.
-        File.Copy(file, Path.Combine(TakenDir, $"{rec.SteamId}_{Stamp()}_BeforeGiveBack_Inventory.json"), true);
-        AutoSave.WriteAtomic(file, Splice(text, literals, replace));
+        try
+        {
+            Directory.CreateDirectory(TakenDir);
+            // Order: a copy of the player's file as it was before this give back, then the new file,
+            // then the record with the new Returned counts.
+            File.Copy(file, Path.Combine(TakenDir, $"{rec.SteamId}_{Stamp()}_BeforeGiveBack_Inventory.json"), true);
+            AutoSave.WriteAtomic(file, Splice(text, literals, replace));
+        }
+        catch { PutBack(); throw; }
         WriteRecord(rec);
         string summary = string.Join(", ", gave);
         Log.Info($"Gave back to {name} ({rec.SteamId}) from the take at {rec.Utc:u}: {summary}");
@@ -1092,6 +1097,14 @@ public static class DepartedPlayers
         if (shortOf) return $"Gave back {summary} to {name}. You don't have the rest";
         if (busy) return $"Gave back {summary} to {name}. Some of their slots aren't empty any more";
         return "Gave back " + summary + " to " + name;
+
+        // Whatever left the host and isn't in their file returns to the host: on a rejoin, or when
+        // their file can't be read or written.
+        void PutBack()
+        {
+            foreach (var (p, n) in back) Restore(inv, p.Slot, n);
+            if (cash >= 0.01f) inv.cashInstance?.ChangeBalance(cash);
+        }
     }
 
     /// <summary>Puts a stack that couldn't go back into the player's file into the host's inventory again.</summary>

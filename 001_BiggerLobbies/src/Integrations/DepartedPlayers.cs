@@ -859,8 +859,7 @@ namespace BiggerLobbies.Integrations
             // If they rejoined or their file vanished during the wait, everything removed is
             // returned to the host and their file is left untouched.
             if (IsHere(rec.SteamId) || !File.Exists(file)) {
-                foreach (var g in give) Restore(inv, g.Pending.Slot, g.Count);
-                if (cash >= 0.01f) inv.cashInstance?.ChangeBalance(cash);
+                PutBack();
                 return File.Exists(file)
                     ? name + " rejoined while giving back. Nothing was given back"
                     : name + "'s saved inventory is gone. Nothing was given back";
@@ -868,7 +867,8 @@ namespace BiggerLobbies.Integrations
             // Nothing left the host's inventory, so there is nothing to write.
             if (give.Count == 0 && cash < 0.01f) return "Nothing given back to " + name + ". Your inventory didn't change";
 
-            string text = File.ReadAllText(file);
+            string text;
+            try { text = File.ReadAllText(file); } catch { PutBack(); throw; }
             var lits = ParseItemsArray(text);
             // This walks backwards so RemoveAt doesn't shift the entries still to be checked. The
             // file is reread because it may have changed during the wait.
@@ -916,11 +916,13 @@ namespace BiggerLobbies.Integrations
                 rec.CashReturned += cash;
                 gave.Add(string.Format("${0:N0}", cash));
             }
-            Directory.CreateDirectory(TakenDir);
-            // Their file is copied before it is overwritten, so the give back can be traced and
-            // undone by hand.
-            File.Copy(file, Path.Combine(TakenDir, $"{rec.SteamId}_{Stamp()}_BeforeGiveBack_Inventory.json"), true);
-            AutoSave.WriteAtomic(file, Splice(text, lits, replace));
+            try {
+                Directory.CreateDirectory(TakenDir);
+                // Their file is copied before it is overwritten, so the give back can be traced and
+                // undone by hand.
+                File.Copy(file, Path.Combine(TakenDir, $"{rec.SteamId}_{Stamp()}_BeforeGiveBack_Inventory.json"), true);
+                AutoSave.WriteAtomic(file, Splice(text, lits, replace));
+            } catch { PutBack(); throw; }
             WriteRecord(rec);
             string summary = string.Join(", ", gave);
             Log.Info($"Gave back to {name} ({rec.SteamId}) from the take at {rec.Utc:u}: {summary}");
@@ -930,6 +932,13 @@ namespace BiggerLobbies.Integrations
             if (shortOf) return "Gave back " + summary + " to " + name + ". You don't have the rest";
             if (busy) return "Gave back " + summary + " to " + name + ". Some of their slots aren't empty any more";
             return "Gave back " + summary + " to " + name;
+
+            // Whatever left the host and isn't in their file goes back to the host: on a rejoin, or
+            // when their file can't be read or written.
+            void PutBack() {
+                foreach (var g in give) Restore(inv, g.Pending.Slot, g.Count);
+                if (cash >= 0.01f) inv.cashInstance?.ChangeBalance(cash);
+            }
         }
 
         private static void Restore(PlayerInventory inv, TakenSlot s, int n)
