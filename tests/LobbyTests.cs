@@ -104,6 +104,22 @@ public class LobbyTests : HostTest
     }
 
     [Fact]
+    public void LobbyScreen_PastTwenty_IsTwentyAcross_WithTheInviteOneCellOver()
+    {
+        StartWith("MaxPlayers = 30");
+        var grid = LobbyScreen.GetComponentInChildren<GridLayoutGroup>(true);
+        var invite = (RectTransform)grid.transform.GetChild(0);
+        Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 20), (grid.constraint, grid.constraintCount));
+        Assert.Equal(160f, invite.anchoredPosition.x);
+
+        // The game lays its grid out its own way again; the next refresh makes it twenty across, the invite still one cell over.
+        grid.constraint = GridLayoutGroup.Constraint.Flexible;
+        GameLobby.CreateLobby();
+        Host.Run(0.2f);
+        Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 160f), (grid.constraint, invite.anchoredPosition.x));
+    }
+
+    [Fact]
     public void Invite_PastFour_OpensSteamsOverlayUntilTheLobbyIsFull()
     {
         StartWith("MaxPlayers = 6");

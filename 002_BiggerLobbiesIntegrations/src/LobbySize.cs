@@ -386,8 +386,9 @@ public static class LobbySize
             var cell = _cellX + _origSpacingX; // 75-150 = -75 with the defaults
             float overlap = -cell;
             // Moves the button by one cell. With the defaults, cell is -75, so x goes from 0 to
-            // -75.
-            rt.anchoredPosition = new Vector2(before.x - overlap, before.y);
+            // -75. Only on the first application: the layout ignores the button after that, so
+            // `before` is already the moved position.
+            if (!_tableApplied) rt.anchoredPosition = new Vector2(before.x - overlap, before.y);
             LayoutRebuilder.ForceRebuildLayoutImmediate(gridRt);
         }
         catch (Exception e) { MelonLogger.Warning("Couldn't move the invite button out of the table: " + e.Message); }

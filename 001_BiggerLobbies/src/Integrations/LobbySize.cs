@@ -316,10 +316,11 @@ public static class LobbySize
             layout.ignoreLayout = true;
 
             // For example, a cell of 75 and spacing of 10 give an offset of -85, so the button
-            // moves 85 to the right.
+            // moves 85 to the right. It moves on the first apply only: after that the layout
+            // ignores it, so pos0 is where it was moved to already.
             var offset = -(_cellX + _origSpacingX);
             var x = pos0.x - offset;
-            rowAnchor.anchoredPosition = new Vector2(x, pos0.y);
+            if (!_tableApplied) rowAnchor.anchoredPosition = new Vector2(x, pos0.y);
             LayoutRebuilder.ForceRebuildLayoutImmediate(rt);
         }
         catch (Exception e) { MelonLogger.Warning("Couldn't move the invite button out of the table: " + e.Message); }
