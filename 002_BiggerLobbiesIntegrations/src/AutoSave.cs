@@ -114,7 +114,6 @@ public static class AutoSave
             }
             string hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(all.ToString()))).Replace("-", "");
             if (!force && _lastHash.TryGetValue(code, out string last) && last == hash) return;
-            _lastHash[code] = hash;
             // Folders are named by local time to the second, so ordinal order is creation order once
             // the suffix is padded. A second backup within the same second gets "-2", then "-3".
             string target = Path.Combine(root, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
@@ -131,8 +130,9 @@ public static class AutoSave
             Array.Sort(keys, old, StringComparer.Ordinal);
             // Keeps only the 10 last by ordinal name. With 12 folders, the first 2 are deleted.
             for (int i = 0; i < old.Length - 10; i++) Directory.Delete(old[i], true);
-            // The signature is stored only after the copy succeeded.
+            // The signature and hash are stored only after the copy succeeded.
             _lastBackup[code] = sig;
+            _lastHash[code] = hash;
         }
         catch (Exception ex) { MelonLogger.Warning("Couldn't back up " + code + "'s player files: " + ex.Message); }
     }

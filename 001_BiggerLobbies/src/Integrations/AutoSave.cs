@@ -110,6 +110,7 @@ namespace BiggerLobbies.Integrations
                 // A save can touch every file for the player whether or not anything
                 // about them changed, so hash the content too and only take a copy when
                 // the contents actually differ.
+                string hash;
                 using (var sha = System.Security.Cryptography.SHA256.Create())
                 {
                     var joined = new System.Text.StringBuilder();
@@ -120,11 +121,8 @@ namespace BiggerLobbies.Integrations
                         // changes it. A missing file hashes the same as an empty one.
                         joined.Append(f).Append('\n').Append(File.Exists(fp) ? File.ReadAllText(fp) : "").Append('\n');
                     }
-                    string hash = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(joined.ToString()))).Replace("-", "");
+                    hash = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(joined.ToString()))).Replace("-", "");
                     if (!force && _lastHash.TryGetValue(code, out var lastHash) && lastHash == hash) return;
-                    // Recorded before the copy, so an unchanged backup is not retried even if the
-                    // copy below throws.
-                    _lastHash[code] = hash;
                 }
                 // Local time to the second; a second backup in the same second gets "-2", then
                 // "-3".
@@ -142,6 +140,7 @@ namespace BiggerLobbies.Integrations
                 // Set only after the copy succeeded, so a failed attempt is retried on the next
                 // call.
                 _lastBackup[code] = signature;
+                _lastHash[code] = hash;
             }
             catch (Exception ex) { MelonLogger.Warning("Couldn't back up " + code + "'s player files: " + ex.Message); }
         }
