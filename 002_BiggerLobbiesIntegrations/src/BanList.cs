@@ -199,9 +199,9 @@ namespace BiggerLobbies.Integrations
         }
         private static string Clean(string n)
         {
-            // Only " until " with a space on both sides is changed in names, so they don't break
-            // the ID, name and reason apart on reload.
-            return new string((n ?? "").Where(c => c is not (',' or '(' or ')') && !char.IsControl(c)).ToArray()).Replace(" until ", " ").Trim();
+            // Only " until " with a space on both sides, in any case, is changed in names, so they
+            // don't break the ID, name and reason apart on reload.
+            return new string((n ?? "").Where(c => c is not (',' or '(' or ')') && !char.IsControl(c)).ToArray()).Replace(" until ", " ", StringComparison.OrdinalIgnoreCase).Trim();
         }
         public static string CleanReason(string r)
         {
