@@ -144,11 +144,11 @@ namespace BiggerLobbies
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void RunUpdates()
         {
-            foreach ((string _n, Action u) in Updates)
+            foreach ((string name, Action update) in Updates)
             {
                 try
                 {
-                    u();
+                    update();
                 }
                 catch (Exception e)
                 {
@@ -156,14 +156,14 @@ namespace BiggerLobbies
                     float now = Time.realtimeSinceStartup;
                     // The window counts from the last logged error. Failures at 0 s, 4 s and 11 s
                     // log at 0 s and 11 s only.
-                    if (_lastError.TryGetValue(_n, out float last) && now - last < 10f)
+                    if (_lastError.TryGetValue(name, out float last) && now - last < 10f)
                     {
                         // Skips only the log line; the remaining updates still run this frame.
                         continue;
                     }
 
-                    _lastError[_n] = now;
-                    MelonLogger.Error($"{_n} update failed: {e}");
+                    _lastError[name] = now;
+                    MelonLogger.Error($"{name} update failed: {e}");
                 }
             }
         }

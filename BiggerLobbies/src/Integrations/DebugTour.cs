@@ -133,8 +133,8 @@ namespace BiggerLobbies.Integrations
         private static IEnumerator GameTour()
         {
             // The save loads by itself; wait until the game has really loaded it.
-            var give = Time.realtimeSinceStartup + 120f;
-            while (Time.realtimeSinceStartup < give)
+            var giveUpAt = Time.realtimeSinceStartup + 120f;
+            while (Time.realtimeSinceStartup < giveUpAt)
             {
                 var lm = Singleton<LoadManager>.Instance;
                 if (lm != null && lm.IsGameLoaded && !lm.IsLoading) break;

@@ -77,9 +77,8 @@ namespace BiggerLobbies.Integrations
                     for (var i = 0; i < registry.Count; i++)
                     {
                         var npc = registry[i];
-                        // The cast to UnityEngine.Object uses Unity's equality, which also treats
-                        // destroyed objects as null.
-                        if ((UnityEngine.Object)npc == (UnityEngine.Object)null) continue;
+                        // Unity's equality also treats destroyed objects as null.
+                        if (npc == null) continue;
                         Sprite face = null;
                         // A mugshot getter that throws leaves face null, and the check below then
                         // skips that NPC.
@@ -87,7 +86,7 @@ namespace BiggerLobbies.Integrations
                         // If one name part is empty, the name trims to the other part. If both are
                         // empty, the name is empty and the NPC is skipped.
                         var name = (npc.FirstName + " " + npc.LastName).Trim();
-                        if ((UnityEngine.Object)face == (UnityEngine.Object)null || name.Length == 0) continue;
+                        if (face == null || name.Length == 0) continue;
                         found.Add(new Person { Name = name, Face = face });
                     }
             }
@@ -133,7 +132,7 @@ namespace BiggerLobbies.Integrations
             if (!On || !IsFake(id)) return false;
             var cast = Cast();
             var p = cast[(int)(id - FakeBase)];
-            if ((UnityEngine.Object)p.Face == (UnityEngine.Object)null) return false;
+            if (p.Face == null) return false;
             face = p.Face;
             return true;
         }
@@ -177,7 +176,7 @@ namespace BiggerLobbies.Integrations
             // n must not be negative, because the % keeps a negative sign and would index below
             // zero.
             var p = Cast()[n % CastSize];
-            if ((UnityEngine.Object)p.Face == (UnityEngine.Object)null) return false;
+            if (p.Face == null) return false;
             face = p.Face;
             return true;
         }
@@ -302,14 +301,14 @@ namespace BiggerLobbies.Integrations
         {
             if (!On) return;
             for (var i = 13; i < 18; i++)
-                list.Add(new BanList.Entry(Id(i), Name(i), (DateTime?)null, ""));
+                list.Add(new BanList.Entry(Id(i), Name(i), null, ""));
         }
 
         public static void AddBans(List<BanList.Entry> list)
         {
             if (!On) return;
             list.Add(new BanList.Entry(Id(18), Name(18), DateTime.UtcNow.AddHours(20), "Burned down the motel"));
-            list.Add(new BanList.Entry(Id(19), Name(19), (DateTime?)null, ""));
+            list.Add(new BanList.Entry(Id(19), Name(19), null, ""));
         }
 
         public static void AddCrews(List<Crews.Crew> list)
@@ -320,11 +319,11 @@ namespace BiggerLobbies.Integrations
                 Name = "Friday crew",
                 Members = new List<BanList.Entry>
                 {
-                    new BanList.Entry(Id(20), Name(20), (DateTime?)null, ""),
-                    new BanList.Entry(Id(21), Name(21), (DateTime?)null, ""),
-                    new BanList.Entry(Id(13), Name(13), (DateTime?)null, ""),
-                    new BanList.Entry(Id(14), Name(14), (DateTime?)null, ""),
-                    new BanList.Entry(Id(15), Name(15), (DateTime?)null, "")
+                    new BanList.Entry(Id(20), Name(20), null, ""),
+                    new BanList.Entry(Id(21), Name(21), null, ""),
+                    new BanList.Entry(Id(13), Name(13), null, ""),
+                    new BanList.Entry(Id(14), Name(14), null, ""),
+                    new BanList.Entry(Id(15), Name(15), null, "")
                 }
             });
             list.Add(new Crews.Crew
@@ -332,8 +331,8 @@ namespace BiggerLobbies.Integrations
                 Name = "Grow team",
                 Members = new List<BanList.Entry>
                 {
-                    new BanList.Entry(Id(22), Name(22), (DateTime?)null, ""),
-                    new BanList.Entry(Id(23), Name(23), (DateTime?)null, "")
+                    new BanList.Entry(Id(22), Name(22), null, ""),
+                    new BanList.Entry(Id(23), Name(23), null, "")
                 }
             });
         }

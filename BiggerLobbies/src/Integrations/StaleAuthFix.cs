@@ -42,13 +42,13 @@ namespace BiggerLobbies.Integrations
 
                 // Only Steam's own word for this connection counts. What another connection
                 // claimed about itself counts for nothing.
-                var verified = SteamIdentity.TryGetVerified(conn, out var callbackId);
+                var verified = SteamIdentity.TryGetVerified(conn, out var verifiedId);
                 // A mismatch is acted on only when Steam has verified this connection. Unverified
                 // claims go on to the checks below.
-                if (verified && callbackId != steamId)
+                if (verified && verifiedId != steamId)
                 {
                     MelonLogger.Warning($"Connection {conn.ClientId} claimed Steam ID {steamId} but is " +
-                                        $"{callbackId}; disconnecting");
+                                        $"{verifiedId}; disconnecting");
                     try { conn.Disconnect(true); } catch { }
                     return false;
                 }
@@ -58,8 +58,8 @@ namespace BiggerLobbies.Integrations
                 if (!verified && conn.Authenticated)
                 {
                     // 0 means no verified login is recorded for this ClientId.
-                    var vid = BanList.VerifiedSteamId(conn.ClientId);
-                    verified = vid != 0 && vid == steamId;
+                    var recordedId = BanList.VerifiedSteamId(conn.ClientId);
+                    verified = recordedId != 0 && recordedId == steamId;
                 }
                 // Local covers the host's own client and any claim of the host's Steam ID.
                 var local = conn.IsLocalClient || (steamId != 0 && steamId == BanList.HostSteamId());
@@ -81,42 +81,40 @@ namespace BiggerLobbies.Integrations
 
                 if (conn.Authenticated)
                 {
-                    var id = auth.SteamId;
-                    if (id == 0) return true;// a resend without the number: nothing to check
+                    if (steamId == 0) return true;// a resend without the number: nothing to check
                     var seen = BanList.VerifiedSteamId(conn.ClientId);
                     // A connection that already logged in as one Steam ID may not switch to
                     // another.
-                    if (seen != 0 && seen != id)
+                    if (seen != 0 && seen != steamId)
                     {
                         MelonLogger.Warning($"Connection {conn.ClientId} logged in again as a different " +
-                                            $"Steam ID ({id}, was {seen}); disconnecting");
+                                            $"Steam ID ({steamId}, was {seen}); disconnecting");
                         try { conn.Disconnect(true); } catch { }
                         return false;
                     }
                     if (!verified) return true;// the game's own code answers those
                     // Steam answers BeginAuthSession for an ID that already has an open session
                     // with a duplicate-request result, so the old session is ended first.
-                    PlatformAuth.EndAuthSession(new CSteamID(id));
-                    var newResult = PlatformAuth.BeginAuthSession(auth);
-                    if (newResult != EBeginAuthSessionResult.OK)
+                    PlatformAuth.EndAuthSession(new CSteamID(steamId));
+                    var result = PlatformAuth.BeginAuthSession(auth);
+                    if (result != EBeginAuthSessionResult.OK)
                     {
-                        MelonLogger.Warning($"Connection {conn.ClientId} re-authentication failed ({newResult}); disconnecting");
+                        MelonLogger.Warning($"Connection {conn.ClientId} re-authentication failed ({result}); disconnecting");
                         return true;
                     }
                     // On success the response is sent here and the original handler is skipped.
                     __instance.SendAuthenticationResponse(conn, true);
-                    Log.Info($"Connection {conn.ClientId} sent authentication again; re-authenticated with Steam ({newResult})");
+                    Log.Info($"Connection {conn.ClientId} sent authentication again; re-authenticated with Steam ({result})");
                     return false;
                 }
 
-                var steamIdForCleanup = auth.SteamId;
-                if (steamIdForCleanup == 0 || !verified) return true;
+                if (steamId == 0 || !verified) return true;
 
                 // Only the old session is ended here. The original handler then begins the new
                 // one.
-                PlatformAuth.EndAuthSession(new CSteamID(steamIdForCleanup));
+                PlatformAuth.EndAuthSession(new CSteamID(steamId));
 
-                Log.Info($"Cleared any old Steam auth session for {steamIdForCleanup} before authenticating connection {conn.ClientId}");
+                Log.Info($"Cleared any old Steam auth session for {steamId} before authenticating connection {conn.ClientId}");
             }
             catch (Exception e)
             {

@@ -170,7 +170,7 @@ namespace BiggerLobbies.Utils
                     return false;
                 }
 
-                if (!Resolve(conn.ClientId, out ServerSocket sock, out int tcid))
+                if (!Resolve(conn.ClientId, out ServerSocket sock, out int transportConnId))
                 {
                     return false;
                 }
@@ -182,7 +182,7 @@ namespace BiggerLobbies.Utils
 
                 // Second maps transport connection id to SteamID, and First maps the other way. A
                 // zero SteamID counts as unknown.
-                if (!sock._steamIds.Second.TryGetValue(tcid, out CSteamID steam) || steam.m_SteamID == 0)
+                if (!sock._steamIds.Second.TryGetValue(transportConnId, out CSteamID steam) || steam.m_SteamID == 0)
                 {
                     return false;
                 }
@@ -221,10 +221,10 @@ namespace BiggerLobbies.Utils
 
                         // The first Steam transport that both knows the SteamID and maps it to a
                         // multipass id wins.
-                        if (sock._steamIds.First.TryGetValue(new CSteamID(steamId), out int tcid) &&
-                            mp.GetMultipassId(i, tcid, out int multipass))
+                        if (sock._steamIds.First.TryGetValue(new CSteamID(steamId), out int transportConnId) &&
+                            mp.GetMultipassId(i, transportConnId, out int multipassId))
                         {
-                            clientId = multipass;
+                            clientId = multipassId;
                             return true;
                         }
                     }
