@@ -136,7 +136,7 @@ namespace BiggerLobbies.Integrations
                 if (!InstanceFinder.IsServer) return;
                 var players = Player.PlayerList;
                 if (players == null) return;
-                var m = Names();
+                var names = Names();
                 bool changed = false;
                 for (int i = 0; i < players.Count; i++)
                 {
@@ -149,15 +149,15 @@ namespace BiggerLobbies.Integrations
                     // tab-separated format.
                     string name = Tsv(p.PlayerName ?? "").Trim();
                     if (id == 0 || name.Length == 0) continue;
-                    if (m.TryGetValue(id, out var have) && have == name) continue;
-                    m[id] = name;
+                    if (names.TryGetValue(id, out var have) && have == name) continue;
+                    names[id] = name;
                     changed = true;
                 }
                 if (changed) {
                     Directory.CreateDirectory(Path.GetDirectoryName(NamesFile));
                     // The whole file is rewritten from the dictionary on every change.
                     AutoSave.WriteAtomic(NamesFile, string.Join("\n",
-                        m.Select(kv => kv.Key + "\t" + kv.Value)) + "\n");
+                        names.Select(kv => kv.Key + "\t" + kv.Value)) + "\n");
                 }
             } catch (Exception e) {
                 // once, or it repeats every five seconds on every host whose folder can't be written
@@ -353,10 +353,10 @@ namespace BiggerLobbies.Integrations
                     if (!ulong.TryParse(code, out ulong id) || id == 0) continue;
                     // Players who are connected, and the host, are never listed.
                     if (IsHere(id, online) || id == BanList.HostSteamId()) continue;
-                    var inv = Path.Combine(dir, "Inventory.json");
-                    if (!File.Exists(inv)) continue;
+                    var inventory = Path.Combine(dir, "Inventory.json");
+                    if (!File.Exists(inventory)) continue;
                     // the take version is part of the key so a take or give back always rereads
-                    var key = FileSig(inv) + "|" + FileSig(Path.Combine(dir, "Clothing.json"))
+                    var key = FileSig(inventory) + "|" + FileSig(Path.Combine(dir, "Clothing.json"))
                         + "|" + FileSig(LeftPath(id) ?? "") + "|" + _takeVersion;
                     if (_infoCache.TryGetValue(dir, out var cached) && cached.Key == key) {
                         // The name is refreshed, because names can be learned after the entry was
@@ -365,8 +365,8 @@ namespace BiggerLobbies.Integrations
                         continue;
                     }
 
-                    string text = File.ReadAllText(inv);
-                    var items = ReadItems(text, out var lits, out string why);
+                    string text = File.ReadAllText(inventory);
+                    var items = ReadItems(text, out var lits, out _);
                     float cash = CashOf(lits, out _);
                     // A player with nothing to take is still listed when their save differs from
                     // what they left with.
@@ -376,7 +376,7 @@ namespace BiggerLobbies.Integrations
                         _infoCache[dir] = (key, null);
                     else {
                         var info = new Info { SteamId = id, Name = NameOf(id), Folder = dir,
-                            SavedUtc = File.GetLastWriteTimeUtc(inv), Items = items, Cash = cash,
+                            SavedUtc = File.GetLastWriteTimeUtc(inventory), Items = items, Cash = cash,
                             Compare = compare };
                         _infoCache[dir] = (key, info);
                         result.Add(info);
@@ -520,15 +520,15 @@ namespace BiggerLobbies.Integrations
                 if (IsHere(steamId)) return "They're in the game. Items can only be taken after they leave";
                 var players = PlayersFolder();
                 if (players == null) return "Couldn't find this save's player folders";
-                string inv = Path.Combine(players, "Player_" + code, "Inventory.json");
-                if (!File.Exists(inv)) return "Nothing saved for that player";
-                double age = (DateTime.UtcNow - File.GetLastWriteTimeUtc(inv)).TotalSeconds;
+                string file = Path.Combine(players, "Player_" + code, "Inventory.json");
+                if (!File.Exists(file)) return "Nothing saved for that player";
+                double age = (DateTime.UtcNow - File.GetLastWriteTimeUtc(file)).TotalSeconds;
                 // For example, a file written 3.2 s ago gives "Try again in 7 s".
                 if (age < SettleSeconds) return string.Format("They only just left. Try again in {0} s", Math.Ceiling(SettleSeconds - age));
                 var mine = PlayerSingleton<PlayerInventory>.Instance;
                 if (mine == null) return "Your inventory isn't ready";
 
-                string text = File.ReadAllText(inv);
+                string text = File.ReadAllText(file);
                 var items = ReadItems(text, out var lits, out _);
                 float cash = CashOf(lits, out int cashIndex);
                 if (items.Count == 0 && cash < 0.01f) {
@@ -541,7 +541,7 @@ namespace BiggerLobbies.Integrations
                 string backup = code + "_" + stamp + "_Inventory.json";
                 // A backup of their file is made before anything in it changes. Record later reads
                 // this backup as what they left with.
-                File.Copy(inv, Path.Combine(TakenDir, backup), true);
+                File.Copy(file, Path.Combine(TakenDir, backup), true);
                 string name = NameOf(steamId);
                 var record = new TakeRecord { Save = SaveKey(), SteamId = steamId, Name = name,
                     Utc = DateTime.UtcNow, Backup = backup };
@@ -573,7 +573,7 @@ namespace BiggerLobbies.Integrations
 
                     // their file is updated before the item is added, so a failed write moves nothing
                     replace[slot.Index] = empty;
-                    try { AutoSave.WriteAtomic(inv, Splice(text, lits, replace)); }
+                    try { AutoSave.WriteAtomic(file, Splice(text, lits, replace)); }
                     catch (Exception e) {
                         replace.Remove(slot.Index);
                         stopped = true;
@@ -603,7 +603,7 @@ namespace BiggerLobbies.Integrations
                 if (!stopped && cash >= 0.01f && cashIndex >= 0 && mine.cashInstance != null) {
                     replace[cashIndex] = MiniJson.Quote(CashRx.Replace(lits[cashIndex].Value, "\"CashBalance\":0.0", 1));
                     try {
-                        AutoSave.WriteAtomic(inv, Splice(text, lits, replace));
+                        AutoSave.WriteAtomic(file, Splice(text, lits, replace));
                         took.Add(string.Format("${0:N0} cash", cash));
                         record.Cash = cash;
                         cashTaken = cash;
@@ -854,7 +854,7 @@ namespace BiggerLobbies.Integrations
             }
             float cash = 0f;
             if (cashIndex >= 0 && inv.cashInstance != null)
-                cash = (float)(Math.Floor((double)(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f)) / 100);
+                cash = (float)(Math.Floor(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f) / 100);
 
             // If they rejoined or their file vanished during the wait, everything removed is
             // returned to the host and their file is left untouched.
@@ -1122,15 +1122,15 @@ namespace BiggerLobbies.Integrations
                 var players = PlayersFolder();
                 if (players == null) return;
                 string dir = Path.Combine(players, "Player_" + d.Id);
-                string inv = Path.Combine(dir, "Inventory.json");
-                if (!File.Exists(inv)) return;
+                string inventory = Path.Combine(dir, "Inventory.json");
+                if (!File.Exists(inventory)) return;
                 var rec = new LeftRecord { Save = SaveKey(), SteamId = d.Id, Name = d.Name, Utc = d.Utc };
                 // a take since they left has already changed their file: its backup is what they left with
                 var first = TakesSince(rec).FirstOrDefault();
                 string backup = first != null && first.Backup.Length > 0
                     ? Path.Combine(TakenDir, Path.GetFileName(first.Backup)) : "";
                 // With no take, or no readable backup, the current file is kept.
-                rec.Inventory = backup.Length > 0 && File.Exists(backup) ? File.ReadAllText(backup) : File.ReadAllText(inv);
+                rec.Inventory = backup.Length > 0 && File.Exists(backup) ? File.ReadAllText(backup) : File.ReadAllText(inventory);
                 string clothing = Path.Combine(dir, "Clothing.json");
                 rec.Clothing = File.Exists(clothing) ? File.ReadAllText(clothing) : "";
                 Directory.CreateDirectory(LeftDir(rec.Save));
@@ -1260,12 +1260,12 @@ namespace BiggerLobbies.Integrations
                 // With no takes to subtract, the kept text is used verbatim.
                 check.ExpectedInventory = replace.Count > 0 ? Splice(text, lits, replace) : text;
                 check.ExpectedClothing = left.Clothing;
-                string inv = Path.Combine(dir, "Inventory.json");
+                string inventory = Path.Combine(dir, "Inventory.json");
                 string clothing = Path.Combine(dir, "Clothing.json");
                 // A missing Inventory.json is compared as empty, so everything they left with
                 // shows as missing.
-                Diff(expected, File.Exists(inv)
-                    ? ParseItemsArray(File.ReadAllText(inv)).Select(l => l.Value).ToList() : new List<string>(), check, "");
+                Diff(expected, File.Exists(inventory)
+                    ? ParseItemsArray(File.ReadAllText(inventory)).Select(l => l.Value).ToList() : new List<string>(), check, "");
                 // Clothing is compared only when some was kept, and its differences are marked "
                 // (worn)".
                 if (left.Clothing.Length > 0)
@@ -1442,10 +1442,10 @@ namespace BiggerLobbies.Integrations
             public int Dropped(string id)
             {
                 // only this item's own decrease counts
-                try { var now = Slot.ItemInstance; if (now == null) return Before;
+                try { var item = Slot.ItemInstance; if (item == null) return Before;
                     // An emptied slot counts its whole earlier quantity. A slot now holding
                     // another item counts nothing.
-                    if (now.ID != id) return 0; return Math.Max(0, Before - now.Quantity); } catch { return 0; }
+                    if (item.ID != id) return 0; return Math.Max(0, Before - item.Quantity); } catch { return 0; }
             }
         }
 
@@ -1551,7 +1551,7 @@ namespace BiggerLobbies.Integrations
                     uint now = inv.GetAmountOfItem(kv.Key);
                     // The values are widened to long so a drop shows as negative instead of
                     // wrapping. For example, 3 now and 5 before gives -2.
-                    long gained = (long)now - (long)before[kv.Key];
+                    long gained = (long)now - before[kv.Key];
                     if (gained < kv.Value)
                         MelonLogger.Warning($"Took {kv.Value}x {kv.Key} from {name} but your inventory only "
                             + $"gained {Math.Max(0L, gained)}. Some may be missing: the original file is in "
