@@ -352,8 +352,8 @@ namespace BiggerLobbies.Integrations
             {
                 var script = scripts[i];
                 if (script == null) continue;
-                var (fullName, typeName) = Shim.TypeOf(script);
-                if (!fullName.StartsWith("ScheduleOne") && !fullName.StartsWith("Il2CppScheduleOne")) continue;
+                var (ns, typeName) = Shim.TypeOf(script);
+                if (!ns.StartsWith("ScheduleOne") && !ns.StartsWith("Il2CppScheduleOne")) continue;
                 if (KeepScripts.Contains(typeName)) continue;
                 UnityEngine.Object.DestroyImmediate(script);
             }
@@ -922,19 +922,18 @@ namespace BiggerLobbies.Integrations
                 // The status stretches across the top, inset 140 px from each side.
                 statusRt.sizeDelta = new Vector2(-280, FooterH - 12);
             }
-            var s = statusText.GetComponent<TextMeshProUGUI>();
-            s.text = "";
-            // 12 pt, the same value as LabelX.
-            s.fontSize = LabelX;
-            s.color = Muted;
-            s.richText = false;
-            s.alignment = (main && ui.Tabs.Count >= TabCount)
+            var status = statusText.GetComponent<TextMeshProUGUI>();
+            status.text = "";
+            status.fontSize = 12f;
+            status.color = Muted;
+            status.richText = false;
+            status.alignment = (main && ui.Tabs.Count >= TabCount)
                 ? TextAlignmentOptions.MidlineRight
                 : TextAlignmentOptions.Center;
-            s.enableWordWrapping = false;
-            s.overflowMode = TextOverflowModes.Ellipsis;
-            s.raycastTarget = false;
-            if (main) ui.Status = s; else ui.PickerStatus = s;
+            status.enableWordWrapping = false;
+            status.overflowMode = TextOverflowModes.Ellipsis;
+            status.raycastTarget = false;
+            if (main) ui.Status = status; else ui.PickerStatus = status;
 
         }
 
@@ -1003,29 +1002,28 @@ namespace BiggerLobbies.Integrations
                 // The page indices follow TabNames. Pages are filled in any order, but rows within
                 // a page appear in the order they are added.
                 var page = ui.Pages[2].transform; // Lobby tab: privacy, size, Discord
-                Section(ui, page, "Lobby", out var lobbyRow, first: true);
+                Section(ui, page, "Lobby", out _, first: true);
                 Spacer(ui, page);
                 var privacyRow = Row(ui, page, RowH);
                 Text(ui, privacyRow, "Who can join", LabelX, 180);
                 float px = ControlX;
-                foreach (var m in (LobbyPrivacy.Mode[])Enum.GetValues(typeof(LobbyPrivacy.Mode)))
+                foreach (var mode in (LobbyPrivacy.Mode[])Enum.GetValues(typeof(LobbyPrivacy.Mode)))
                 {
-                    var mode = m; // capture per iteration, not across the loop
-                    var b = Btn(ui, privacyRow, LobbyPrivacy.Label(m), px, 120, () =>
+                    var b = Btn(ui, privacyRow, LobbyPrivacy.Label(mode), px, 120, () =>
                     {
                         SetStatus(ui, LobbyPrivacy.Set(mode));
                         RefreshStatic(ui);
                     });
-                    ui.PrivacyButtons.Add((b, m));
+                    ui.PrivacyButtons.Add((b, mode));
                     px += 128;
                 }
                 ui.PrivacyHint = Hint(ui, page, "", ControlX);
                 // The normal slider covers 4 to 250. Sizes above that are set through the
                 // large-lobby slider on the Experimental tab.
-                ui.Size = SizeSlider(ui, page, "Lobby size", 4, 250, out ui.SizeValue);
+                ui.Size = SizeSlider(ui, page, "Lobby size", LobbySize.Min, LobbySize.NormalMax, out ui.SizeValue);
                 ui.SizeHint = Hint(ui, page, "", ControlX);
 
-                Section(ui, page, "Discord", out var discord, false);
+                Section(ui, page, "Discord", out _, false);
                 Hint(ui, page, "Shown under 'Playing Schedule I' on your Discord profile while the game runs", LabelX); // Hint opens its own row
                 Spacer(ui, page, 4f);
                 DiscordRow(ui, page, "Rich presence", () => DiscordPresence.Enabled, v => DiscordPresence.Enabled = v);
@@ -1037,7 +1035,7 @@ namespace BiggerLobbies.Integrations
 
             {
                 var page = ui.Pages[4].transform; // Experimental tab: large lobbies, other branches
-                Section(ui, page, "Large lobbies", out var exp, first: true);
+                Section(ui, page, "Large lobbies", out _, first: true);
                 Hint(ui, page, "Host more than 250 players, up to 748. Once your lobby is full, the invite button sends new players to an extra lobby that leads into the same game. Untested at this size: your connection and PC set the real limit. Turns off Other branches", LabelX); // hint owns its row
                 Spacer(ui, page);
                 var expRow = Row(ui, page, RowH);
@@ -1045,7 +1043,7 @@ namespace BiggerLobbies.Integrations
                 ui.LargeOff = Btn(ui, expRow, "Off", ControlX, 120, () => { SetStatus(ui, LobbySize.SetLarge(false)); RefreshStatic(ui); });
                 ui.LargeOn = Btn(ui, expRow, "On", ControlX + 128, 120, () => { SetStatus(ui, LobbySize.SetLarge(true)); RefreshStatic(ui); });
                 // The large slider starts at 250, so it continues from the end of the normal one.
-                ui.LargeSize = SizeSlider(ui, page, "Large lobby size", 250, 748, out ui.LargeValue);
+                ui.LargeSize = SizeSlider(ui, page, "Large lobby size", LobbySize.NormalMax, LobbySize.LargeMax, out ui.LargeValue);
                 ui.LargeHint = Hint(ui, page, "", ControlX);
                 Section(ui, page, "Other branches", out var other, false);
                 ui.BranchInvite = RightBtn(ui, other, "Invite (other branch)", 0, 220, () => SetStatus(ui, CrossBranchLobby.OpenInvite()));
@@ -1061,17 +1059,17 @@ namespace BiggerLobbies.Integrations
             {
                 var page = ui.Pages[0].transform; // Players tab
                 // Currently connected players. Kick and Ban act on the server.
-                ui.PlayersHeading = Section(ui, page, "In the game", out var headRow, first: true);
+                ui.PlayersHeading = Section(ui, page, "In the game", out _, first: true);
                 Hint(ui,page, "Kick lets them rejoin. Ban keeps them out for the ban length set on Access. Players with BiggerLobbies are told why", LabelX);
                 Spacer(ui, page, 4f);
                 ui.Players = Box(ui, page, card: true);
 
-                ui.DepartedHeading = Section(ui, page, "Left the game", out var goneRow, false);
+                ui.DepartedHeading = Section(ui, page, "Left the game", out _, false);
                 Hint(ui,page, "Saved players who aren't here and still carry items. Take items moves their items and cash to you", LabelX);
                 Spacer(ui, page, 4f);
                 ui.Departed = Box(ui, page, card: true);
 
-                ui.TakenHeading = Section(ui, page, "Taken items", out var takenRow, false);
+                ui.TakenHeading = Section(ui, page, "Taken items", out _, false);
                 Hint(ui,page, "What you took in this save. Give back returns what you still carry to their empty slots. Originals are backed up in UserData/BiggerLobbies/Taken", LabelX);
                 Spacer(ui, page, 4f);
                 ui.TakenList = Box(ui, page, card: true);
@@ -1103,7 +1101,7 @@ namespace BiggerLobbies.Integrations
                 ui.White = Box(ui, page, card: true);
 
                 // Crews are whitelist presets, not live lobby state.
-                ui.CrewsHeading = Section(ui, page, "Saved crews", out var crewHead, false);
+                ui.CrewsHeading = Section(ui, page, "Saved crews", out _, false);
                 Spacer(ui, page);
                 var namingRow = Row(ui, page, RowH);
                 Text(ui, namingRow, "Save whitelist as", LabelX, 180);
@@ -1130,9 +1128,8 @@ namespace BiggerLobbies.Integrations
                 var banLen = Row(ui, page, RowH);
                 Text(ui, banLen, "Ban length", LabelX, 180);
                 float bx = ControlX;
-                foreach (var (label, value) in BanLength.Options)
+                foreach (var (label, length) in BanLength.Options)
                 {
-                    var length = value;
                     var btn = Btn(ui, banLen, label, bx, 100, () =>
                     {
                         // This only picks the length for later bans; existing bans are left as
@@ -1141,7 +1138,7 @@ namespace BiggerLobbies.Integrations
                         SetStatus(ui, "New bans: " + label.ToLowerInvariant());
                         RefreshStatic(ui);
                     });
-                    ui.BanLenButtons.Add((btn, value));
+                    ui.BanLenButtons.Add((btn, length));
                     bx += 108;
                 }
                 var reasonRow = Row(ui, page, RowH);
@@ -1155,7 +1152,7 @@ namespace BiggerLobbies.Integrations
 
             {
                 var page = ui.Pages[3].transform; // Saving tab
-                Section(ui, page, "Autosave", out var autoHead, true);
+                Section(ui, page, "Autosave", out _, true);
                 Spacer(ui, page);
                 var worldRow = Row(ui, page, RowH);
                 Text(ui, worldRow, "World saves", LabelX, 180);
@@ -1181,16 +1178,16 @@ namespace BiggerLobbies.Integrations
 
         private static UnityEngine.UI.Slider SizeSlider(Ui ui, Transform parent, string text, int min, int max, out TextMeshProUGUI value)
         {
-            var obj = UnityEngine.Object.Instantiate(ui.SliderT, parent);
-            obj.name = text.Replace(" ", "");
-            var rt = obj.GetComponent<RectTransform>();
+            var go = UnityEngine.Object.Instantiate(ui.SliderT, parent);
+            go.name = text.Replace(" ", "");
+            var rt = go.GetComponent<RectTransform>();
             rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
             rt.pivot = new Vector2(0f, 1f);
             rt.sizeDelta = new Vector2(ui.RowW, RowH);
-            var label = obj.transform.Find("Label").GetComponent<TextMeshProUGUI>();
+            var label = go.transform.Find("Label").GetComponent<TextMeshProUGUI>();
             label.text = text;
             Place(label.GetComponent<RectTransform>(), LabelX, 180, FooterH);
-            var slider = obj.GetComponentInChildren<Slider>(true);
+            var slider = go.GetComponentInChildren<Slider>(true);
             Place(slider.GetComponent<RectTransform>(), ControlX, 376f, 20f);
             var val = slider.transform.Find("Value").GetComponent<TextMeshProUGUI>();
             var vrt = val.GetComponent<RectTransform>();
@@ -1206,14 +1203,13 @@ namespace BiggerLobbies.Integrations
             // Both size sliders start from the current lobby size, clamped into their own range.
             // Example: a size of 300 puts the normal slider at 250 and the large one at 300.
             slider.SetValueWithoutNotify(Math.Clamp(LobbySize.MaxPlayers, min, max));
-            var valueText = val;
             slider.onValueChanged.AddListener((float f) =>
             {
                 _pendingSize = Mathf.RoundToInt(f);
                 // Each move pushes the apply time 0.6 s later. A drag across many values therefore
                 // applies only the final one.
                 _applySizeAt = Time.unscaledTime + 0.6f;
-                valueText.text = _pendingSize.ToString();
+                val.text = _pendingSize.ToString();
             });
             value = val;
             return slider;
@@ -1253,8 +1249,8 @@ namespace BiggerLobbies.Integrations
             // redone when one of these settings changed.
             var privacy = LobbyPrivacy.Current;
             bool wl = Whitelist.Enabled;
-            bool worldAs = AutoSave.WorldEnabled;
-            bool playersAs = AutoSave.PlayersEnabled;
+            bool worldAutosave = AutoSave.WorldEnabled;
+            bool playersAutosave = AutoSave.PlayersEnabled;
             bool rich = DiscordPresence.Enabled;
             bool discordUp = DiscordPresence.Status == "Connected";
             bool showSave = DiscordPresence.ShowSaveName;
@@ -1265,7 +1261,7 @@ namespace BiggerLobbies.Integrations
             // One string covers every input to the highlights below. The buttons are recoloured
             // only when it changes. A null ban length adds an empty part, which keeps it distinct
             // from any set length.
-            string staticKey = $"{privacy}|{_banLength?.Ticks}|{wl}|{worldAs}|{playersAs}|{rich}|{discordUp}|{showSave}|{string.Join(",", flags)}|{other}|{large}";
+            string staticKey = $"{privacy}|{_banLength?.Ticks}|{wl}|{worldAutosave}|{playersAutosave}|{rich}|{discordUp}|{showSave}|{string.Join(",", flags)}|{other}|{large}";
             if (staticKey != ui.LastStaticKey)
             {
                 ui.LastStaticKey = staticKey;
@@ -1286,7 +1282,7 @@ namespace BiggerLobbies.Integrations
 
                 // Whitelist and saves: highlight each pair.
                 Highlight(ui.WlOff, !wl); Highlight(ui.WlOn, wl);
-                Highlight(ui.WorldOff, !worldAs); Highlight(ui.WorldOn, worldAs);
+                Highlight(ui.WorldOff, !worldAutosave); Highlight(ui.WorldOn, worldAutosave);
 
                 // Discord rows: highlight, and grey the details under rich presence when that is off.
                 for (int i = 0; i < ui.DiscordToggles.Count; i++)
@@ -1308,7 +1304,7 @@ namespace BiggerLobbies.Integrations
                         : "Connected")
                     : "Discord isn't running on this PC. It connects when it starts";
 
-                Highlight(ui.PlayersOff, !playersAs); Highlight(ui.PlayersOn, playersAs);
+                Highlight(ui.PlayersOff, !playersAutosave); Highlight(ui.PlayersOn, playersAutosave);
                 // Other branches can't be used together with large lobbies.
                 Highlight(ui.BranchOff, !other || large);
                 HighlightRisky(ui.BranchOn, other && !large);
@@ -1335,14 +1331,14 @@ namespace BiggerLobbies.Integrations
             {
                 ui.Size.SetValueWithoutNotify(LobbySize.MaxPlayers);
                 // Above 250 the normal slider still shows the size but can't be moved.
-                ui.Size.interactable = LobbySize.MaxPlayers <= 250; // above vanilla: shown, fixed this session
+                ui.Size.interactable = LobbySize.MaxPlayers <= LobbySize.NormalMax; // above vanilla: shown, fixed this session
                 ui.SizeValue.text = LobbySize.MaxPlayers.ToString();
                 // The large slider never shows less than 250, its own minimum.
-                ui.LargeSize.SetValueWithoutNotify(Math.Max(250, LobbySize.MaxPlayers));
-                ui.LargeValue.text = LobbySize.MaxPlayers > 250 ? LobbySize.MaxPlayers.ToString() : 250.ToString();
+                ui.LargeSize.SetValueWithoutNotify(Math.Max(LobbySize.NormalMax, LobbySize.MaxPlayers));
+                ui.LargeValue.text = LobbySize.MaxPlayers > LobbySize.NormalMax ? LobbySize.MaxPlayers.ToString() : LobbySize.NormalMax.ToString();
             }
             int lobbyMembers = HostLobby.MemberCount();
-            ui.SizeHint.text = LobbySize.MaxPlayers > 250
+            ui.SizeHint.text = LobbySize.MaxPlayers > LobbySize.NormalMax
                 ? $"Lobby size is {LobbySize.MaxPlayers}, set on the Experimental tab. This slider goes up to 250"
                 : HostLobby.TryGet(out _)
                     ? $"Applies now. Lowest is {LobbySize.LiveMin} with {lobbyMembers} in the lobby"
@@ -1580,7 +1576,7 @@ namespace BiggerLobbies.Integrations
                     {
                         // Their mod version, red when it's older than mine.
                         bool mismatch = ModHandshake.CompareToMine(helloState.Version) < 0;
-                        var tagText = Text(ui, row, "v" + helloState.Version, ui.RowW - 308 - 72, 64, mismatch ? Blocked : Muted, LabelX, plain: true);
+                        var tagText = Text(ui, row, "v" + helloState.Version, ui.RowW - 308 - 72, 64, mismatch ? Blocked : Muted, 12f, plain: true);
                         tagText.alignment = TextAlignmentOptions.MidlineRight;
                     }
                     var pingText = Text(ui, row, "", ui.RowW - 308, 72, Muted, 13);
@@ -1652,9 +1648,8 @@ namespace BiggerLobbies.Integrations
                     ago.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, hasCompare ? -2f : -10f);
                     if (hasCompare)
                     {
-                        var cmpText = Text(ui, row, DepartedPlayers.CompareLine(g.Compare), NameX, ui.RowW - NameX - LabelX, g.Compare.Matches ? Muted : Blocked, size: 11, plain: true);
-                        cmpText.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, -24);
-                        compareText = cmpText;
+                        compareText = Text(ui, row, DepartedPlayers.CompareLine(g.Compare), NameX, ui.RowW - NameX - LabelX, g.Compare.Matches ? Muted : Blocked, size: 11, plain: true);
+                        compareText.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, -24);
                     }
                     float x = 210;
                     // Example: nine items show six chips from x 210 in 34 px steps, then "+3" at x
@@ -1709,7 +1704,7 @@ namespace BiggerLobbies.Integrations
                     // that space.
                     float givePad = t.Record != null ? 120f : 0f; // reserve room for the Give back button
                     var summaryText = Text(ui, row, t.Summary, 198, ui.RowW - LabelX - 186 - 112 - givePad, Muted, 13, plain: true);
-                    WrapFit(summaryText, row, RowH, LabelX);
+                    WrapFit(summaryText, row, RowH, 12f);
                     var when = Text(ui, row, TakenAgo(t.Utc), ui.RowW - 104 - givePad, 96, Muted, 12);
                     when.alignment = TextAlignmentOptions.MidlineRight;
                     ui.TakenWhen.Add((when, t.Utc));
@@ -1757,9 +1752,8 @@ namespace BiggerLobbies.Integrations
                 ui.LastWhiteKey = whiteKey;
                 Clear(ui.White);
                 if (white.Count == 0) Empty(ui, ui.White, whiteOn ? "Nobody else can join until you add someone" : "Nobody added");
-                foreach (var p in white)
+                foreach (var entry in white)
                 {
-                    var entry = p;
                     string entryName = entry.Name.Length > 0 ? entry.Name : entry.SteamId.ToString();
                     var row = Row(ui, ui.White, RowH);
                     Avatar(row, entry.SteamId, DotFor(entry.SteamId));
@@ -1790,9 +1784,8 @@ namespace BiggerLobbies.Integrations
                 Clear(ui.Black);
                 ui.BanLeft.Clear();
                 if (black.Count == 0) Empty(ui, ui.Black, "Nobody banned");
-                foreach (var p in black)
+                foreach (var entry in black)
                 {
-                    var entry = p;
                     var row = Row(ui, ui.Black, RowH);
                     Avatar(row, entry.SteamId, Blocked);
                     string entryName = entry.Name.Length > 0 ? entry.Name : DepartedPlayers.NameOf(entry.SteamId);
@@ -1912,9 +1905,8 @@ namespace BiggerLobbies.Integrations
             // Hidden until a search matches nobody; FilterPicker shows it.
             missRow.gameObject.SetActive(false);
 
-            foreach (var f in friends)
+            foreach (var friend in friends)
             {
-                var friend = f;
                 var row = Row(ui, layout, RowH);
                 ui.PickerRows.Add((row.gameObject, friend.Name ?? ""));
                 bool alreadyAdded = Whitelist.Contains(friend.SteamId);
@@ -1925,8 +1917,7 @@ namespace BiggerLobbies.Integrations
                 var nameText = Text(ui, row, friend.Name ?? "", NameX, 300, plain: true);
                 if (friend.InThisGame) nameText.color = Playing;
                 else if (!friend.Online && !alreadyBanned) nameText.color = Muted;
-                var tag = friend.InThisGame ? "Playing Schedule I" : null;
-                if (tag != null) Text(ui, row, tag, 360, 180, Playing, 12);
+                if (friend.InThisGame) Text(ui, row, "Playing Schedule I", 360, 180, Playing, 12);
 
                 // A local must be definitely assigned before a lambda that reads it can capture
                 // it. So add is set to null here, and the click handler later sees the real
@@ -1982,18 +1973,18 @@ namespace BiggerLobbies.Integrations
         private static UnityEngine.UI.Slider SliderRow(Ui ui, Transform parent, string label, int min, int max, int value,
             out TextMeshProUGUI valueText, Action<int> onChange)
         {
-            var obj = UnityEngine.Object.Instantiate(ui.SliderT, parent);
-            obj.name = "Slider " + label;
-            var rt = obj.GetComponent<RectTransform>();
+            var go = UnityEngine.Object.Instantiate(ui.SliderT, parent);
+            go.name = "Slider " + label;
+            var rt = go.GetComponent<RectTransform>();
             rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
             rt.pivot = new Vector2(0f, 1f);
             rt.sizeDelta = new Vector2(ui.RowW, RowH);
 
-            var text = obj.transform.Find("Label").GetComponent<TextMeshProUGUI>();
+            var text = go.transform.Find("Label").GetComponent<TextMeshProUGUI>();
             text.text = label;
             Place(text.GetComponent<RectTransform>(), LabelX, 180, FooterH);
 
-            var slider = obj.GetComponentInChildren<Slider>(true);
+            var slider = go.GetComponentInChildren<Slider>(true);
             Place(slider.GetComponent<RectTransform>(), ControlX, 376f, 20f);
 
             var val = slider.transform.Find("Value").GetComponent<TextMeshProUGUI>();
@@ -2036,21 +2027,21 @@ namespace BiggerLobbies.Integrations
             if (sample != null) { img.sprite = sample.sprite; img.type = sample.type; img.pixelsPerUnitMultiplier = sample.pixelsPerUnitMultiplier; }
             img.color = new Color(0.07f, 0.07f, 0.07f, 0.85f);
 
-            var art = new GameObject("Text Area");
-            var artRt = art.AddComponent<RectTransform>();
-            artRt.SetParent(brt, false);
-            artRt.anchorMin = Vector2.zero;
-            artRt.anchorMax = Vector2.one;
-            artRt.offsetMin = new Vector2(LabelX, 4);
-            artRt.offsetMax = new Vector2(-12, -4);
+            var textArea = new GameObject("Text Area");
+            var textAreaRt = textArea.AddComponent<RectTransform>();
+            textAreaRt.SetParent(brt, false);
+            textAreaRt.anchorMin = Vector2.zero;
+            textAreaRt.anchorMax = Vector2.one;
+            textAreaRt.offsetMin = new Vector2(LabelX, 4);
+            textAreaRt.offsetMax = new Vector2(-12, -4);
             // Clips typed text to the area inside the box padding.
-            art.AddComponent<RectMask2D>();
+            textArea.AddComponent<RectMask2D>();
 
-            var placeholder = MakeText("Placeholder", hint, Muted, artRt);
-            var txt = MakeText("Text", "", Color.white, artRt);
+            var placeholder = MakeText("Placeholder", hint, Muted, textAreaRt);
+            var txt = MakeText("Text", "", Color.white, textAreaRt);
 
             var field = bg.AddComponent<TMP_InputField>();
-            field.textViewport = artRt;
+            field.textViewport = textAreaRt;
             field.textComponent = txt;
             field.placeholder = placeholder;
             field.fontAsset = txt.font;
