@@ -10,7 +10,6 @@ using ScheduleOne.Persistence;
 using Steamworks;
 using UnityEngine;
 using BiggerLobbies.Utils;
-using G = BiggerLobbies.Integrations.LobbyDedupePatches;
 
 namespace BiggerLobbies.Integrations
 {
@@ -220,12 +219,12 @@ namespace BiggerLobbies.Integrations
 
             if (LobbySize.LargeLobbies)
             {
-                int over = LobbySize.MaxPlayers - 250;
+                int over = LobbySize.MaxPlayers - LobbySize.SteamMax;
                 // Each extra lobby holds 249 players besides the host, so this rounds the overflow
                 // up to whole lobbies, capped at MaxExtras. With MaxPlayers 251 the overflow is 1,
                 // giving (1 + 248) / 249 = 1. With MaxPlayers 500 the overflow is 250, giving 498
                 // / 249 = 2. At 250 or below, no extra lobby is wanted.
-                int count = over <= 0 ? 0 : (over + 250 - 2) / 249;
+                int count = over <= 0 ? 0 : (over + LobbySize.SteamMax - 2) / (LobbySize.SteamMax - 1);
                 for (int i = 0; i < Math.Min(count, MaxExtras); i++)
                     wanted.Add(Application.version);
             }
@@ -330,7 +329,7 @@ namespace BiggerLobbies.Integrations
                 {
                     // An invisible lobby, so the extra does not show up as a lobby of its own. 250
                     // is the cap each extra is sized for above.
-                    call = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeInvisible, 250);
+                    call = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeInvisible, LobbySize.SteamMax);
                 }
                 catch (Exception ex)
                 {
@@ -518,10 +517,10 @@ namespace BiggerLobbies.Integrations
 
         private static void SendText(CSteamID lobby, string text)
         {
-            byte[] t = Encoding.ASCII.GetBytes(text);
-            byte[] wire = Shim.Bytes(t.Length + 1);
-            for (int n = 0; n < t.Length; n++)
-                wire[n] = t[n];
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            byte[] wire = Shim.Bytes(bytes.Length + 1);
+            for (int i = 0; i < bytes.Length; i++)
+                wire[i] = bytes[i];
 
             // Keeps the mirror postfix from copying this send.
             _noMirror++;
@@ -633,15 +632,15 @@ namespace BiggerLobbies.Integrations
 
             // Bit 1 of the Steam member state change is "entered". Only the time of entering is
             // recorded here.
-            if ((change & 1u) != 0)
+            if ((change & (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered) != 0)
             {
                 _enteredAt[user] = now;
                 return;
             }
 
-            // 6 covers "left" (2) and "disconnected" (4). Other changes, and members whose entry
+            // This covers "left" (2) and "disconnected" (4). Other changes, and members whose entry
             // was never seen, are ignored.
-            if ((change & 6u) == 0) return;
+            if ((change & ((uint)EChatMemberStateChange.k_EChatMemberStateChangeLeft | (uint)EChatMemberStateChange.k_EChatMemberStateChangeDisconnected)) == 0) return;
             if (!_enteredAt.TryGetValue(user, out float enteredAt)) return;
 
             _enteredAt.Remove(user);
@@ -710,7 +709,7 @@ namespace BiggerLobbies.Integrations
             var p = _current;
             // A failed answer carries no lobby id. While the game has no create of its own going,
             // the only unanswered create left to blame is our current one.
-            return p != null && !p.Done && G.GameCreateSince < 0 ? p : null;
+            return p != null && !p.Done && LobbyDedupePatches.GameCreateSince < 0 ? p : null;
         }
 
         [HarmonyPrefix]
@@ -727,8 +726,8 @@ namespace BiggerLobbies.Integrations
 
             // A failed answer is ours only if one of our creates can have failed; a successful one if it names a lobby of ours.
             // Anything else is left to the game
-            CrossBranchLobby.OurCall own = failed ? FailedCall() : null;
-            bool accept = failed ? own != null : IsOurs(id, false);
+            OurCall failedCall = failed ? FailedCall() : null;
+            bool accept = failed ? failedCall != null : IsOurs(id, false);
 
             // Returning false in these prefixes skips the game's own handler for our lobbies. The
             // Priority.Last postfixes below still run and clear Handling.
@@ -740,8 +739,8 @@ namespace BiggerLobbies.Integrations
             {
                 // A failed create that was already abandoned is only dropped. It sets no retry
                 // time, because Update set one when it abandoned it.
-                bool mine = own == _current;
-                RemoveCall(own);
+                bool mine = failedCall == _current;
+                RemoveCall(failedCall);
                 if (!mine) { Log(() => "an abandoned create failed"); return false; }
 
                 _retryAt = Time.realtimeSinceStartup + RetryAfter;
@@ -783,7 +782,7 @@ namespace BiggerLobbies.Integrations
             try
             {
                 ulong user = result.m_ulSteamIDUserChanged;
-                bool joined = (result.m_rgfChatMemberStateChange & 1u) != 0;
+                bool joined = (result.m_rgfChatMemberStateChange & (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered) != 0;
 
                 BiggerLobbies.Utils.Log.Info($"Extra lobby {extra.Id}: {DepartedPlayers.NameOf(user)} ({user}) {(joined ? "joined" : "left")}");
                 ApplyLimits();
@@ -899,7 +898,7 @@ namespace BiggerLobbies.Integrations
                     // offset differs.
                     int reason = System.Runtime.InteropServices.Marshal.ReadInt32(wire, 0);
                     c.Id = (ulong)System.Runtime.InteropServices.Marshal.ReadInt64(wire, off);
-                    c.Failed = reason != 1 /* k_EResultOK */ || c.Id == 0;
+                    c.Failed = reason != (int)EResult.k_EResultOK || c.Id == 0;
                     return;
                 }
             }
@@ -922,14 +921,14 @@ namespace BiggerLobbies.Integrations
                     return c;
 
             var p = _current;
-            if (p == null || p.Done || G.GameCreateSince >= 0) return null;
+            if (p == null || p.Done || LobbyDedupePatches.GameCreateSince >= 0) return null;
 
             try
             {
-                var own = HostLobby.Service();
+                var service = HostLobby.Service();
 
                 // The lobby the game itself is in is never one of ours
-                if (own != null && own._lobbySteamID.m_SteamID == id) return null;
+                if (service != null && service._lobbySteamID.m_SteamID == id) return null;
 
                 // On entering, the current create can only claim a lobby the local user owns. Any
                 // other lobby the game enters is left to the game.
@@ -981,7 +980,7 @@ namespace BiggerLobbies.Integrations
                 ApplyLimits();
 
                 BiggerLobbies.Utils.Log.Info(extra.Version == Application.version
-                    ? $"Overflow lobby {id} open for players past the first {250}"
+                    ? $"Overflow lobby {id} open for players past the first {LobbySize.SteamMax}"
                     : $"Cross-branch lobby {id} open for players on {extra.Version}");
             }
             catch (Exception ex)
@@ -1001,9 +1000,9 @@ namespace BiggerLobbies.Integrations
                 {
                     // A key missing on the main lobby is copied as empty, so a stale value on the
                     // extra is cleared.
-                    string mine = SteamMatchmaking.GetLobbyData(main, key) ?? "";
-                    if (SteamMatchmaking.GetLobbyData(lobby, key) != mine)
-                        SteamMatchmaking.SetLobbyData(lobby, key, mine);
+                    string mainValue = SteamMatchmaking.GetLobbyData(main, key) ?? "";
+                    if (SteamMatchmaking.GetLobbyData(lobby, key) != mainValue)
+                        SteamMatchmaking.SetLobbyData(lobby, key, mainValue);
                 }
 
                 if (SteamMatchmaking.GetLobbyData(lobby, "version") != e.Version)
@@ -1149,10 +1148,10 @@ namespace BiggerLobbies.Integrations
         /// <summary>Large-lobby counterpart of <see cref="StatusLine"/>: total players and the extra lobbies open</summary>
         public static string LargeStatusLine()
         {
-            if (!LobbySize.LargeLobbies) return $"Off. Lobby size goes up to {250}";
+            if (!LobbySize.LargeLobbies) return $"Off. Lobby size goes up to {LobbySize.NormalMax}";
 
             if (!HostLobby.TryGet(out CSteamID main))
-                return $"Extra lobbies open when you host with more than {250} places";
+                return $"Extra lobbies open when you host with more than {LobbySize.SteamMax} places";
 
             // The host is taken out of the main lobby's count and added back as +1 below.
             // ExtraMembers already leaves the host out.
@@ -1164,11 +1163,11 @@ namespace BiggerLobbies.Integrations
                 if (e.Draining) closing++; else open++;
             }
 
-            string twins = _extras.Count == 0
-                ? (LobbySize.MaxPlayers > 250 ? "opening an extra lobby..." : "no extra lobby needed")
+            string extras = _extras.Count == 0
+                ? (LobbySize.MaxPlayers > LobbySize.SteamMax ? "opening an extra lobby..." : "no extra lobby needed")
                 : $"{open} extra {(open == 1 ? "lobby" : "lobbies")} open" + (closing > 0 ? $", {closing} closing" : "");
 
-            return $"{total + 1} of {LobbySize.MaxPlayers} players, {twins}";
+            return $"{total + 1} of {LobbySize.MaxPlayers} players, {extras}";
         }
     }
 }

@@ -79,10 +79,10 @@ namespace BiggerLobbies.Integrations
             bool ok = SteamMatchmaking.SetLobbyData(sid, "version", to);
             // Read back so the flag flips only when the lobby really advertises the requested
             // value, which keeps Active in line with Steam.
-            string now = SteamMatchmaking.GetLobbyData(sid, "version");
-            if (!ok || now != to)
+            string actual = SteamMatchmaking.GetLobbyData(sid, "version");
+            if (!ok || actual != to)
             {
-                MelonLogger.Warning($"Cross-branch test: Steam didn't take the change (asked for '{to}', lobby says '{now}')");
+                MelonLogger.Warning($"Cross-branch test: Steam didn't take the change (asked for '{to}', lobby says '{actual}')");
                 return;
             }
             _advertisingOther = on;

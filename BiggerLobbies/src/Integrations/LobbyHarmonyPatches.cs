@@ -69,12 +69,12 @@ namespace BiggerLobbies.Integrations
         {
             CSteamID[] old = svc._players;
             // 250 is a floor: a larger array is kept as is and nothing is ever shrunk.
-            if (old != null && old.Length >= 250)
+            if (old != null && old.Length >= LobbySize.SteamMax)
             {
                 return;
             }
 
-            CSteamID[] grown = Shim.SteamIds(250);
+            CSteamID[] grown = Shim.SteamIds(LobbySize.SteamMax);
             if (old != null)
             {
                 // Existing entries keep their indices; the new tail holds default (zero)
@@ -245,7 +245,7 @@ namespace BiggerLobbies.Integrations
             Transform templateSlot = container.GetChild(1);
 
             // Clone the template slot until there is one per seat Steam allows for this lobby size
-            for (int _ = oldSlotCount; _ < LobbySize.SteamLimit(LobbySize.MaxPlayers); _++)
+            for (int i = oldSlotCount; i < LobbySize.SteamLimit(LobbySize.MaxPlayers); i++)
             {
                 // Counting starts from the slots already present, so once the grid holds enough, a
                 // repeat call adds none.
@@ -259,13 +259,13 @@ namespace BiggerLobbies.Integrations
             LobbySize.RememberGrid(grid);
 
             // Update the reference array
-            int newPlayerCount = container.childCount - 1;
+            int slotCount = container.childCount - 1;
             // Rebuilt from every child after the title in sibling order, so PlayerSlots[k] is
             // child k + 1.
-            RectTransform[] newArray = Shim.Rects(newPlayerCount);
+            RectTransform[] rects = Shim.Rects(slotCount);
             for (int i = 1; i < container.childCount; i++)
-                newArray[i - 1] = container.GetChild(i).GetComponent<RectTransform>();
-            ui.PlayerSlots = newArray;
+                rects[i - 1] = container.GetChild(i).GetComponent<RectTransform>();
+            ui.PlayerSlots = rects;
 
             // Change the title to signal the increased player count
             UpdateTitle(ui);
@@ -321,18 +321,18 @@ namespace BiggerLobbies.Integrations
             try
             {
                 // Start at zero so the title is still written when the fitting below throws.
-                int shown = 0, hidden = 0, fake = 0;
+                int hidden = 0, shown = 0, squeezed = 0;
                 try
                 {
                     RectTransform[] slots = __instance.PlayerSlots;
                     if (LobbySize.FakePlayers > 0)
                     {
                         int before = CountActive(slots);
-                        hidden = LobbySize.ShowFakePlayers(slots);
-                        // Example: hidden 5 with 3 slots newly activated gives fake 2.
-                        fake = hidden - (CountActive(slots) - before);
+                        shown = LobbySize.ShowFakePlayers(slots);
+                        // Example: shown 5 with 3 slots newly activated gives squeezed 2.
+                        squeezed = shown - (CountActive(slots) - before);
                     }
-                    shown = LobbySize.FitRow(slots) + fake;
+                    hidden = LobbySize.FitRow(slots) + squeezed;
                 }
                 catch (Exception e)
                 {
@@ -340,7 +340,7 @@ namespace BiggerLobbies.Integrations
                     MelonLogger.Error($"Failed to fit lobby row: {e}");
                 }
 
-                UpdateTitle(__instance, shown, hidden);
+                UpdateTitle(__instance, hidden, shown);
             }
             catch (Exception e)
             {

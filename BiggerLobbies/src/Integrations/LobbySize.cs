@@ -37,7 +37,7 @@ public static class LobbySize
     static MelonPreferences_Entry<int> _entry;   // MaxPlayers
     static MelonPreferences_Entry<int> _fake;    // DebugFakePlayers
     static MelonPreferences_Entry<bool> _large;  // ExperimentalLargeLobbies
-    public static int MaxPlayers { get; private set; } = 20;
+    public static int MaxPlayers { get; private set; } = Tested;
     /// <summary>
     /// The starting value of -1 makes the first transport check always log.
     /// </summary>
@@ -194,16 +194,15 @@ public static class LobbySize
 
         // The transport limit is set even when not hosting, so the new size holds when a lobby is
         // created later. Unlike EnsureTransportCapacity, this path can also lower it.
-        var transportNote = SetSteamLimit(n);
+        var transportNote = SetTransportLimit(n);
         LobbyHarmonyPatches.RefreshLobbyScreen();
-        var summary = $"Lobby size changed from {old} to {n} while running: {lobbyNote}; {transportNote}";
-        Log.Info(summary);
+        Log.Info($"Lobby size changed from {old} to {n} while running: {lobbyNote}; {transportNote}");
         return HostLobby.TryGet(out _)
             ? $"Lobby size set to {n}. {lobbyNote}"
             : $"Lobby size set to {n}. It applies when you host";
     }
 
-    static string SetSteamLimit(Int32 n)
+    static string SetTransportLimit(Int32 n)
     {
         try
         {
@@ -302,16 +301,16 @@ public static class LobbySize
             // The layout is rebuilt first so that child 0's anchoredPosition is its laid-out
             // position.
             LayoutRebuilder.ForceRebuildLayoutImmediate(rt);
-            var rowAnchor = _grid.transform.GetChild(0).GetComponent<RectTransform>();
-            if (rowAnchor == null) return;
+            var invite = _grid.transform.GetChild(0).GetComponent<RectTransform>();
+            if (invite == null) return;
 
-            _invite = rowAnchor;
-            var pos0 = rowAnchor.anchoredPosition;
-            var rowHad = rowAnchor.GetComponent<LayoutElement>();
+            _invite = invite;
+            var pos0 = invite.anchoredPosition;
+            var existing = invite.GetComponent<LayoutElement>();
             // Like the line below, this is recorded only on first apply, so re-applying doesn't
             // overwrite the original state with the mod's own changes.
-            if (!_tableApplied) _inviteAddedLayoutElement = (rowHad == null);
-            var layout = rowHad != null ? rowHad : rowAnchor.gameObject.AddComponent<LayoutElement>();
+            if (!_tableApplied) _inviteAddedLayoutElement = (existing == null);
+            var layout = existing != null ? existing : invite.gameObject.AddComponent<LayoutElement>();
             if (!_tableApplied) _inviteHadIgnoreLayout = layout.ignoreLayout;
             layout.ignoreLayout = true;
 
@@ -320,7 +319,7 @@ public static class LobbySize
             // ignores it, so pos0 is where it was moved to already.
             var offset = -(_cellX + _origSpacingX);
             var x = pos0.x - offset;
-            if (!_tableApplied) rowAnchor.anchoredPosition = new Vector2(x, pos0.y);
+            if (!_tableApplied) invite.anchoredPosition = new Vector2(x, pos0.y);
             LayoutRebuilder.ForceRebuildLayoutImmediate(rt);
         }
         catch (Exception e) { MelonLogger.Warning("Couldn't move the invite button out of the table: " + e.Message); }
