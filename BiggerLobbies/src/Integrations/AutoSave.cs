@@ -13,7 +13,6 @@ using ScheduleOne.Persistence;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using BiggerLobbies.Utils;
-using M = BiggerLobbies.Utils.Shim;
 
 namespace BiggerLobbies.Integrations
 {
@@ -150,7 +149,7 @@ namespace BiggerLobbies.Integrations
             // Written to a .tmp beside the target and moved over it, so the target is never left
             // half-written. On failure the temp is removed and the exception rethrown.
             string tmp = path + ".tmp";
-            try { File.WriteAllText(tmp, text); M.MoveOverwrite(tmp, path); }
+            try { File.WriteAllText(tmp, text); Shim.MoveOverwrite(tmp, path); }
             catch { try { File.Delete(tmp); } catch { } throw; }
         }
 
@@ -167,7 +166,7 @@ namespace BiggerLobbies.Integrations
             {
                 if (!Hosting()) return null;
                 var save = Singleton<SaveManager>.Instance;
-                return save == null ? (float?)null : save.SecondsSinceLastSave;
+                return save == null ? null : save.SecondsSinceLastSave;
             }
             catch { return null; }
         }

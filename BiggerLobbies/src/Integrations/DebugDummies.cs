@@ -129,11 +129,11 @@ public static class DebugDummies
                 var go = _dummies[placed];
                 // A destroyed entry still keeps its position on the ring.
                 if (go == null) continue;
-                float a = j / (float)slots * (Single)Math.PI * 2f + dir * t * 0.25f / (1f + ring * 0.3f);
-                var p = _centre + new Vector3(Mathf.Cos(a) * radius, 0f, Mathf.Sin(a) * radius);
+                float angle = j / (float)slots * (Single)Math.PI * 2f + dir * t * 0.25f / (1f + ring * 0.3f);
+                var pos = _centre + new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
                 // Each dummy faces along the tangent, in the direction its ring turns.
-                var face = new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a)) * dir;
-                go.transform.SetPositionAndRotation(p, Quaternion.LookRotation(face, Vector3.up));
+                var face = new Vector3(-Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * dir;
+                go.transform.SetPositionAndRotation(pos, Quaternion.LookRotation(face, Vector3.up));
             }
             ring++;
         }

@@ -74,10 +74,10 @@ namespace BiggerLobbies.Integrations
         private static class MinPassPatch
         {
             /// <summary>
-            /// Keyed by Unity instance id. Sent counts minutes since the pot's last push, and
-            /// ArmedAt is the real time of its last tick, used only for pruning.
+            /// Keyed by Unity instance id. Count is the minutes since the pot's last push, and
+            /// LastTick is the real time of its last tick, used only for pruning.
             /// </summary>
-            private static readonly Dictionary<int, (int Sent, float ArmedAt)> Ticks = new();
+            private static readonly Dictionary<int, (int Count, float LastTick)> Ticks = new();
             private static float _nextPrune;
             // Entries of pots that stopped ticking (destroyed or unloaded) are dropped once they
             // haven't been touched for this long.
@@ -94,13 +94,13 @@ namespace BiggerLobbies.Integrations
                 {
                     float now = Time.realtimeSinceStartup;
                     // Runs at most once per PruneEvery, on the first tick after the deadline.
-                    // Every tick refreshes ArmedAt, so a pot that still ticks is never pruned.
+                    // Every tick refreshes LastTick, so a pot that still ticks is never pruned.
                     if (now >= _nextPrune)
                     {
                         _nextPrune = now + PruneEvery;
                         var stale = new List<int>();
-                        foreach (KeyValuePair<int, (int Sent, float ArmedAt)> kv in Ticks)
-                            if (now - kv.Value.ArmedAt > PruneEvery) stale.Add(kv.Key);
+                        foreach (KeyValuePair<int, (int Count, float LastTick)> kv in Ticks)
+                            if (now - kv.Value.LastTick > PruneEvery) stale.Add(kv.Key);
                         foreach (int k in stale) Ticks.Remove(k);
                     }
 
@@ -108,11 +108,11 @@ namespace BiggerLobbies.Integrations
                     // A missing key gives the default (0, 0), so a new pot's first tick counts as
                     // 1.
                     Ticks.TryGetValue(key, out var t);
-                    int v = t.Sent + 1;
+                    int next = t.Count + 1;
                     // Below the interval only the count moves. With every = 30 and id 10, the
                     // count restarts at 10 % 7 = 3, so the next push comes 27 minutes later.
                     // Clearing the sign bit keeps remainders for negative ids between 0 and 6.
-                    if (v < every) { Ticks[key] = (v, now); return; }
+                    if (next < every) { Ticks[key] = (next, now); return; }
                     // Restart the count at a small offset taken from the id, so pots don't all
                     // resync on the same minute.
                     Ticks[key] = ((key & int.MaxValue) % 7, now);

@@ -153,7 +153,7 @@ namespace BiggerLobbies.Integrations
                     if (conn == null || conn.IsLocalClient)
                         return "Couldn't ban " + r.Name + ": no verified Steam ID";
                     // No ID verified, but the seat can still be removed: a kick is never blocked.
-                    KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", 1.5f, true);
+                    KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", KickNotice.DisconnectDelay, true);
                     Utils.Log.Info("Couldn't ban " + r.Name + "; kicked instead");
                     return "Couldn't ban " + r.Name + ": no verified Steam ID. Kicked them instead";
                 }
@@ -161,7 +161,7 @@ namespace BiggerLobbies.Integrations
                 // The row is the host's own connection, so there is nothing to do and no message.
                 if (conn.IsLocalClient) return "";
                 // Tell the peer first, so the kick doesn't read as a crash.
-                KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", 1.5f, true);
+                KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", KickNotice.DisconnectDelay, true);
                 Utils.Log.Info("Kicked " + r.Name + (r.SteamId != 0 ? " (" + r.SteamId + ")" : ""));
                 return "Kicked " + r.Name + ". They can rejoin unless you ban them";
             }
@@ -178,16 +178,16 @@ namespace BiggerLobbies.Integrations
                 if (id == 0 || !FishNet.InstanceFinder.IsServer) return;
                 // No player matched: fall back to the connection recorded for this ID.
                 int n = DisconnectWhere(peer => peer == id, KickNotice.Kind.Ban, "banned", length, reason);
-                int convicted = 0;
+                int clientId = 0;
                 NetworkConnection conn = null;
                 // The fallback only runs when DisconnectWhere dropped no one, and only for an
                 // active remote connection still in the server's clients.
-                if (n == 0 && SteamIdentity.TryGetClientId(id, out convicted)
-                    && (Clients()?.TryGetValue(convicted, out conn) ?? false)
+                if (n == 0 && SteamIdentity.TryGetClientId(id, out clientId)
+                    && (Clients()?.TryGetValue(clientId, out conn) ?? false)
                     && conn != null && !conn.IsLocalClient && conn.IsActive)
                 {
-                    KickNotice.Remove(conn, id, KickNotice.Kind.Ban, length, reason, 1.5f, true);
-                    Utils.Log.Info("Disconnected connection " + convicted + " (" + id + "): banned");
+                    KickNotice.Remove(conn, id, KickNotice.Kind.Ban, length, reason, KickNotice.DisconnectDelay, true);
+                    Utils.Log.Info("Disconnected connection " + clientId + " (" + id + "): banned");
                 }
             }
             catch (Exception ex) { MelonLogger.Warning("Couldn't disconnect banned player: " + ex.Message); }
@@ -241,7 +241,7 @@ namespace BiggerLobbies.Integrations
                     ulong id = IdOf(conn);
                     if ((id == 0 || id == self) ? false : match(id))
                     {
-                        KickNotice.Remove(conn, id, kind, length, reason, 1.5f, true);
+                        KickNotice.Remove(conn, id, kind, length, reason, KickNotice.DisconnectDelay, true);
                         Utils.Log.Info("Disconnected " + Friends.NameOf(id) + " (" + id + "): " + why);
                         hit++;
                     }
@@ -275,8 +275,8 @@ namespace BiggerLobbies.Integrations
             {
                 // Steam ID to socket connection ID, then to the Steam connection handle. A miss at
                 // either step means the peer isn't a Steam connection here.
-                if (!server._steamIds.First.TryGetValue(new CSteamID(sid), out int conn)) return -1;
-                if (!server._steamConnections.Second.TryGetValue(conn, out var steamConn)) return -1;
+                if (!server._steamIds.First.TryGetValue(new CSteamID(sid), out int connectionId)) return -1;
+                if (!server._steamConnections.Second.TryGetValue(connectionId, out var steamConn)) return -1;
                 var status = new SteamNetConnectionRealTimeStatus_t { reserved = Utils.Shim.UInts(16) };
                 var lanes = new SteamNetConnectionRealTimeLaneStatus_t { reserved = Utils.Shim.UInts(10) };
                 // Zero lanes are requested, so only the connection-wide status, which holds the
