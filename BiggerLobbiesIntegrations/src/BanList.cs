@@ -106,9 +106,9 @@ namespace BiggerLobbies.Integrations
         {
             List<Entry> parsed = new List<Entry>();
             if (string.IsNullOrWhiteSpace(raw)) return parsed;
-            foreach (string id in raw.Split(','))
+            foreach (string piece in raw.Split(','))
             {
-                string e = id.Trim();
+                string e = piece.Trim();
                 // Only the leading run of digits is the ID; whatever follows is the name, reason
                 // and end time.
                 int n = 0;
@@ -122,7 +122,7 @@ namespace BiggerLobbies.Integrations
                 }
                 string rest = e.Substring(n).Trim();
                 DateTime? until = null;
-                string until_text = null;
+                string untilText = null;
                 // The last "until " is taken, and only at the start or after a space or ')', so a
                 // word that merely ends in "until" doesn't split the entry. Clean and CleanReason
                 // keep the marker out of saved names and reasons.
@@ -130,18 +130,18 @@ namespace BiggerLobbies.Integrations
                 if (u >= 0 && (u == 0 || rest[u - 1] == ' ' || rest[u - 1] == ')'))
                 {
                     // 6 is the length of "until ".
-                    until_text = rest.Substring(u + 6);
+                    untilText = rest.Substring(u + 6);
                     rest = rest.Substring(0, u);
                 }
-                if (until_text != null)
+                if (untilText != null)
                 {
                     // A time without a zone is read as UTC. One with an offset is converted, so
                     // 12:00 at +02:00 becomes 10:00 UTC.
-                    if (DateTime.TryParse(until_text.Trim(), System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime unti))
-                        until = DateTime.SpecifyKind(unti, DateTimeKind.Utc);
+                    if (DateTime.TryParse(untilText.Trim(), System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime untilUtc))
+                        until = DateTime.SpecifyKind(untilUtc, DateTimeKind.Utc);
                     else
-                        MelonLogger.Warning($"Banned players: couldn't read the end time '{until_text.Trim()}' for {steamId}; treating the ban as permanent");
+                        MelonLogger.Warning($"Banned players: couldn't read the end time '{untilText.Trim()}' for {steamId}; treating the ban as permanent");
                 }
                 string reason = "";
                 rest = rest.Trim();
@@ -256,7 +256,7 @@ namespace BiggerLobbies.Integrations
         public static bool IsConnected(ulong steamId)
         {
             if (steamId == 0) return false;
-            if (SteamIdentity.TryGetClientId(steamId, out int connected)) return true;
+            if (SteamIdentity.TryGetClientId(steamId, out _)) return true;
 
             Il2CppSystem.Collections.Generic.Dictionary<int, Il2CppFishNet.Connection.NetworkConnection> clients = null;
             try { clients = Il2CppFishNet.InstanceFinder.ServerManager?.Clients; } catch { }
@@ -307,11 +307,11 @@ namespace BiggerLobbies.Integrations
                 Log.Info($"Refused {(entry.Name.Length > 0 ? entry.Name + " " : "")}({steamId}): banned, {Remaining(entry).ToLowerInvariant()}");
             }
             // Null for a permanent ban.
-            TimeSpan? left = entry.Until is DateTime end ? end - DateTime.UtcNow : (TimeSpan?)null;
+            TimeSpan? left = entry.Until is DateTime end ? end - DateTime.UtcNow : null;
             KickNotice.Remove(conn,
                 confirmed ? steamId : 0UL,
                 KickNotice.Kind.Ban, left, entry.Reason,
-                delay: conn.Authenticated ? 1.5f : 0.5f);
+                delay: conn.Authenticated ? KickNotice.DisconnectDelay : KickNotice.QuickDelay);
             return true;
         }
 
@@ -352,9 +352,9 @@ namespace BiggerLobbies.Integrations
         private static readonly Dictionary<ulong, float> _lastRefusedLog = new Dictionary<ulong, float>();
         public static void Unban(ulong id)
         {
-            int before = _bans.RemoveAll(b => b.SteamId == id);
+            int removed = _bans.RemoveAll(b => b.SteamId == id);
             // Nothing is saved or logged when the ID wasn't banned.
-            if (before == 0) return;
+            if (removed == 0) return;
             Store();
             Log.Info($"Unbanned {id}");
         }

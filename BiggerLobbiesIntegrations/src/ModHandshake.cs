@@ -72,8 +72,8 @@ public static class ModHandshake
         if (name.IndexOf("hud", StringComparison.OrdinalIgnoreCase) >= 0) return true;
         // Read on every call, so edits apply at the next comparison. Empty entries from ",," or a
         // trailing comma match nothing.
-        var extra = _ignored?.Value ?? "";
-        return extra.Split(',').Any(n => n.Trim().Length > 0 && string.Equals(n.Trim(), name, StringComparison.OrdinalIgnoreCase));
+        var ignoredNames = _ignored?.Value ?? "";
+        return ignoredNames.Split(',').Any(n => n.Trim().Length > 0 && string.Equals(n.Trim(), name, StringComparison.OrdinalIgnoreCase));
     }
 
     // ----- compare two dotted versions numerically: "2.2.0" < "2.3.0" < "2.10.0" ------------------

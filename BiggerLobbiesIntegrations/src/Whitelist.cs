@@ -126,7 +126,7 @@ namespace BiggerLobbies.Integrations
             }
             // An unconfirmed login sends 0, so the notice carries no ID.
             KickNotice.Remove(conn, confirmed ? steamId : 0UL, KickNotice.Kind.Whitelist,
-                delay: conn.Authenticated ? 1.5f : 0.5f);
+                delay: conn.Authenticated ? KickNotice.DisconnectDelay : KickNotice.QuickDelay);
             return true;
         }
         #endregion
