@@ -90,31 +90,31 @@ public static class DepartedPlayers
     /// </summary>
     private static string SaveKey()
     {
-        long c = CreatedTicks();
+        long created = CreatedTicks();
         // The key is "<folder>_<ticks>", or the bare folder name when no creation time is known.
-        return c > 0 ? SaveName() + "_" + c.ToString() : SaveName();
+        return created > 0 ? SaveName() + "_" + created : SaveName();
     }
 
     // Take logs written before the key above were just the folder name.
     private static bool InThisSave(string recSave, DateTime utc)
     {
         if (recSave == SaveKey()) return true;
-        string n = SaveName();
-        long c = CreatedTicks();
-        // Keys whose creation ticks differ by up to TimesCovered still count. Example: ticks
+        string name = SaveName();
+        long created = CreatedTicks();
+        // Keys whose creation ticks differ by up to CreatedTicksTolerance still count. Example: ticks
         // 1000000000 and 1030000000 differ by 3 s and match.
-        if (c > 0 && recSave.StartsWith(n + "_", StringComparison.Ordinal) &&
-            long.TryParse(recSave[(n.Length + 1)..], out long r) && Math.Abs(r - c) <= TimesCovered)
+        if (created > 0 && recSave.StartsWith(name + "_", StringComparison.Ordinal) &&
+            long.TryParse(recSave[(name.Length + 1)..], out long ticks) && Math.Abs(ticks - created) <= CreatedTicksTolerance)
             return true;
-        if (recSave != n) return false;   // a deleted save's record must never read as this one's
-        if (c <= 0) return true;          // no loaded save to compare against, so keep old behaviour
+        if (recSave != name) return false;   // a deleted save's record must never read as this one's
+        if (created <= 0) return true;       // no loaded save to compare against, so keep old behaviour
         // Start of the save to now, pushed back fourteen hours at the start so a timezone change
         // between the save being made and the record being written can't get in the way.
-        DateTime start = new DateTime(c, DateTimeKind.Local).ToUniversalTime();
+        DateTime start = new DateTime(created, DateTimeKind.Local).ToUniversalTime();
         return utc >= start - TimeSpan.FromHours(14);
     }
 
-    private const long TimesCovered = 50000000; // five seconds of ticks
+    private const long CreatedTicksTolerance = 50000000; // five seconds of ticks
 
     private static string TakenDir => Path.Combine(MelonEnvironment.UserDataDirectory, "BiggerLobbies", "Taken");
     private static string NamesFile => Path.Combine(MelonEnvironment.UserDataDirectory, "BiggerLobbies", "PlayerNames.tsv");
@@ -342,9 +342,9 @@ public static class DepartedPlayers
         try
         {
             var load = Singleton<LoadManager>.Instance;
-            string? game = load?.LoadedGameFolderPath;
-            if (string.IsNullOrEmpty(game)) return null;
-            string dir = Path.Combine(game, "Players");
+            string? saveFolder = load?.LoadedGameFolderPath;
+            if (string.IsNullOrEmpty(saveFolder)) return null;
+            string dir = Path.Combine(saveFolder, "Players");
             return Directory.Exists(dir) ? dir : null;
         }
         catch { return null; }
@@ -521,51 +521,51 @@ public static class DepartedPlayers
         if (at < 0) return list;
         at = s.IndexOf('[', at);
         if (at < 0) return list;
-        int c = at + 1;
-        while (c < s.Length)
+        int i = at + 1;
+        while (i < s.Length)
         {
-            char ch = s[c];
+            char ch = s[i];
             // A ']' outside a string ends the array. Strings are read whole, so a bracket inside
             // an item doesn't end it.
             if (ch == ']') break;
             // Entries are JSON strings that each hold an item's own JSON. Anything between them is
             // skipped.
-            if (ch != '"') { c++; continue; }
-            int start = c;
+            if (ch != '"') { i++; continue; }
+            int start = i;
             var b = new StringBuilder();
-            c++;
-            while (c < s.Length && s[c] != '"')
+            i++;
+            while (i < s.Length && s[i] != '"')
             {
                 // JSON escapes are undone so Value is the item JSON itself. Escaped quotes and
                 // backslashes go through the default case as the plain character.
-                if (s[c] == '\\' && c + 1 < s.Length)
+                if (s[i] == '\\' && i + 1 < s.Length)
                 {
-                    char n = s[c + 1];
-                    switch (n)
+                    char esc = s[i + 1];
+                    switch (esc)
                     {
-                        case 'n': b.Append('\n'); c += 2; continue;
-                        case 't': b.Append('\t'); c += 2; continue;
-                        case 'r': b.Append('\r'); c += 2; continue;
-                        case 'b': b.Append('\b'); c += 2; continue;
-                        case 'f': b.Append('\f'); c += 2; continue;
+                        case 'n': b.Append('\n'); i += 2; continue;
+                        case 't': b.Append('\t'); i += 2; continue;
+                        case 'r': b.Append('\r'); i += 2; continue;
+                        case 'b': b.Append('\b'); i += 2; continue;
+                        case 'f': b.Append('\f'); i += 2; continue;
                         case 'u':
-                            if (c + 5 < s.Length && int.TryParse(s.Substring(c + 2, 4), NumberStyles.HexNumber, null, out int u))
+                            if (i + 5 < s.Length && int.TryParse(s.Substring(i + 2, 4), NumberStyles.HexNumber, null, out int code))
                             {
-                                b.Append((char)u);
-                                c += 6;
+                                b.Append((char)code);
+                                i += 6;
                                 continue;
                             }
                             break;
-                        default: b.Append(n); c += 2; continue;
+                        default: b.Append(esc); i += 2; continue;
                     }
                 }
-                b.Append(s[c]);
-                c++;
+                b.Append(s[i]);
+                i++;
             }
             // Start is the opening quote and End is one past the closing one, so Splice replaces
             // the literal together with its quotes.
-            list.Add(new Literal { Start = start, End = c + 1, Value = b.ToString() });
-            c++;
+            list.Add(new Literal { Start = start, End = i + 1, Value = b.ToString() });
+            i++;
         }
         return list;
     }
@@ -803,10 +803,10 @@ public static class DepartedPlayers
             if (item == null || item.ID != id || item.Quantity <= 0) continue;
             // Locked slots are never drawn from.
             if (slot.IsLocked || slot.IsRemovalLocked) continue;
-            string k = "";
-            try { k = DataKey(item.GetItemData().GetJson(false)); }
+            string itemKey = "";
+            try { itemKey = DataKey(item.GetItemData().GetJson(false)); }
             catch { }
-            if (k.Length == 0 || k != key) continue;
+            if (itemKey.Length == 0 || itemKey != key) continue;
             // Before is the quantity now, which Held.Dropped later measures against.
             found.Add(new Held { Slot = slot, Before = item.Quantity });
         }
@@ -1001,7 +1001,7 @@ public static class DepartedPlayers
         var gone = new Dictionary<string, int>();
         foreach (var kv in stock)
             gone[kv.Key] = Math.Min(kv.Value.Asked, kv.Value.Slots.Sum(h => h.Dropped(kv.Value.Id)));
-        var back = new List<(Pending P, int N)>();
+        var back = new List<(Pending Pending, int Count)>();
         foreach (var p in pending)
         {
             // The measured amount is handed out to the stacks in the order they asked. A stack
@@ -1013,7 +1013,7 @@ public static class DepartedPlayers
         }
         float cash = 0f;
         if (cashIndex >= 0 && inv.cashInstance != null)
-            cash = (float)(Math.Floor((double)(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f)) / 100d);
+            cash = (float)(Math.Floor(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f) / 100d);
 
         // If they rejoined or their file vanished during the pause, everything measured as gone
         // returns to the host and nothing is written.
@@ -1035,10 +1035,10 @@ public static class DepartedPlayers
         // longer empty returns its stack to the host.
         for (int j = back.Count - 1; j >= 0; j--)
         {
-            int index = back[j].P.Slot.Index;
+            int index = back[j].Pending.Slot.Index;
             var m = index < literals.Count ? IdRx.Match(literals[index].Value) : null;
             if (m != null && m.Success && m.Groups[1].Value.Length == 0) continue;
-            Restore(inv, back[j].P.Slot, back[j].N);
+            Restore(inv, back[j].Pending.Slot, back[j].Count);
             back.RemoveAt(j);
             busy = true;
         }
