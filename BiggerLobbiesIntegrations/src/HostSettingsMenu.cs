@@ -118,8 +118,7 @@ public static class HostSettingsMenu
     private static Ui? _menu, _pause;
 
     /// <summary>
-    /// LabelX also serves as the 12 px font size of small texts, and AvatarS as the button and
-    /// heading height, so changing one changes the other.
+    /// AvatarS also serves as the button and heading height, so changing one changes the other.
     /// </summary>
     private const float LabelX = 12f, ControlX = 200f, RowH = 36f, AvatarS = 28f, NameX = 52f;
     private static float _applySizeAt;
@@ -215,18 +214,18 @@ public static class HostSettingsMenu
         backRt.anchorMin = backRt.anchorMax = new Vector2(0f, 1f);
         backRt.pivot = new Vector2(0f, 0.5f);
         // 20 px in from the left, 32 px below the top.
-        backRt.anchoredPosition = new Vector2(HintRowH, -32);
+        backRt.anchoredPosition = new Vector2(20, -32);
         backRt.sizeDelta = new Vector2(88, AvatarS);
 
         var close = Btn(ui, t, "×", 0, RowH, () => CloseAll(ui));
-        var cRt = close.GetComponent<RectTransform>();
-        cRt.anchorMin = cRt.anchorMax = new Vector2(1f, 1f);
-        cRt.pivot = new Vector2(1f, 0.5f);
+        var closeRt = close.GetComponent<RectTransform>();
+        closeRt.anchorMin = closeRt.anchorMax = new Vector2(1f, 1f);
+        closeRt.pivot = new Vector2(1f, 0.5f);
         // 20 px in from the right.
-        cRt.anchoredPosition = new Vector2(-(LabelX + 8), -32);
-        cRt.sizeDelta = new Vector2(RowH, AvatarS);
-        var cx = close.GetComponentInChildren<TextMeshProUGUI>(true);
-        if (cx != null) { cx.fontSize = 22; cx.fontStyle = FontStyles.Normal; }
+        closeRt.anchoredPosition = new Vector2(-20, -32);
+        closeRt.sizeDelta = new Vector2(RowH, AvatarS);
+        var closeLabel = close.GetComponentInChildren<TextMeshProUGUI>(true);
+        if (closeLabel != null) { closeLabel.fontSize = 22; closeLabel.fontStyle = FontStyles.Normal; }
 
         var titleRt = t.Find("Title").GetComponent<RectTransform>();
         titleRt.anchoredPosition = new Vector2(titleRt.anchoredPosition.x, -28);
@@ -244,17 +243,17 @@ public static class HostSettingsMenu
             rt.sizeDelta = new Vector2(400, HintRowH);
 
             // Credit on the screen's bottom strip, opposite the status.
-            var cgo = Object.Instantiate(ui.TextT, t);
-            cgo.name = "Credit";
-            var crt = cgo.GetComponent<RectTransform>();
-            crt.anchorMin = crt.anchorMax = new Vector2(0f, 0f);
-            crt.pivot = new Vector2(0f, 0.5f);
-            crt.anchoredPosition = new Vector2(24, 15);
-            crt.sizeDelta = new Vector2(280, HintRowH);
-            var ct = cgo.GetComponent<TextMeshProUGUI>();
-            ct.text = "BiggerLobbies V2.2.0 by Veldenex";
-            ct.fontSize = LabelX; ct.color = Muted; ct.richText = false; ct.alignment = TextAlignmentOptions.MidlineLeft;
-            ct.enableWordWrapping = false; ct.raycastTarget = false;
+            var credit = Object.Instantiate(ui.TextT, t);
+            credit.name = "Credit";
+            var creditRt = credit.GetComponent<RectTransform>();
+            creditRt.anchorMin = creditRt.anchorMax = new Vector2(0f, 0f);
+            creditRt.pivot = new Vector2(0f, 0.5f);
+            creditRt.anchoredPosition = new Vector2(24, 15);
+            creditRt.sizeDelta = new Vector2(280, HintRowH);
+            var creditText = credit.GetComponent<TextMeshProUGUI>();
+            creditText.text = "BiggerLobbies V2.2.0 by Veldenex";
+            creditText.fontSize = 12f; creditText.color = Muted; creditText.richText = false; creditText.alignment = TextAlignmentOptions.MidlineLeft;
+            creditText.enableWordWrapping = false; creditText.raycastTarget = false;
         }
         else
         {
@@ -265,17 +264,17 @@ public static class HostSettingsMenu
             // Stretched across the top, 140 px in from each side.
             rt.sizeDelta = new Vector2(-280, 18);
         }
-        var tmp = go.GetComponent<TextMeshProUGUI>();
-        tmp.text = "";
-        tmp.fontSize = LabelX;
-        tmp.color = Muted;
-        tmp.richText = false;
+        var status = go.GetComponent<TextMeshProUGUI>();
+        status.text = "";
+        status.fontSize = 12f;
+        status.color = Muted;
+        status.richText = false;
         // Right-aligned opposite the credit on the strip, centred under the title otherwise.
-        tmp.alignment = main && ui.Tabs.Count >= 4 ? TextAlignmentOptions.MidlineRight : TextAlignmentOptions.Center;
-        tmp.enableWordWrapping = false;
-        tmp.overflowMode = TextOverflowModes.Ellipsis;
-        tmp.raycastTarget = false;
-        if (main) ui.Status = tmp; else ui.PickerStatus = tmp;
+        status.alignment = main && ui.Tabs.Count >= 4 ? TextAlignmentOptions.MidlineRight : TextAlignmentOptions.Center;
+        status.enableWordWrapping = false;
+        status.overflowMode = TextOverflowModes.Ellipsis;
+        status.raycastTarget = false;
+        if (main) ui.Status = status; else ui.PickerStatus = status;
     }
 
     public static void Init(MelonPreferences_Category cat)
@@ -547,10 +546,10 @@ public static class HostSettingsMenu
         {
             var mb = mbs[i];
             if (mb == null) continue;
-            var (name, full) = Shim.TypeOf(mb);
+            var (ns, typeName) = Shim.TypeOf(mb);
             // Only the game's own scripts are removed, except those in KeepScripts.
-            if ((name.StartsWith("ScheduleOne") || name.StartsWith("Il2CppScheduleOne"))
-                && !KeepScripts.Contains(full)) Object.DestroyImmediate(mb);
+            if ((ns.StartsWith("ScheduleOne") || ns.StartsWith("Il2CppScheduleOne"))
+                && !KeepScripts.Contains(typeName)) Object.DestroyImmediate(mb);
         }
         foreach (var t in go.GetComponentsInChildren<Transform>(true))
             if (t.name == "Selected Frame" || t.name == "SelectedFrame") t.gameObject.SetActive(false);
@@ -563,13 +562,13 @@ public static class HostSettingsMenu
     {
         int onPanel = 0;
         float step = 0;
-        var mp0 = panel.Find("Settings");
-        if (mp0 != null)
+        var settingsButton = panel.Find("Settings");
+        if (settingsButton != null)
         {
-            var vlg0 = panel.GetComponent<VerticalLayoutGroup>();
+            var vlg = panel.GetComponent<VerticalLayoutGroup>();
             // One button step is the Settings button's height plus the layout spacing, or 2 px
             // when there is no layout group.
-            step = mp0.GetComponent<RectTransform>().rect.height + (vlg0 != null ? vlg0.spacing : 2f);
+            step = settingsButton.GetComponent<RectTransform>().rect.height + (vlg != null ? vlg.spacing : 2f);
         }
         for (int i = panel.childCount - 1; i >= 0; i--)
         {
@@ -589,12 +588,12 @@ public static class HostSettingsMenu
         if (onPanel > 0 && step > 0)
         {
             var rt = panel.GetComponent<RectTransform>();
-            float gone = step * onPanel;
-            rt.sizeDelta = new Vector2(rt.sizeDelta.x, rt.sizeDelta.y - gone);                // back to the size without our button
+            float shrink = step * onPanel;
+            rt.sizeDelta = new Vector2(rt.sizeDelta.x, rt.sizeDelta.y - shrink);                // back to the size without our button
             // This undoes ShowMenuButton's growth. With pivot y 0.5 and two leftover 40 px
             // buttons, the height drops by 80 and the panel moves up 40, so its top edge stays
             // put.
-            rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, rt.anchoredPosition.y + (1f - rt.pivot.y) * gone);   // and this position, top fixed
+            rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, rt.anchoredPosition.y + (1f - rt.pivot.y) * shrink);   // and this position, top fixed
             Log.Info($"Removed {onPanel} leftover Host settings button(s) from an earlier visit to this menu");
         }
     }
@@ -603,13 +602,13 @@ public static class HostSettingsMenu
     /// settings. The panel grows by one button step to make room for it.</summary>
     private static void AddMenuButton(Ui ui, Transform panel)
     {
-        var mp = panel.Find("Settings");
+        var settingsButton = panel.Find("Settings");
         // Without a Settings button to copy, the screen can still be opened with the host key.
-        if (mp == null) { MelonLogger.Warning("No Settings button to copy; Host settings is only on the " + _key + " key"); return; }
+        if (settingsButton == null) { MelonLogger.Warning("No Settings button to copy; Host settings is only on the " + _key + " key"); return; }
 
-        var go = Object.Instantiate(mp.gameObject, panel);
+        var go = Object.Instantiate(settingsButton.gameObject, panel);
         go.name = "HostSettings";
-        go.transform.SetSiblingIndex(mp.GetSiblingIndex() + 1);
+        go.transform.SetSiblingIndex(settingsButton.GetSiblingIndex() + 1);
         foreach (var t in go.GetComponentsInChildren<TextMeshProUGUI>(true))
             if (t.text == "Settings") t.text = "Host settings";
 
@@ -629,9 +628,9 @@ public static class HostSettingsMenu
             }
 
         ui.Panel = panel.GetComponent<RectTransform>();
-        var mpRt = mp.GetComponent<RectTransform>();
+        var buttonRt = settingsButton.GetComponent<RectTransform>();
         var vlg = panel.GetComponent<VerticalLayoutGroup>();
-        ui.ButtonStep = mpRt.rect.height + (vlg != null ? vlg.spacing : 2f);
+        ui.ButtonStep = buttonRt.rect.height + (vlg != null ? vlg.spacing : 2f);
         // Baseline height and position from before our button is shown; ShowMenuButton always
         // works from these.
         ui.PanelH0 = ui.Panel.sizeDelta.y;
@@ -802,7 +801,7 @@ public static class HostSettingsMenu
     {
         var row = Row(ui, parent, HintRowH);
         row.name = "Hint";
-        var t = Text(ui, row, s, x, ui.RowW - x, Muted, LabelX);
+        var t = Text(ui, row, s, x, ui.RowW - x, Muted, 12f);
         WrapFit(t, row, HintRowH, HintPad);                        // grows into a second line when it wraps
         // Stores the text as it was fitted; FitHints rewraps only when the text later differs.
         ui.Hints.Add((t, row, s));                                 // can change later, wraps again
@@ -832,17 +831,17 @@ public static class HostSettingsMenu
     /// <summary>Wraps a departed player's save comparison line: the row grows by the extra
     /// height, vertically centred items move up by half of it, and the line is resized to
     /// its full height.</summary>
-    private static void WrapCompareLine(RectTransform row, TextMeshProUGUI cl)
+    private static void WrapCompareLine(RectTransform row, TextMeshProUGUI line)
     {
         try
         {
-            var rtCl = cl.rectTransform;
-            float width = rtCl.sizeDelta.x;
+            var lineRt = line.rectTransform;
+            float width = lineRt.sizeDelta.x;
             // Measured before word wrap is switched on, so this is the height of a single line.
-            float single = cl.GetPreferredValues("A", width, 0).y;   // one line's height
-            cl.enableWordWrapping = true;
-            cl.overflowMode = TextOverflowModes.Overflow;
-            float full = cl.GetPreferredValues(cl.text, width, 0).y;
+            float single = line.GetPreferredValues("A", width, 0).y;   // one line's height
+            line.enableWordWrapping = true;
+            line.overflowMode = TextOverflowModes.Overflow;
+            float full = line.GetPreferredValues(line.text, width, 0).y;
             // For example, a 14 px single line that wraps to 28 px leaves 14 px extra. A 70 px row
             // then becomes 84 px, and its centred items move up 7.
             float extra = Mathf.Ceil(Mathf.Max(0, full - single));
@@ -854,7 +853,7 @@ public static class HostSettingsMenu
             for (int i = 0; i < row.childCount; i++)
             {
                 var ch = row.GetChild(i).GetComponent<RectTransform>();
-                if (ch == null || ch == rtCl) continue;
+                if (ch == null || ch == lineRt) continue;
                 // Only items anchored at the vertical centre move.
                 if (Mathf.Approximately(ch.anchorMin.y, 0.5f) && Mathf.Approximately(ch.anchorMax.y, 0.5f))
                     ch.anchoredPosition += new Vector2(0, extra / 2f);
@@ -862,9 +861,9 @@ public static class HostSettingsMenu
             // Keeps the line's top edge where it was as the row grows, then hangs the full height
             // down from it. With y -24, single 14, extra 14 and full 28, the top is -10 and the
             // new y is -24.
-            float oldTop = rtCl.anchoredPosition.y + single / 2f + extra / 2f;
-            rtCl.sizeDelta = new Vector2(width, full);
-            rtCl.anchoredPosition = new Vector2(rtCl.anchoredPosition.x, oldTop - full / 2f);
+            float oldTop = lineRt.anchoredPosition.y + single / 2f + extra / 2f;
+            lineRt.sizeDelta = new Vector2(width, full);
+            lineRt.anchoredPosition = new Vector2(lineRt.anchoredPosition.x, oldTop - full / 2f);
         }
         catch (Exception e)
         {
@@ -1091,11 +1090,11 @@ public static class HostSettingsMenu
         }
 
         // Lobby
-        var c = ui.Pages[2].transform;
-        Section(ui, c, "Lobby", out _, true);
+        var tabPage = ui.Pages[2].transform;
+        Section(ui, tabPage, "Lobby", out _, true);
         // A zero-height spacer still adds one 4 px gap from the box's spacing.
-        Spacer(ui, c, 0);
-        var privacy = Row(ui, c, RowH);
+        Spacer(ui, tabPage, 0);
+        var privacy = Row(ui, tabPage, RowH);
         Text(ui, privacy, "Who can join", LabelX, 180);
         float x = ControlX;
         foreach (LobbyPrivacy.Mode mode in Enum.GetValues(typeof(LobbyPrivacy.Mode)))
@@ -1106,25 +1105,25 @@ public static class HostSettingsMenu
             ui.PrivacyButtons.Add((b, mode));
             x += 128;
         }
-        ui.PrivacyHint = Hint(ui, c, "");
-        ui.Size = SizeSlider(ui, c, "Lobby size", 4, 250, out ui.SizeValue);
-        ui.SizeHint = Hint(ui, c, "");
+        ui.PrivacyHint = Hint(ui, tabPage, "");
+        ui.Size = SizeSlider(ui, tabPage, "Lobby size", LobbySize.Min, LobbySize.NormalMax, out ui.SizeValue);
+        ui.SizeHint = Hint(ui, tabPage, "");
 
-        Section(ui, c, "Discord", out _);
-        Hint(ui, c, "Shown under 'Playing Schedule I' on your Discord profile while the game runs", LabelX);
-        Spacer(ui, c, 4);
-        DiscordRow(ui, c, "Rich presence", () => DiscordPresence.Enabled, v => DiscordPresence.Enabled = v);
-        ui.DiscordHint = Hint(ui, c, "");
-        DiscordRow(ui, c, "Player count", () => DiscordPresence.ShowPlayers, v => DiscordPresence.ShowPlayers = v);
-        DiscordRow(ui, c, "Lobby type", () => DiscordPresence.ShowLobbyType, v => DiscordPresence.ShowLobbyType = v);
-        DiscordRow(ui, c, "Save name", () => DiscordPresence.ShowSaveName, v => DiscordPresence.ShowSaveName = v);
+        Section(ui, tabPage, "Discord", out _);
+        Hint(ui, tabPage, "Shown under 'Playing Schedule I' on your Discord profile while the game runs", LabelX);
+        Spacer(ui, tabPage, 4);
+        DiscordRow(ui, tabPage, "Rich presence", () => DiscordPresence.Enabled, v => DiscordPresence.Enabled = v);
+        ui.DiscordHint = Hint(ui, tabPage, "");
+        DiscordRow(ui, tabPage, "Player count", () => DiscordPresence.ShowPlayers, v => DiscordPresence.ShowPlayers = v);
+        DiscordRow(ui, tabPage, "Lobby type", () => DiscordPresence.ShowLobbyType, v => DiscordPresence.ShowLobbyType = v);
+        DiscordRow(ui, tabPage, "Save name", () => DiscordPresence.ShowSaveName, v => DiscordPresence.ShowSaveName = v);
 
         // Access: whitelist and crews
-        c = ui.Pages[1].transform;
-        ui.WhiteHeading = Section(ui, c, "Whitelist", out var whiteRow, true);
+        tabPage = ui.Pages[1].transform;
+        ui.WhiteHeading = Section(ui, tabPage, "Whitelist", out var whiteRow, true);
         RightBtn(ui, whiteRow, "Add friends", 0, 140, () => OpenPicker(ui, true));
-        Spacer(ui, c, 0);
-        var wl = Row(ui, c, RowH);
+        Spacer(ui, tabPage, 0);
+        var wl = Row(ui, tabPage, RowH);
         Text(ui, wl, "Only listed players", LabelX, 180);
         ui.WlOff = Btn(ui, wl, "Off", ControlX, 120, () =>
         {
@@ -1133,20 +1132,20 @@ public static class HostSettingsMenu
             RefreshStatic(ui);
             _nextRefresh = 0;
         });
-        ui.WlOn = Btn(ui, wl, "On", 328, 120, () =>
+        ui.WlOn = Btn(ui, wl, "On", ControlX + 128, 120, () =>
         {
             Whitelist.SetEnabled(true, true);
             SetStatus(ui, Whitelist.Players.Count == 0 ? "Whitelist on. Add players, or nobody else can join" : "Whitelist on. Players not on the list were removed");
             RefreshStatic(ui);
             _nextRefresh = 0;
         });
-        Hint(ui, c, "Starts empty each game. Bans always win");
-        Spacer(ui, c, 4);
-        ui.White = Box(ui, c, true);
+        Hint(ui, tabPage, "Starts empty each game. Bans always win");
+        Spacer(ui, tabPage, 4);
+        ui.White = Box(ui, tabPage, true);
 
-        ui.CrewsHeading = Section(ui, c, "Saved crews", out _);
-        Spacer(ui, c, 0);
-        var save = Row(ui, c, RowH);
+        ui.CrewsHeading = Section(ui, tabPage, "Saved crews", out _);
+        Spacer(ui, tabPage, 0);
+        var save = Row(ui, tabPage, RowH);
         Text(ui, save, "Save whitelist as", LabelX, 180);
         // Leaves 152 px on the right: the 140 px Save crew button and a 12 px gap.
         ui.CrewName = InputBox(ui, save, ControlX, ui.RowW - ControlX - 152, "Crew name", 24);
@@ -1157,31 +1156,31 @@ public static class HostSettingsMenu
             if (ui.CrewName != null) ui.CrewName.text = "";
             _nextRefresh = 0;
         });
-        Hint(ui, c, "Loading a crew replaces the whitelist with it and turns the whitelist on");
-        Spacer(ui, c, 4);
-        ui.CrewList = Box(ui, c, true);
+        Hint(ui, tabPage, "Loading a crew replaces the whitelist with it and turns the whitelist on");
+        Spacer(ui, tabPage, 4);
+        ui.CrewList = Box(ui, tabPage, true);
 
         // Players
-        c = ui.Pages[0].transform;
-        ui.PlayersHeading = Section(ui, c, "In the game", out _, true);
-        Hint(ui, c, "Kick lets them rejoin. Ban keeps them out for the ban length set on Access. Players with BiggerLobbies are told why", LabelX);
-        Spacer(ui, c, 4);
-        ui.Players = Box(ui, c, true);
-        ui.DepartedHeading = Section(ui, c, "Left the game", out _);
-        Hint(ui, c, "Saved players who aren't here and still carry items. Take items moves their items and cash to you", LabelX);
-        Spacer(ui, c, 4);
-        ui.Departed = Box(ui, c, true);
-        ui.TakenHeading = Section(ui, c, "Taken items", out _);
-        Hint(ui, c, "What you took in this save. Give back returns what you still carry to their empty slots. Originals are backed up in UserData/BiggerLobbies/Taken", LabelX);
-        Spacer(ui, c, 4);
-        ui.TakenList = Box(ui, c, true);
+        tabPage = ui.Pages[0].transform;
+        ui.PlayersHeading = Section(ui, tabPage, "In the game", out _, true);
+        Hint(ui, tabPage, "Kick lets them rejoin. Ban keeps them out for the ban length set on Access. Players with BiggerLobbies are told why", LabelX);
+        Spacer(ui, tabPage, 4);
+        ui.Players = Box(ui, tabPage, true);
+        ui.DepartedHeading = Section(ui, tabPage, "Left the game", out _);
+        Hint(ui, tabPage, "Saved players who aren't here and still carry items. Take items moves their items and cash to you", LabelX);
+        Spacer(ui, tabPage, 4);
+        ui.Departed = Box(ui, tabPage, true);
+        ui.TakenHeading = Section(ui, tabPage, "Taken items", out _);
+        Hint(ui, tabPage, "What you took in this save. Give back returns what you still carry to their empty slots. Originals are backed up in UserData/BiggerLobbies/Taken", LabelX);
+        Spacer(ui, tabPage, 4);
+        ui.TakenList = Box(ui, tabPage, true);
 
         // Access: bans
-        c = ui.Pages[1].transform;
-        ui.BlackHeading = Section(ui, c, "Banned", out var banRow);
+        tabPage = ui.Pages[1].transform;
+        ui.BlackHeading = Section(ui, tabPage, "Banned", out var banRow);
         RightBtn(ui, banRow, "Ban friends", 0, 140, () => OpenPicker(ui, false));
-        Spacer(ui, c, 0);
-        var len = Row(ui, c, RowH);
+        Spacer(ui, tabPage, 0);
+        var len = Row(ui, tabPage, RowH);
         Text(ui, len, "Ban length", LabelX, 180);
         x = ControlX;
         foreach (var (label, length) in BanLength.Options)
@@ -1195,18 +1194,18 @@ public static class HostSettingsMenu
             ui.BanLenButtons.Add((b, length));
             x += 108;
         }
-        var reason = Row(ui, c, RowH);
+        var reason = Row(ui, tabPage, RowH);
         Text(ui, reason, "Ban reason", LabelX, 180);
         ui.BanReason = InputBox(ui, reason, ControlX, ui.RowW - ControlX, "Reason (optional)", 40);
-        Hint(ui, c, "Used for the next ban, then the reason clears. Players with BiggerLobbies see it. Bans are saved between games and end on their own");
-        Spacer(ui, c, 4);
-        ui.Black = Box(ui, c, true);
+        Hint(ui, tabPage, "Used for the next ban, then the reason clears. Players with BiggerLobbies see it. Bans are saved between games and end on their own");
+        Spacer(ui, tabPage, 4);
+        ui.Black = Box(ui, tabPage, true);
 
         // Saving
-        c = ui.Pages[3].transform;
-        Section(ui, c, "Autosave", out _, true);
-        Spacer(ui, c, 0);
-        var world = Row(ui, c, RowH);
+        tabPage = ui.Pages[3].transform;
+        Section(ui, tabPage, "Autosave", out _, true);
+        Spacer(ui, tabPage, 0);
+        var world = Row(ui, tabPage, RowH);
         Text(ui, world, "World saves", LabelX, 180);
         ui.WorldOff = Btn(ui, world, "Off", ControlX, 120, () =>
         {
@@ -1216,7 +1215,7 @@ public static class HostSettingsMenu
             SetStatus(ui, "World autosave off");
             RefreshStatic(ui);
         });
-        ui.WorldOn = Btn(ui, world, "On", 328, 120, () =>
+        ui.WorldOn = Btn(ui, world, "On", ControlX + 128, 120, () =>
         {
             AutoSave.WorldEnabled = true;
             MelonPreferences.Save();
@@ -1225,13 +1224,13 @@ public static class HostSettingsMenu
         });
         // Dragging writes the value at once but only marks the preferences dirty. Update saves
         // them once the mouse button is up.
-        ui.WorldEvery = SliderRow(ui, c, "Every", 1, 60, AutoSave.WorldMinutes, out ui.WorldValue, v =>
+        ui.WorldEvery = SliderRow(ui, tabPage, "Every", 1, 60, AutoSave.WorldMinutes, out ui.WorldValue, v =>
         {
             AutoSave.WorldMinutes = v;
             ui.WorldValue.text = $"{v} min";
             _prefsDirty = true;
         });
-        var playerSaves = Row(ui, c, RowH);
+        var playerSaves = Row(ui, tabPage, RowH);
         Text(ui, playerSaves, "Player saves", LabelX, 180);
         ui.PlayersOff = Btn(ui, playerSaves, "Off", ControlX, 120, () =>
         {
@@ -1240,45 +1239,45 @@ public static class HostSettingsMenu
             SetStatus(ui, "Player saves off");
             RefreshStatic(ui);
         });
-        ui.PlayersOn = Btn(ui, playerSaves, "On", 328, 120, () =>
+        ui.PlayersOn = Btn(ui, playerSaves, "On", ControlX + 128, 120, () =>
         {
             AutoSave.PlayersEnabled = true;
             MelonPreferences.Save();
             SetStatus(ui, "Player saves on");
             RefreshStatic(ui);
         });
-        ui.PlayersEvery = SliderRow(ui, c, "Every", 10, 300, AutoSave.PlayerSeconds, out ui.PlayersValue, v =>
+        ui.PlayersEvery = SliderRow(ui, tabPage, "Every", 10, 300, AutoSave.PlayerSeconds, out ui.PlayersValue, v =>
         {
             AutoSave.PlayerSeconds = v;
             ui.PlayersValue.text = $"{v} s";
             _prefsDirty = true;
         });
-        var saveAll = Row(ui, c, RowH);
+        var saveAll = Row(ui, tabPage, RowH);
         Text(ui, saveAll, "Save everything", LabelX, 180);
         Btn(ui, saveAll, "Save now", ControlX, 248, () => { SetStatus(ui, AutoSave.SaveNow()); _nextRefresh = 0; });
-        ui.LastSave = Hint(ui, c, "");
+        ui.LastSave = Hint(ui, tabPage, "");
 
         // Experimental
-        c = ui.Pages[4].transform;
-        Section(ui, c, "Large lobbies", out _, true);
-        Hint(ui, c, "Host more than 250 players, up to 748. Once your lobby is full, the invite button sends new players to an extra lobby that leads into the same game. Untested at this size: your connection and PC set the real limit. Turns off Other branches", LabelX);
-        Spacer(ui, c, 0);
-        var large = Row(ui, c, RowH);
+        tabPage = ui.Pages[4].transform;
+        Section(ui, tabPage, "Large lobbies", out _, true);
+        Hint(ui, tabPage, "Host more than 250 players, up to 748. Once your lobby is full, the invite button sends new players to an extra lobby that leads into the same game. Untested at this size: your connection and PC set the real limit. Turns off Other branches", LabelX);
+        Spacer(ui, tabPage, 0);
+        var large = Row(ui, tabPage, RowH);
         Text(ui, large, "Enable large lobbies", LabelX, 180);
         ui.LargeOff = Btn(ui, large, "Off", ControlX, 120, () => { SetStatus(ui, LobbySize.SetLarge(false)); RefreshStatic(ui); });
-        ui.LargeOn = Btn(ui, large, "On", 328, 120, () => { SetStatus(ui, LobbySize.SetLarge(true)); RefreshStatic(ui); });
-        ui.LargeSize = SizeSlider(ui, c, "Large lobby size", 250, 748, out ui.LargeValue);
-        ui.LargeHint = Hint(ui, c, "");
+        ui.LargeOn = Btn(ui, large, "On", ControlX + 128, 120, () => { SetStatus(ui, LobbySize.SetLarge(true)); RefreshStatic(ui); });
+        ui.LargeSize = SizeSlider(ui, tabPage, "Large lobby size", LobbySize.NormalMax, LobbySize.LargeMax, out ui.LargeValue);
+        ui.LargeHint = Hint(ui, tabPage, "");
 
-        Section(ui, c, "Other branches", out var branchRow);
+        Section(ui, tabPage, "Other branches", out var branchRow);
         ui.BranchInvite = RightBtn(ui, branchRow, "Invite (other branch)", 0, 220, () => SetStatus(ui, CrossBranchLobby.OpenInvite()));
-        Hint(ui, c, "Let friends on " + CrossBranchLobby.OtherBranchName() + " join your game, without the mod. Invite them with the button, or they use Join Game twice: the first try shows Version Mismatch, the second within 15 s gets in. Back up your save first", LabelX);
-        Spacer(ui, c, 0);
-        var branch = Row(ui, c, RowH);
+        Hint(ui, tabPage, "Let friends on " + CrossBranchLobby.OtherBranchName() + " join your game, without the mod. Invite them with the button, or they use Join Game twice: the first try shows Version Mismatch, the second within 15 s gets in. Back up your save first", LabelX);
+        Spacer(ui, tabPage, 0);
+        var branch = Row(ui, tabPage, RowH);
         Text(ui, branch, "Accept other branches", LabelX, 180);
         ui.BranchOff = Btn(ui, branch, "Off", ControlX, 120, () => { SetStatus(ui, CrossBranchLobby.SetEnabled(false)); RefreshStatic(ui); });
-        ui.BranchOn = Btn(ui, branch, "On", 328, 120, () => { SetStatus(ui, CrossBranchLobby.SetEnabled(true)); RefreshStatic(ui); });
-        ui.BranchHint = Hint(ui, c, "");
+        ui.BranchOn = Btn(ui, branch, "On", ControlX + 128, 120, () => { SetStatus(ui, CrossBranchLobby.SetEnabled(true)); RefreshStatic(ui); });
+        ui.BranchHint = Hint(ui, tabPage, "");
 
         BottomFade(layout);
         RefreshStatic(ui);
@@ -1299,14 +1298,14 @@ public static class HostSettingsMenu
         l.text = text;
         Place(l.GetComponent<RectTransform>(), LabelX, 180, FooterH);
         var s = go.GetComponentInChildren<Slider>(true);
-        Place(s.GetComponent<RectTransform>(), ControlX, 376, HintRowH);
-        var vGo = s.transform.Find("Value").GetComponent<TextMeshProUGUI>();
-        var vRt = vGo.GetComponent<RectTransform>();
+        Place(s.GetComponent<RectTransform>(), ControlX, 376, 20f);
+        var val = s.transform.Find("Value").GetComponent<TextMeshProUGUI>();
+        var vRt = val.GetComponent<RectTransform>();
         vRt.anchorMin = vRt.anchorMax = new Vector2(1f, 0.5f);
         vRt.pivot = new Vector2(0f, 0.5f);
         vRt.anchoredPosition = new Vector2(16f, 0f);
         vRt.sizeDelta = new Vector2(48f, FooterH);
-        vGo.alignment = TextAlignmentOptions.MidlineLeft;
+        val.alignment = TextAlignmentOptions.MidlineLeft;
         s.onValueChanged = new Slider.SliderEvent();
         s.wholeNumbers = true;
         s.minValue = min;
@@ -1314,16 +1313,15 @@ public static class HostSettingsMenu
         // The current size is clamped into the slider's range: 300 shows as 250 on the 4–250
         // slider, and 100 as 250 on the 250–748 one.
         s.SetValueWithoutNotify(Math.Clamp(LobbySize.MaxPlayers, min, max));
-        var valueText = vGo;
         s.onValueChanged.AddListener((UnityAction<float>)new Action<float>(f =>
         {
             // Each change moves the apply time to 0.6 s after it. A drag therefore applies once,
             // 0.6 s after its last step, and only after the button is released.
             _pendingSize = Mathf.RoundToInt(f);
             _applySizeAt = Time.unscaledTime + 0.6f;
-            valueText.text = _pendingSize.ToString();
+            val.text = _pendingSize.ToString();
         }));
-        value = vGo;
+        value = val;
         return s;
     }
 
@@ -1337,7 +1335,7 @@ public static class HostSettingsMenu
             SetStatus(ui, "Discord: " + label.ToLowerInvariant() + " off");
             RefreshStatic(ui);
         });
-        var on = Btn(ui, row, "On", 328, 120, () =>
+        var on = Btn(ui, row, "On", ControlX + 128, 120, () =>
         {
             set(true);
             SetStatus(ui, "Discord: " + label.ToLowerInvariant() + " on");
@@ -1439,14 +1437,14 @@ public static class HostSettingsMenu
             ui.Size.SetValueWithoutNotify(LobbySize.MaxPlayers);
             // Above 250 the size comes from the Experimental tab and this slider can't show it, so
             // the slider is locked.
-            ui.Size.interactable = LobbySize.MaxPlayers <= 250;
+            ui.Size.interactable = LobbySize.MaxPlayers <= LobbySize.NormalMax;
             ui.SizeValue.text = LobbySize.MaxPlayers.ToString();
             // The large slider starts at 250, so any smaller size shows as 250.
-            ui.LargeSize.SetValueWithoutNotify(Math.Max(250, LobbySize.MaxPlayers));
-            ui.LargeValue.text = LobbySize.MaxPlayers > 250 ? LobbySize.MaxPlayers.ToString() : "250";
+            ui.LargeSize.SetValueWithoutNotify(Math.Max(LobbySize.NormalMax, LobbySize.MaxPlayers));
+            ui.LargeValue.text = LobbySize.MaxPlayers > LobbySize.NormalMax ? LobbySize.MaxPlayers.ToString() : LobbySize.NormalMax.ToString();
         }
         int members = HostLobby.MemberCount();
-        ui.SizeHint.text = LobbySize.MaxPlayers > 250 ? $"Lobby size is {LobbySize.MaxPlayers}, set on the Experimental tab. This slider goes up to 250"
+        ui.SizeHint.text = LobbySize.MaxPlayers > LobbySize.NormalMax ? $"Lobby size is {LobbySize.MaxPlayers}, set on the Experimental tab. This slider goes up to 250"
             : HostLobby.TryGet(out _) ? $"Applies now. Lowest is {LobbySize.LiveMin} with {members} in the lobby"
             : "Applies to the next lobby you host";
         // Runs after every hint text above has been set, so each changed hint is rewrapped once.
@@ -1659,10 +1657,10 @@ public static class HostSettingsMenu
                 // From the right: Ban is 120 px wide, Kick 100 px starting 128 in, the 72 px ping
                 // at RowW−308, and with a handshake the 64 px version at RowW−380. The name stops
                 // short of all of them.
-                var name = Text(ui, row, p.Name, NameX, ui.RowW - NameX - 324 - (hello != null ? 72 : 0), plain: true);
+                var nameText = Text(ui, row, p.Name, NameX, ui.RowW - NameX - 324 - (hello != null ? 72 : 0), plain: true);
                 if (mods.Length > 0)       // name moves up, the mod differences go under it
                 {
-                    name.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, 8);
+                    nameText.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, 8);
                     var line = Text(ui, row, mods, NameX, ui.RowW - NameX - 324, Muted, 11f, true);
                     line.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, -10);
                 }
@@ -1670,7 +1668,7 @@ public static class HostSettingsMenu
                 {
                     // A version older than ours is shown in red.
                     bool older = ModHandshake.CompareToMine(hello.Version) < 0;
-                    var ver = Text(ui, row, "v" + hello.Version, ui.RowW - 308 - 72, 64, older ? Blocked : Muted, LabelX, true);
+                    var ver = Text(ui, row, "v" + hello.Version, ui.RowW - 308 - 72, 64, older ? Blocked : Muted, 12f, true);
                     ver.alignment = TextAlignmentOptions.MidlineRight;
                 }
                 var ping = Text(ui, row, "", ui.RowW - 308, 72, Muted, 13f);
@@ -1738,8 +1736,8 @@ public static class HostSettingsMenu
                 // 70 px when a save comparison line goes under the name, otherwise 48.
                 var row = Row(ui, ui.Departed, compare ? 70 : 48);
                 Avatar(row, who.SteamId, null);
-                var name = Text(ui, row, who.Name, NameX, 150, plain: true);
-                name.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, compare ? 16 : 8);
+                var nameText = Text(ui, row, who.Name, NameX, 150, plain: true);
+                nameText.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, compare ? 16 : 8);
                 var when = Text(ui, row, Ago(who.SavedUtc), NameX, 150, Muted, 11f);
                 ui.DepartedWhen.Add((when, who.SavedUtc));
                 when.GetComponent<RectTransform>().anchoredPosition = new Vector2(NameX, compare ? -2 : -10);
@@ -1759,7 +1757,7 @@ public static class HostSettingsMenu
                 }
                 if (who.Items.Count > chips)
                 {
-                    Text(ui, row, $"+{who.Items.Count - chips}", ix + 2, RowH, Muted, LabelX);
+                    Text(ui, row, $"+{who.Items.Count - chips}", ix + 2, RowH, Muted, 12f);
                     ix += 40;
                 }
                 // Cash under a cent isn't shown.
@@ -1802,8 +1800,8 @@ public static class HostSettingsMenu
                 // from.
                 float give = entry.Record != null ? 120 : 0;
                 var summary = Text(ui, row, entry.Summary, 198, ui.RowW - LabelX - 186 - 112 - give, Muted, 13f, true);
-                WrapFit(summary, row, RowH, LabelX);
-                var when = Text(ui, row, TakenAgo(entry.Utc), ui.RowW - 104 - give, 96, Muted, LabelX);
+                WrapFit(summary, row, RowH, 12f);
+                var when = Text(ui, row, TakenAgo(entry.Utc), ui.RowW - 104 - give, 96, Muted, 12f);
                 when.alignment = TextAlignmentOptions.MidlineRight;
                 ui.TakenWhen.Add((when, entry.Utc));
                 if (entry.Record == null) continue;
@@ -1850,10 +1848,10 @@ public static class HostSettingsMenu
                 string name = e.Name.Length > 0 ? e.Name : e.SteamId.ToString();
                 var row = Row(ui, ui.White, RowH);
                 Avatar(row, id, DotFor(id));
-                var nm = Text(ui, row, name, NameX, ui.RowW - NameX - 120, plain: true);
+                var nameText = Text(ui, row, name, NameX, ui.RowW - NameX - 120, plain: true);
                 var state = Friends.StateOf(id);
-                if (state == Friends.Presence.Playing) nm.color = Playing;
-                else if (state == Friends.Presence.Offline) nm.color = Muted;
+                if (state == Friends.Presence.Playing) nameText.color = Playing;
+                else if (state == Friends.Presence.Offline) nameText.color = Muted;
                 RightBtn(ui, row, "Remove", 0, 100, () =>
                 {
                     if (Showcase.IsFake(id)) { SetStatus(ui, Showcase.Inert(name)); return; }
@@ -1883,7 +1881,7 @@ public static class HostSettingsMenu
                 Avatar(row, id, Blocked);
                 bool hasReason = e.Reason.Length > 0;
                 Text(ui, row, name, NameX, hasReason ? 170 : 312, plain: true);
-                if (hasReason) Text(ui, row, e.Reason, 228, 190, Muted, LabelX, true);
+                if (hasReason) Text(ui, row, e.Reason, 228, 190, Muted, 12f, true);
                 // Countdown texts are kept by SteamId and updated in place after each refresh.
                 ui.BanLeft[id] = Text(ui, row, BanList.Remaining(e), 424, 150, e.Permanent ? Blocked : Muted, 13f);
                 RightBtn(ui, row, "Unban", 0, 100, () =>
@@ -1983,12 +1981,12 @@ public static class HostSettingsMenu
         ui.Search = SearchBox(ui, searchRow);
         ui.PickerRows.Clear();
         ui.FriendCount = friends.Count; ui.OnlineCount = online;
-        var count = Row(ui, layout, 24f);
-        ui.PickerCount = Text(ui, count, "", LabelX, ui.RowW - LabelX, Muted, LabelX);
-        var no = Row(ui, layout, AvatarS);
-        ui.NoMatch = Text(ui, no, "", LabelX, ui.RowW - LabelX, Muted, 13f);
+        var countRow = Row(ui, layout, 24f);
+        ui.PickerCount = Text(ui, countRow, "", LabelX, ui.RowW - LabelX, Muted, 12f);
+        var missRow = Row(ui, layout, AvatarS);
+        ui.NoMatch = Text(ui, missRow, "", LabelX, ui.RowW - LabelX, Muted, 13f);
         // Hidden until a search matches nobody.
-        no.gameObject.SetActive(false);
+        missRow.gameObject.SetActive(false);
 
         foreach (var f in friends)
         {
@@ -2001,10 +1999,10 @@ public static class HostSettingsMenu
             Avatar(row, f.SteamId, banned ? Blocked
                 : f.InThisGame ? Playing
                 : f.Online ? OnlineDot : null);
-            var nm = Text(ui, row, f.Name ?? "", NameX, 300, plain: true);
-            if (f.InThisGame) nm.color = Playing;                               // name picks up the accent
-            else if (!f.Online && !banned) nm.color = Muted;
-            if (f.InThisGame) Text(ui, row, "Playing Schedule I", 360, 180, Playing, LabelX);
+            var nameText = Text(ui, row, f.Name ?? "", NameX, 300, plain: true);
+            if (f.InThisGame) nameText.color = Playing;                               // name picks up the accent
+            else if (!f.Online && !banned) nameText.color = Muted;
+            if (f.InThisGame) Text(ui, row, "Playing Schedule I", 360, 180, Playing, 12f);
 
             Button? b = null;
             // b is declared first so the click handler can capture it and mark this very button.
@@ -2059,14 +2057,14 @@ public static class HostSettingsMenu
         l.text = label;
         Place(l.GetComponent<RectTransform>(), LabelX, 180, FooterH);
         var s = go.GetComponentInChildren<Slider>(true);
-        Place(s.GetComponent<RectTransform>(), ControlX, 376, HintRowH);
-        var vGo = s.transform.Find("Value").GetComponent<TextMeshProUGUI>();
-        var vRt = vGo.GetComponent<RectTransform>();
+        Place(s.GetComponent<RectTransform>(), ControlX, 376, 20f);
+        var val = s.transform.Find("Value").GetComponent<TextMeshProUGUI>();
+        var vRt = val.GetComponent<RectTransform>();
         vRt.anchorMin = vRt.anchorMax = new Vector2(1f, 0.5f);
         vRt.pivot = new Vector2(0f, 0.5f);
         vRt.anchoredPosition = new Vector2(16f, 0f);
         vRt.sizeDelta = new Vector2(72f, FooterH);
-        vGo.alignment = TextAlignmentOptions.MidlineLeft;
+        val.alignment = TextAlignmentOptions.MidlineLeft;
         s.onValueChanged = new Slider.SliderEvent();
         s.wholeNumbers = true;
         s.minValue = min;
@@ -2076,7 +2074,7 @@ public static class HostSettingsMenu
         {
             try { onChange(Mathf.RoundToInt(v)); } catch { }
         }));
-        valueText = vGo;
+        valueText = val;
         return s;
     }
 
@@ -2102,15 +2100,15 @@ public static class HostSettingsMenu
         if (src != null) { bg.sprite = src.sprite; bg.type = src.type; bg.pixelsPerUnitMultiplier = src.pixelsPerUnitMultiplier; }
         bg.color = new Color(0.07f, 0.07f, 0.07f, 0.85f);
 
-        var art = new GameObject("Text Area").AddComponent<RectTransform>();     // inset, masked: no overflow
-        art.SetParent(rt, false);
-        art.anchorMin = Vector2.zero; art.anchorMax = Vector2.one;
-        art.offsetMin = new Vector2(LabelX, 4); art.offsetMax = new Vector2(-12, -4);
-        art.gameObject.AddComponent<RectMask2D>();
+        var textArea = new GameObject("Text Area").AddComponent<RectTransform>();     // inset, masked: no overflow
+        textArea.SetParent(rt, false);
+        textArea.anchorMin = Vector2.zero; textArea.anchorMax = Vector2.one;
+        textArea.offsetMin = new Vector2(LabelX, 4); textArea.offsetMax = new Vector2(-12, -4);
+        textArea.gameObject.AddComponent<RectMask2D>();
 
         TextMeshProUGUI Layer(string name, string text, Color col)
         {
-            var lGo = Object.Instantiate(ui.TextT, art);
+            var lGo = Object.Instantiate(ui.TextT, textArea);
             lGo.name = name;
             var lRt = lGo.GetComponent<RectTransform>();
             lRt.anchorMin = Vector2.zero; lRt.anchorMax = Vector2.one; lRt.offsetMin = Vector2.zero; lRt.offsetMax = Vector2.zero; lRt.pivot = new Vector2(0.5f, 0.5f);
@@ -2121,12 +2119,12 @@ public static class HostSettingsMenu
         }
 
         // Placeholder first so it renders behind the text.
-        var pTmp = Layer("Placeholder", hint, Muted);
-        var tTmp = Layer("Text", "", Color.white);
+        var placeholder = Layer("Placeholder", hint, Muted);
+        var txt = Layer("Text", "", Color.white);
 
         var f = go.AddComponent<TMP_InputField>();
         // The font comes from the text layer, which is cloned from the game's own label.
-        f.textViewport = art; f.textComponent = tTmp; f.placeholder = pTmp; f.fontAsset = tTmp.font;
+        f.textViewport = textArea; f.textComponent = txt; f.placeholder = placeholder; f.fontAsset = txt.font;
         f.pointSize = 14f; f.caretColor = Color.white; f.customCaretColor = true;
         f.selectionColor = new Color(Accent.r, Accent.g, Accent.b, 0.45f);
         f.characterLimit = limit;
