@@ -165,8 +165,8 @@ public static class AlwaysHostLobby
                 if (_enabled == null || !_enabled.Value) return true;
                 var lobby = Il2CppScheduleOne.DevUtilities.Singleton<Lobby>.Instance;
                 if (lobby == null || lobby.IsInLobby) return true;
-                var offline = WhyNotOnline();
-                if (offline != null) { Log.Info("Always host lobby: " + offline + "; loading solo"); return true; }
+                var reason = WhyNotOnline();
+                if (reason != null) { Log.Info("Always host lobby: " + reason + "; loading solo"); return true; }
                 Log.Info("Always host lobby: creating a Steam lobby before loading");
                 // Fresh result flags for this attempt; a previous attempt's answer must not decide
                 // this one.

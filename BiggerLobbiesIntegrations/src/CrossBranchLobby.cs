@@ -177,22 +177,22 @@ namespace BiggerLobbies.Integrations
         /// our own version with large lobbies on, else one of the other branch's.</summary>
         static List<string> Wanted()
         {
-            var w = new List<string>();
+            var wanted = new List<string>();
             if (LobbySize.LargeLobbies)
             {
-                int need = LobbySize.MaxPlayers - 250;
+                int need = LobbySize.MaxPlayers - LobbySize.SteamMax;
                 // Each extra lobby holds 250 including us, so it takes 249 others; this rounds
                 // need / 249 up. For example, MaxPlayers 500 gives need 250 and (250 + 248) / 249
                 // = 2 copies, and 499 gives need 249 and 1 copy.
-                int copies = need <= 0 ? 0 : (need + 250 - 2) / (250 - 1);
+                int copies = need <= 0 ? 0 : (need + LobbySize.SteamMax - 2) / (LobbySize.SteamMax - 1);
                 for (int i = 0; i < Math.Min(copies, MaxExtras); i++)
-                    w.Add(Application.version);
+                    wanted.Add(Application.version);
             }
             else if (Enabled)
             {
-                w.Add(OtherVersion());
+                wanted.Add(OtherVersion());
             }
-            return w;
+            return wanted;
         }
 
         public static void Update()
@@ -227,7 +227,6 @@ namespace BiggerLobbies.Integrations
             _main = main.m_SteamID;
 
             var wanted = Wanted();
-            var keep = new List<Extra>();
             // Each match removes one entry from wanted, so two wanted copies of the same version
             // match two lobbies, not one.
             foreach (var e in _extras)
@@ -236,7 +235,6 @@ namespace BiggerLobbies.Integrations
                 if (i >= 0)
                 {
                     wanted.RemoveAt(i);
-                    keep.Add(e);
                     // A draining lobby that is wanted again is reused rather than replaced.
                     if (e.Draining)
                     {
@@ -273,34 +271,34 @@ namespace BiggerLobbies.Integrations
             _main = main.m_SteamID;
             // Creating is true only for the duration of the CreateLobby call itself.
             Creating = true;
-            SteamAPICall_t t;
+            SteamAPICall_t call;
             try
             {
                 // Invisible, with room for 250 members.
-                t = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeInvisible, 250);
+                call = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeInvisible, LobbySize.SteamMax);
             }
             catch (Exception e)
             {
                 MelonLogger.Warning($"Extra lobby: couldn't create it: {e.Message}");
-                t = SteamAPICall_t.Invalid;
+                call = SteamAPICall_t.Invalid;
             }
             finally { Creating = false; }
 
             // An invalid handle means no call was made. The retry waits the usual 30 s and no call
             // is recorded.
-            if (t == SteamAPICall_t.Invalid)
+            if (call == SteamAPICall_t.Invalid)
             {
                 _retryAt = Time.realtimeSinceStartup + RetryAfter;
                 return;
             }
-            var c = new OurCall { Call = t, Version = version, Since = Time.realtimeSinceStartup };
+            var c = new OurCall { Call = call, Version = version, Since = Time.realtimeSinceStartup };
             try
             {
                 // If the callback can't be set up, the call has no Watch and Resolve reads its
                 // result by polling.
                 var watch = CallResult<LobbyCreated_t>.Create(
                     (Action<LobbyCreated_t, bool>)((r, f) => OnResult(c, r, f)));
-                watch.Set(t);
+                watch.Set(call);
                 c.Watch = watch;
                 c.Unwatch = () => watch.Dispose();
             }
@@ -401,9 +399,8 @@ namespace BiggerLobbies.Integrations
                     if (failed) { c.Failed = true; return; }
                     int result = Marshal.ReadInt32(buf, 0);
                     c.Id = (ulong)Marshal.ReadInt64(buf, idOff);
-                    // 1 is Steam's EResult for OK. A zero id counts as a failure even when the
-                    // result is OK.
-                    c.Failed = result != 1 || c.Id == 0;
+                    // A zero id counts as a failure even when the result is OK.
+                    c.Failed = result != (int)EResult.k_EResultOK || c.Id == 0;
                     return;
                 }
             }
@@ -464,7 +461,7 @@ namespace BiggerLobbies.Integrations
                 if (HostLobby.TryGet(out var main)) Sync(main, e);
                 ApplyLimits();
                 Utils.Log.Info(c.Version == Application.version
-                    ? $"Overflow lobby {id} open for players past the first {250}"
+                    ? $"Overflow lobby {id} open for players past the first {LobbySize.SteamMax}"
                     : $"Cross-branch lobby {id} open for players on {c.Version}");
             }
             catch (Exception ex)
@@ -487,9 +484,9 @@ namespace BiggerLobbies.Integrations
                 {
                     // A key missing from main is copied as empty, so it is cleared in the extra as
                     // well.
-                    string v = SteamMatchmaking.GetLobbyData(main, key) ?? "";
-                    if (SteamMatchmaking.GetLobbyData(lobby, key) != v)
-                        SteamMatchmaking.SetLobbyData(lobby, key, v);
+                    string mainValue = SteamMatchmaking.GetLobbyData(main, key) ?? "";
+                    if (SteamMatchmaking.GetLobbyData(lobby, key) != mainValue)
+                        SteamMatchmaking.SetLobbyData(lobby, key, mainValue);
                 }
                 // Its own version: that is what this lobby is for.
                 if (SteamMatchmaking.GetLobbyData(lobby, "version") != e.Version)
@@ -568,9 +565,9 @@ namespace BiggerLobbies.Integrations
                 foreach (var e in _extras)
                 {
                     if (e.Draining || e.Version != Application.version) continue;
-                    var l = new CSteamID(e.Id);
-                    if (SteamMatchmaking.GetNumLobbyMembers(l) >= SteamMatchmaking.GetLobbyMemberLimit(l)) continue;
-                    SteamFriends.ActivateGameOverlayInviteDialog(l);
+                    var lobby = new CSteamID(e.Id);
+                    if (SteamMatchmaking.GetNumLobbyMembers(lobby) >= SteamMatchmaking.GetLobbyMemberLimit(lobby)) continue;
+                    SteamFriends.ActivateGameOverlayInviteDialog(lobby);
                     Utils.Log.Info($"Main lobby is full: inviting into overflow lobby {e.Id}");
                     return true;
                 }
@@ -590,10 +587,10 @@ namespace BiggerLobbies.Integrations
             try
             {
                 ulong me = SteamUser.GetSteamID().m_SteamID;
-                int n = SteamMatchmaking.GetNumLobbyMembers(lobby), k = 0;
+                int n = SteamMatchmaking.GetNumLobbyMembers(lobby), count = 0;
                 for (int i = 0; i < n; i++)
-                    if (SteamMatchmaking.GetLobbyMemberByIndex(lobby, i).m_SteamID != me) k++;
-                return k;
+                    if (SteamMatchmaking.GetLobbyMemberByIndex(lobby, i).m_SteamID != me) count++;
+                return count;
             }
             catch { return 0; }
         }
@@ -624,17 +621,17 @@ namespace BiggerLobbies.Integrations
 
         public static string LargeStatusLine()
         {
-            if (!LobbySize.LargeLobbies) return $"Off. Lobby size goes up to {250}";
-            if (!HostLobby.TryGet(out var main)) return $"Extra lobbies open when you host with more than {250} places";
-            int n = Math.Max(0, SteamMatchmaking.GetNumLobbyMembers(main) - 1) + ExtraMembers();
+            if (!LobbySize.LargeLobbies) return $"Off. Lobby size goes up to {LobbySize.NormalMax}";
+            if (!HostLobby.TryGet(out var main)) return $"Extra lobbies open when you host with more than {LobbySize.SteamMax} places";
+            int total = Math.Max(0, SteamMatchmaking.GetNumLobbyMembers(main) - 1) + ExtraMembers();
             int open = 0, draining = 0;
             foreach (var e in _extras)
             {
                 if (e.Draining) draining++; else open++;
             }
-            string extras = _extras.Count == 0 ? (LobbySize.MaxPlayers > 250 ? "opening an extra lobby..." : "no extra lobby needed")
+            string extras = _extras.Count == 0 ? (LobbySize.MaxPlayers > LobbySize.SteamMax ? "opening an extra lobby..." : "no extra lobby needed")
                 : $"{open} extra {(open == 1 ? "lobby" : "lobbies")} open" + (draining > 0 ? $", {draining} closing" : "");
-            return $"{n + 1} of {LobbySize.MaxPlayers} players, {extras}";
+            return $"{total + 1} of {LobbySize.MaxPlayers} players, {extras}";
         }
 
         /// <summary>What the main lobby's own cap should be for a total of size, leaving out
@@ -649,7 +646,7 @@ namespace BiggerLobbies.Integrations
             try
             {
                 int size = LobbySize.MaxPlayers;
-                var lobbies = new List<(CSteamID id, string which, bool capped)> { (main, "main", false) };
+                var lobbies = new List<(CSteamID id, string which, bool draining)> { (main, "main", false) };
                 foreach (var e in _extras) lobbies.Add((new CSteamID(e.Id), e.Id.ToString(), e.Draining));
                 int[] others = new int[lobbies.Count];
                 int totalOthers = 0;
@@ -662,7 +659,7 @@ namespace BiggerLobbies.Integrations
                     // lobby gets the total minus the players in every other lobby. For example,
                     // size 300 with 200 others in main and 30 in an extra gives main 270 and the
                     // extra 100.
-                    int cap = lobbies[i].capped ? needed : size - (totalOthers - others[i]);
+                    int cap = lobbies[i].draining ? needed : size - (totalOthers - others[i]);
                     // Never below needed, so a cap can't drop under the members already inside.
                     cap = Math.Max(needed, LobbySize.SteamLimit(cap));
                     SetLimit(lobbies[i].id, cap, lobbies[i].which);
@@ -731,15 +728,15 @@ namespace BiggerLobbies.Integrations
             string mine = Application.version;
             // Toggles: a lobby showing our version switches to the other branch's, and one already
             // switched goes back.
-            string other = SteamMatchmaking.GetLobbyData(lobby, "version") == mine ? OtherVersion() : mine;
-            SteamMatchmaking.SetLobbyData(lobby, "version", other);
+            string accepts = SteamMatchmaking.GetLobbyData(lobby, "version") == mine ? OtherVersion() : mine;
+            SteamMatchmaking.SetLobbyData(lobby, "version", accepts);
             string name = DepartedPlayers.NameOf(who);
-            if (other != mine)
+            if (accepts != mine)
             {
                 // While switched, players on our own branch can't join. EndFlip switches back
                 // after FlipWindow.
                 _flipUntil = now + FlipWindow;
-                MelonLogger.Warning($"{name} left your lobby straight away, probably on the other branch. For {FlipWindow:0} s your lobby accepts {other}, so their next Join Game works. Players on your branch can't join until then");
+                MelonLogger.Warning($"{name} left your lobby straight away, probably on the other branch. For {FlipWindow:0} s your lobby accepts {accepts}, so their next Join Game works. Players on your branch can't join until then");
             }
             else
             {
@@ -795,14 +792,14 @@ namespace BiggerLobbies.Integrations
             // A failed create carries no id, so the first finished failed call is taken. If there
             // is none, the pending call is used, but only while the game has no create of its own
             // in flight.
-            OurCall fc = failed ? FailedCall() : null;
-            bool ours = failed ? fc != null : IsOurs(result.m_ulSteamIDLobby, false);
+            OurCall failedCall = failed ? FailedCall() : null;
+            bool ours = failed ? failedCall != null : IsOurs(result.m_ulSteamIDLobby, false);
             if (!ours) return true;
             Handling = true;
             if (failed)
             {
-                bool current = (fc == _current);
-                RemoveCall(fc);
+                bool current = (failedCall == _current);
+                RemoveCall(failedCall);
                 // An abandoned call that failed needs no retry; only the current one reschedules.
                 if (!current) { Log(() => "an abandoned create failed"); return false; }
                 _retryAt = Time.realtimeSinceStartup + RetryAfter;
@@ -920,10 +917,10 @@ namespace BiggerLobbies.Integrations
         /// into the other lobbies.</summary>
         static void SendText(CSteamID lobby, string text)
         {
-            byte[] b = Encoding.ASCII.GetBytes(text);
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
             // One byte longer than the text, and the whole buffer is sent.
-            var buf = Shim.Bytes(b.Length + 1);
-            for (int i = 0; i < b.Length; i++) buf[i] = b[i];
+            var buf = Shim.Bytes(bytes.Length + 1);
+            for (int i = 0; i < bytes.Length; i++) buf[i] = bytes[i];
             // Keeps the mirror postfix from copying this message into the other lobbies.
             _noMirror++;
             try { SteamMatchmaking.SendLobbyChatMsg(lobby, buf, buf.Length); }

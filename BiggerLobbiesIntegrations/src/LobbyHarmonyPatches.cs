@@ -60,9 +60,9 @@ namespace BiggerLobbies.Integrations
         static void EnsurePlayersArray(SteamLobbyService svc)
         {
             var players = svc._players;
-            if (players != null && players.Length >= 250) return;
+            if (players != null && players.Length >= LobbySize.SteamMax) return;
 
-            var bigger = Shim.SteamIds(250);
+            var bigger = Shim.SteamIds(LobbySize.SteamMax);
             if (players != null)
                 for (var i = 0; i < players.Length; i++)
                     bigger[i] = players[i];
@@ -117,12 +117,12 @@ namespace BiggerLobbies.Integrations
                 var lobby = new Il2CppSteamworks.CSteamID(result.m_ulSteamIDLobby);
 
                 // Put our limit on the new lobby right away.
-                var hidden = LobbySize.MaxPlayers.ToString();
+                var max = LobbySize.MaxPlayers.ToString();
                 // The member limit gets the same limited value as CreateLobby. The two data keys
                 // hold the unlimited MaxPlayers as text.
                 Il2CppSteamworks.SteamMatchmaking.SetLobbyMemberLimit(lobby, LobbySize.SteamLimit(LobbySize.MaxPlayers));
-                Il2CppSteamworks.SteamMatchmaking.SetLobbyData(lobby, "max_players", hidden);
-                Il2CppSteamworks.SteamMatchmaking.SetLobbyData(lobby, "num_slots", hidden);
+                Il2CppSteamworks.SteamMatchmaking.SetLobbyData(lobby, "max_players", max);
+                Il2CppSteamworks.SteamMatchmaking.SetLobbyData(lobby, "num_slots", max);
                 Log.Info($"Lobby {result.m_ulSteamIDLobby} created with {LobbySize.MaxPlayers} slots");
             }
             catch (Exception e)
@@ -201,8 +201,8 @@ namespace BiggerLobbies.Integrations
 
             // Rebuilt from every child after child 0, in hierarchy order, so originals and clones
             // are both included.
-            var slots = container.childCount - 1;
-            var rects = Shim.Rects(slots);
+            var slotCount = container.childCount - 1;
+            var rects = Shim.Rects(slotCount);
             for (var i = 1; i < container.childCount; i++)
                 rects[i - 1] = container.GetChild(i).GetComponent<RectTransform>();
 

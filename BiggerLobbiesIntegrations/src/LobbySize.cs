@@ -60,7 +60,7 @@ public static class LobbySize
     /// <summary>
     /// Used until Init replaces it with the clamped config value.
     /// </summary>
-    public static int MaxPlayers { get; private set; } = 20;
+    public static int MaxPlayers { get; private set; } = Tested;
 
     /// <summary>
     /// Starts at -1 so the first EnsureTransportCapacity call always logs, whatever the limit is.
@@ -92,9 +92,9 @@ public static class LobbySize
         var raw = _entry.Value;
         // For example, 300 with large lobbies off gives 250 and 2 gives 4. The clamped value isn't
         // written back, so the file keeps what the user typed.
-        var v = Math.Clamp(raw, Min, Max);
-        if (v != raw) MelonLogger.Warning($"MaxPlayers {raw} is outside {Min}-{Max}; using {v}");
-        MaxPlayers = v;
+        var clamped = Math.Clamp(raw, Min, Max);
+        if (clamped != raw) MelonLogger.Warning($"MaxPlayers {raw} is outside {Min}-{Max}; using {clamped}");
+        MaxPlayers = clamped;
 
         // FakePlayers clamps to Max, so this is 0 to 250, or 0 to 748 with large lobbies.
         _fake = cat.CreateEntry("DebugFakePlayers", 0,
@@ -217,8 +217,8 @@ public static class LobbySize
         var steamSaid = "not hosting a Steam lobby yet";
         if (HostLobby.TryGet(out var id))
         {
-            // now stays -1 when a Steam call throws, which the message below then reports.
-            var ok = false; var now = -1;
+            // actual stays -1 when a Steam call throws, which the message below then reports.
+            var ok = false; var actual = -1;
             // The main lobby's own Steam limit; the overflow lobbies hold the rest.
             var limit = CrossBranchLobby.MainLimitFor(n);
             try
@@ -226,28 +226,26 @@ public static class LobbySize
                 ok = Il2CppSteamworks.SteamMatchmaking.SetLobbyMemberLimit(id, limit);
                 SteamMatchmaking.SetLobbyData(id, "max_players", n.ToString());
                 SteamMatchmaking.SetLobbyData(id, "num_slots", n.ToString());
-                now = Il2CppSteamworks.SteamMatchmaking.GetLobbyMemberLimit(id);
+                actual = Il2CppSteamworks.SteamMatchmaking.GetLobbyMemberLimit(id);
                 CrossBranchLobby.ApplyLimits();
             }
             catch (Exception e) { MelonLogger.Warning("SetLobbyMemberLimit failed: " + e.Message); }
             // A mismatch is reported even when Steam returned true, because it compares the limit
             // Steam reads back with the one asked for.
-            steamSaid = !ok || now != limit
-                ? $"Steam {(ok ? "accepted" : "refused")} the change and reports {now}"
-                : $"Steam lobby limit is now {now}";
+            steamSaid = !ok || actual != limit
+                ? $"Steam {(ok ? "accepted" : "refused")} the change and reports {actual}"
+                : $"Steam lobby limit is now {actual}";
         }
         // The transport is updated even when not hosting, so the next hosted lobby starts with the
         // new limit.
-        var transport = SetSteamLimit(n);
+        var transportNote = SetTransportLimit(n);
         LobbyHarmonyPatches.RefreshLobbyScreen();
-        var msg =
-            $"Lobby size changed from {before} to {n} while running: {steamSaid}; {transport}";
-        Log.Info(msg);
+        Log.Info($"Lobby size changed from {before} to {n} while running: {steamSaid}; {transportNote}");
         return HostLobby.TryGet(out var _)
             ? $"Lobby size set to {n}. {steamSaid}" : $"Lobby size set to {n}. It applies when you host";
     }
 
-    static string SetSteamLimit(int n)
+    static string SetTransportLimit(int n)
     {
         try
         {
@@ -444,7 +442,7 @@ public static class LobbySize
         }
 
         // At 20 or fewer there is at most one row, so nothing past MaxShown can be active.
-        if (MaxPlayers <= Tested)
+        if (MaxPlayers <= PerRow)
         {
             // If we changed the row earlier, put the base game's values back.
             if (_tableApplied) RestoreRow();
@@ -452,10 +450,10 @@ public static class LobbySize
         }
 
         // The game re-applies its own layout, so check every call and re-apply ours when it differs.
-        if (_grid.constraint != GridLayoutGroup.Constraint.FixedColumnCount || _grid.constraintCount != 20)
+        if (_grid.constraint != GridLayoutGroup.Constraint.FixedColumnCount || _grid.constraintCount != PerRow)
         {
             _grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-            _grid.constraintCount = 20;
+            _grid.constraintCount = PerRow;
             _grid.spacing = new Vector2(_origSpacingX, _spacingY);
             MoveInviteOutOfTable();
             // Set after MoveInviteOutOfTable, so on the first pass that method still records the
