@@ -75,15 +75,15 @@ public static class AutoSave
     {
         try
         {
-            var players = DepartedPlayers.PlayersFolder();
+            var playersDir = DepartedPlayers.PlayersFolder();
             // The code becomes a folder name, so an empty code or one with invalid file-name
             // characters is skipped.
-            if (players == null || string.IsNullOrEmpty(code) || code.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
-            var dir = Path.Combine(players, "Player_" + code);
+            if (playersDir == null || string.IsNullOrEmpty(code) || code.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
+            var dir = Path.Combine(playersDir, "Player_" + code);
             if (!Directory.Exists(dir)) return;
             // The name of the players folder's parent keys the backups, so backups from different
             // worlds with the same player code stay apart.
-            string worldKey = Path.GetFileName(Path.GetDirectoryName(players) ?? "");
+            string worldKey = Path.GetFileName(Path.GetDirectoryName(playersDir) ?? "");
             string root = Path.Combine(MelonEnvironment.UserDataDirectory, "BiggerLobbies", "PlayerBackups",
                 worldKey, code);
 
@@ -104,15 +104,15 @@ public static class AutoSave
             if (!force && _lastBackup.TryGetValue(code, out string previousSig) && previousSig == sig) return;
 
             using var sha = SHA256.Create();
-            var all = new System.Text.StringBuilder();
+            var joined = new System.Text.StringBuilder();
             foreach (var f in BackupFiles)
             {
                 var path = Path.Combine(dir, f);
                 // Each file's name and a newline go in with its text, so the same text in a
                 // different file changes the hash. A missing file contributes empty text.
-                all.Append(f).Append('\n').Append(File.Exists(path) ? File.ReadAllText(path) : "").Append('\n');
+                joined.Append(f).Append('\n').Append(File.Exists(path) ? File.ReadAllText(path) : "").Append('\n');
             }
-            string hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(all.ToString()))).Replace("-", "");
+            string hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(joined.ToString()))).Replace("-", "");
             if (!force && _lastHash.TryGetValue(code, out string last) && last == hash) return;
             // Folders are named by local time to the second, so ordinal order is creation order once
             // the suffix is padded. A second backup within the same second gets "-2", then "-3".
@@ -362,9 +362,9 @@ public static class AutoSave
                 if (__instance == null || __instance.IsLocalPlayer || !InstanceFinder.IsServer) return;
                 string code = __instance.PlayerCode;
                 if (__instance.PlayerLoaded) return;
-                var players = DepartedPlayers.PlayersFolder();
-                if (players == null || string.IsNullOrEmpty(code) || code.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
-                string saved = Path.Combine(players, "Player_" + code, "Clothing.json");
+                var playersDir = DepartedPlayers.PlayersFolder();
+                if (playersDir == null || string.IsNullOrEmpty(code) || code.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
+                string saved = Path.Combine(playersDir, "Player_" + code, "Clothing.json");
                 if (!File.Exists(saved)) return;
                 __result = File.ReadAllText(saved);
                 Log.Info("Kept " + code + "'s saved clothing: their data hasn't finished loading");

@@ -41,11 +41,11 @@ namespace BiggerLobbies.Integrations
                     var inGame = false;
                     try
                     {
-                        FriendGameInfo_t m_FriendGameInfo = default;
+                        FriendGameInfo_t info = default;
                         // The game info is read only when Steam says the friend is playing
                         // something.
-                        inGame = SteamFriends.GetFriendGamePlayed(id, ref m_FriendGameInfo) &&
-                                 m_FriendGameInfo.m_gameID.AppID().m_AppId == appId;
+                        inGame = SteamFriends.GetFriendGamePlayed(id, ref info) &&
+                                 info.m_gameID.AppID().m_AppId == appId;
                     }
                     catch
                     {
@@ -156,14 +156,14 @@ namespace BiggerLobbies.Integrations
         /// Shows a sprite's region of its texture.
         public static void ShowSprite(RawImage img, Sprite face)
         {
-            var base2d = face.texture;
+            var tex = face.texture;
             var r = face.textureRect;
-            img.texture = base2d;
+            img.texture = tex;
             img.color = Color.white;
             // The sprite's pixel rect is scaled to 0..1 UVs: a 64x64 rect at (128, 0) in a 256x256
             // texture gives (0.5, 0, 0.25, 0.25).
-            img.uvRect = new Rect(r.x / base2d.width, r.y / base2d.height,
-                r.width / base2d.width, r.height / base2d.height);
+            img.uvRect = new Rect(r.x / tex.width, r.y / tex.height,
+                r.width / tex.width, r.height / tex.height);
         }
 
         private static void Apply(RawImage img, Texture2D tex)
@@ -300,13 +300,13 @@ namespace BiggerLobbies.Integrations
                 var friends = Integrations.Friends.List();
                 for (var i = 0; i < want; i++)
                 {
-                    var real = friends.Count > 0;
-                    var f = real ? friends[i % friends.Count] : default;
+                    var any = friends.Count > 0;
+                    var f = any ? friends[i % friends.Count] : default;
                     _fakes.Add(new Row
                     {
-                        Name = real ? (i < friends.Count ? f.Name : $"{f.Name} {i / friends.Count + 1}")
+                        Name = any ? (i < friends.Count ? f.Name : $"{f.Name} {i / friends.Count + 1}")
                             : $"Test player {i + 1}",
-                        SteamId = real ? f.SteamId : 0,
+                        SteamId = any ? f.SteamId : 0,
                         ClientId = -1000 - i,
                         Fake = true
                     });
@@ -402,7 +402,7 @@ namespace BiggerLobbies.Integrations
                     // Nothing could be stored: kick instead.
                     if (conn == null || conn.IsLocalClient) return "Couldn't ban " + r.Name + ": no verified Steam ID";
 
-                    KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", 1.5f, true);
+                    KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", KickNotice.DisconnectDelay, true);
                     Log.Info("Couldn't ban " + r.Name + "; kicked instead");
                     return "Couldn't ban " + r.Name + ": no verified Steam ID. Kicked them instead";
                 }
@@ -412,7 +412,7 @@ namespace BiggerLobbies.Integrations
                 if (conn == null) return r.Name + " has already left";
                 // The host's own connection is never kicked. The empty string reports nothing.
                 if (conn.IsLocalClient) return "";
-                KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", 1.5f, true);
+                KickNotice.Remove(conn, r.SteamId, KickNotice.Kind.Kick, null, "", KickNotice.DisconnectDelay, true);
                 Log.Info("Kicked " + r.Name + (r.SteamId != 0 ? $" ({r.SteamId})" : ""));
                 return "Kicked " + r.Name + ". They can rejoin unless you ban them";
             }
@@ -437,7 +437,7 @@ namespace BiggerLobbies.Integrations
                     Clients() is { } clients && clients.TryGetValue(clientId, out var conn) &&
                     conn != null && !conn.IsLocalClient && conn.IsActive)
                 {
-                    KickNotice.Remove(conn, id, KickNotice.Kind.Ban, length, reason, 1.5f, true);
+                    KickNotice.Remove(conn, id, KickNotice.Kind.Ban, length, reason, KickNotice.DisconnectDelay, true);
                     Log.Info($"Disconnected connection {clientId} ({id}): banned");
                 }
             }
@@ -502,7 +502,7 @@ namespace BiggerLobbies.Integrations
                     // Connections without a verified SteamID (0) and the host's account are never
                     // removed, whatever the predicate says.
                     if ((id == 0 || id == host) || !match(id)) continue;
-                    KickNotice.Remove(c, id, kind, length, reason, 1.5f, true);
+                    KickNotice.Remove(c, id, kind, length, reason, KickNotice.DisconnectDelay, true);
                     Log.Info($"Disconnected {Friends.NameOf(id)} ({id}): {why}");
                     n++;
                 }
@@ -537,16 +537,16 @@ namespace BiggerLobbies.Integrations
             if (server == null || sid == 0) return -1;
             try
             {
-                int cid;
+                int connectionId;
                 // SteamID maps to a socket connection id, then to a Steam connection handle. A
                 // miss at either step means the ping is unknown.
-                if (!server._steamIds.First.TryGetValue(new CSteamID(sid), out cid)) return -1;
-                HSteamNetConnection conn;
-                if (!server._steamConnections.Second.TryGetValue(cid, out conn)) return -1;
+                if (!server._steamIds.First.TryGetValue(new CSteamID(sid), out connectionId)) return -1;
+                HSteamNetConnection steamConn;
+                if (!server._steamConnections.Second.TryGetValue(connectionId, out steamConn)) return -1;
                 var status = new SteamNetConnectionRealTimeStatus_t { reserved = BiggerLobbies.Utils.Shim.UInts(16) };
                 var lanes = new SteamNetConnectionRealTimeLaneStatus_t { reserved = BiggerLobbies.Utils.Shim.UInts(10) };
                 // Zero lanes are asked for. Only the connection-wide ping is read.
-                var r = SteamNetworkingSockets.GetConnectionRealTimeStatus(conn, ref status, 0, ref lanes);
+                var r = SteamNetworkingSockets.GetConnectionRealTimeStatus(steamConn, ref status, 0, ref lanes);
                 return r == EResult.k_EResultOK ? status.m_nPing : -1;
             }
             catch (Exception ex)

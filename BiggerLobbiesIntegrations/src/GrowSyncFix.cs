@@ -86,7 +86,7 @@ public static class GrowSyncFix
         const float PruneEvery = 300f;
         // OnMinPass fires every in-game minute, but the sync only runs every N minutes:
         // count per pot and run the work once per N.
-        readonly static Dictionary<int, (int count, float t)> Ticks = new();
+        readonly static Dictionary<int, (int Count, float LastTick)> Ticks = new();
         static void Postfix(Pot __instance)
         {
             if (!Server) return;
@@ -102,17 +102,17 @@ public static class GrowSyncFix
                     var dead = new List<int>();
                     // Drops counters not touched for more than 300 s, for example pots that were
                     // removed. This pass runs at most every 300 s.
-                    foreach (var k in Ticks) if (now - k.Value.t > PruneEvery) dead.Add(k.Key);
+                    foreach (var k in Ticks) if (now - k.Value.LastTick > PruneEvery) dead.Add(k.Key);
                     foreach (var k in dead) Ticks.Remove(k);
                 }
                 var id = __instance.GetInstanceID();
                 // An unknown pot gets the default (0, 0), so its first tick counts as 1.
                 Ticks.TryGetValue(id, out var t);
-                int next = t.count + 1;
+                int next = t.Count + 1;
                 // With every = 30, ticks 1 to 29 only count and the 30th sends.
                 if (next < every) { Ticks[id] = (next, now); return; } // no-op ticks: no work
                 // Stagger: not every pot hits the threshold on the same tick.
-                Ticks[id] = ((id & 0x7FFFFFFF) % 7, now);
+                Ticks[id] = ((id & int.MaxValue) % 7, now);
                 PushMoisture(__instance);
                 var plant = __instance.Plant; // resync from the live plant
                 // An empty pot has no plant, so only moisture is sent.
